@@ -1,0 +1,17 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace Enterprise.Articles
+{
+	public class Why_is_it_beneficial_for_enterprise_car_sales_to_have_a_website : System.Web.UI.Page
+	{
+		/// <summary>
+		/// Page_Load has no work to do, so this page serves only its markup.
+		/// </summary>
+		protected void Page_Load(object sender, System.EventArgs e)
+		{
+		}
+	}
+}

@@ -1,0 +1,12 @@
+namespace Enterprise
+{
+	public class Website_For_Small_Business : System.Web.UI.Page
+	{
+		/// <summary>
+		/// Page_Load has no work to do, so this page serves only its markup.
+		/// </summary>
+		protected void Page_Load(object sender, System.EventArgs e)
+		{
+		}
+	}
+}
