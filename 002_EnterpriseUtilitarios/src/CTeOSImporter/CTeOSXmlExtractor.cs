@@ -120,7 +120,7 @@ public sealed class CTeOSXmlExtractor
       MunicipioFim = GetString(ide, "xMunFim"),
       UfFim = GetString(ide, "UFFim"),
       UfsPercurso = ide?.Elements(Ns + "infPercurso").Select(p => GetString(p, "UFPer"))
-                                                     .Where(uf => uf is not null).ToList() ?? Array.Empty<string>(),
+                                                     .Where(uf => uf is not null).ToArray() ?? Array.Empty<string>(),
       IndicadorIeTomador = GetString(ide, "indIEToma"),
       CompraGovernamental = ExtrairCompraGovernamental(ide),
       Emitente = ExtrairEmitente(emit),
