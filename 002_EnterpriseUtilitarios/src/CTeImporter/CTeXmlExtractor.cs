@@ -462,7 +462,7 @@ public sealed class CTeXmlExtractor
             documentos.Add(new DocumentoTransportadoCTe
             {
                 Tipo = "NFe",
-                ChaveAcesso = GetString(infNFe, "chNFe")
+                ChaveAcesso = GetString(infNFe, "chave")
             });
         }
 

@@ -165,7 +165,7 @@ public sealed class NFeXmlExtractor
         var documentos = new List<DocumentoReferenciadoNFe>();
 
         // The list keeps the document order of the NFref elements and is empty when none exist.
-        foreach (var nfref in ide.Elements(Ns + "NFref"))
+        foreach (var nfref in ide?.Elements(Ns + "NFref") ?? [])
         {
             // Each NFref holds one reference kind. They are tried in a fixed order and the first
             // one found is recorded, so the rest of that NFref is ignored.
