@@ -60,7 +60,8 @@ public class DadosItemNFeConfiguration : IEntityTypeConfiguration<DadosItemNFe>
 
     ////TRIBUTOS E IMPOSTOS
     builder.Property(a => a.ValorICMSSubstituicaoTributaria).HasColumnName("vICMSST").HasPrecision(15, 2);
-    builder.Property(a => a.ValorICMSMonofasicoRetencao).HasColumnName("vICMSMonoRet").HasPrecision(15, 2);
+    // vICMSMonoRet is the column VICMSMONORET above (names ignore case): one property maps it.
+    builder.Ignore(a => a.ValorICMSMonofasicoRetencao);
     builder.Property(a => a.ValorFCPRetidoPorSubstituicaoTributaria).HasColumnName("vFCPST").HasPrecision(15, 2);
     builder.Property(a => a.ValorIPI).HasColumnName("vIPI").HasPrecision(15, 2);
     builder.Property(a => a.ValorIPIDevolucao).HasColumnName("vIPIDevol").HasPrecision(15, 2);

@@ -1,4 +1,3 @@
-using Enterprise.Models.Publico;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 

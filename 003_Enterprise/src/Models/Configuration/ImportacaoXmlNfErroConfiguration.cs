@@ -20,6 +20,8 @@ namespace Enterprise.Models.Configuration
                    .HasColumnName("Id")
                    .ValueGeneratedOnAdd();
 
+            builder.Property(d => d.TipoNota).HasColumnName("TipoNota").IsRequired().HasMaxLength(1).IsUnicode(false);
+
             // All text columns here are non-Unicode varchar, so characters outside the database
             // code page may not survive storage.
             builder.Property(d => d.NumeroNota)

@@ -1,4 +1,3 @@
-using Enterprise.Models.Cadastros;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 

@@ -270,7 +270,7 @@ namespace Enterprise.UseCases.Financeiro
             while (calendarioOid > EnterpriseDBContext.PADRAO_ENTIDADE)
             {
                 var temDia = _dbContext.DiasDiferentes
-                    .Where(p => p.CalendarioOid == calendarioOid)
+                    .Where(p => p.OidCalendario == calendarioOid)
                     .Where(p => p.Data.Value.Date == data.Date)
                     .Any();
 

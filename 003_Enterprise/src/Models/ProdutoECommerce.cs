@@ -1,0 +1,6 @@
+namespace Enterprise.Models;
+
+public class ProdutoECommerce
+{
+    public int Id { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Enterprise.Models;
+
+public class SenhaDeLiberacao
+{
+    public string CodigoSenha { get; set; }
+    public string NomeAutorizado { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Enterprise.Models;
+
+public class SkuProdutoECommerce
+{
+    public int Id { get; set; }
+}
