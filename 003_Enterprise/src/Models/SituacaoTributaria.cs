@@ -1,0 +1,9 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Enterprise.Models;
+
+public class SituacaoTributaria
+{
+    [Key]
+    public string Codigo { get; set; }
+}
