@@ -79,7 +79,7 @@ public partial class EnterpriseDBContext : DbContext
             if (entidade.GetSchema() != null)
                 entidade.SetSchema(entidade.GetSchema().ToLowerInvariant());
 
-            foreach (var propriedade in entidade.GetProperties())
+            foreach (var propriedade in entidade.GetDeclaredProperties())
             {
                 propriedade.SetColumnName(propriedade.GetColumnName().ToLowerInvariant());
 
@@ -95,11 +95,18 @@ public partial class EnterpriseDBContext : DbContext
                     propriedade.SetDefaultValueSql("CURRENT_TIMESTAMP");
             }
 
-            foreach (var chave in entidade.GetKeys())
-                chave.SetName(chave.GetName()?.ToLowerInvariant());
-            foreach (var chaveEstrangeira in entidade.GetForeignKeys())
+        }
+
+        foreach (var entidade in modelBuilder.Model.GetEntityTypes())
+        {
+            // A key named here names it in every table of the hierarchy: leave the default
+            // (built from the lower-case table) when derived types have tables of their own.
+            if (entidade.GetDerivedTypes().All(d => d.GetTableName() == entidade.GetTableName()))
+                foreach (var chave in entidade.GetDeclaredKeys())
+                    chave.SetName(chave.GetName()?.ToLowerInvariant());
+            foreach (var chaveEstrangeira in entidade.GetDeclaredForeignKeys())
                 chaveEstrangeira.SetConstraintName(chaveEstrangeira.GetConstraintName()?.ToLowerInvariant());
-            foreach (var indice in entidade.GetIndexes())
+            foreach (var indice in entidade.GetDeclaredIndexes())
                 indice.SetDatabaseName(indice.GetDatabaseName()?.ToLowerInvariant());
         }
     }
