@@ -68,7 +68,7 @@ public partial class EnterpriseDBContext : DbContext
 
     /// <summary>
     /// Given SQL text names tables and columns unquoted, which PostgreSQL folds to lower case, so
-    /// every name in the model is lower-cased. SQL Server types PostgreSQL lacks are mapped.
+    /// every name in the model is lower-cased. SQL Server's datetime and GETDATE() are mapped.
     /// </summary>
     private static void _AjustarParaPostgreSQL(ModelBuilder modelBuilder)
     {
@@ -83,18 +83,13 @@ public partial class EnterpriseDBContext : DbContext
             {
                 propriedade.SetColumnName(propriedade.GetColumnName().ToLowerInvariant());
 
-                var tipo = propriedade.GetColumnType()?.ToLowerInvariant();
+                // SQL Server's datetime (no time zone) has no PostgreSQL type of that name.
                 if ((Nullable.GetUnderlyingType(propriedade.ClrType) ?? propriedade.ClrType) == typeof(DateTime))
                     propriedade.SetColumnType("timestamp without time zone");
-                else if (tipo != null && _TiposPostgreSQL.TryGetValue(tipo, out var tipoPostgreSQL))
-                    propriedade.SetColumnType(tipoPostgreSQL);
-                else if (tipo != null && tipo.StartsWith("nvarchar"))
-                    propriedade.SetColumnType(tipo.Substring(1));
 
                 if (string.Equals(propriedade.GetDefaultValueSql(), "GETDATE()", StringComparison.OrdinalIgnoreCase))
                     propriedade.SetDefaultValueSql("CURRENT_TIMESTAMP");
             }
-
         }
 
         foreach (var entidade in modelBuilder.Model.GetEntityTypes())
@@ -110,17 +105,6 @@ public partial class EnterpriseDBContext : DbContext
                 indice.SetDatabaseName(indice.GetDatabaseName()?.ToLowerInvariant());
         }
     }
-
-    private static readonly Dictionary<string, string> _TiposPostgreSQL = new()
-    {
-        ["bit"] = "boolean",
-        ["tinyint"] = "smallint",
-        ["money"] = "numeric(19,4)",
-        ["image"] = "bytea",
-        ["varbinary(max)"] = "bytea",
-        ["varchar(max)"] = "text",
-        ["nvarchar(max)"] = "text",
-    };
 
     private static readonly object _bloqueioEsquema = new();
     private static bool _esquemaVerificado;
