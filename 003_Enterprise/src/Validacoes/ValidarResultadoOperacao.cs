@@ -1,4 +1,3 @@
-using Enterprise.Resources;
 
 namespace Enterprise.Validacoes;
 

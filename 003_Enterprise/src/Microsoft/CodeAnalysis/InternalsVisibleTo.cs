@@ -19,6 +19,7 @@ namespace System.Runtime.CompilerServices
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
         /// <summary>
         /// Gets the <see cref="NullableAttribute"/> with the given <see cref="T:byte[]"/>.
         /// </summary>
@@ -40,6 +41,7 @@ namespace System.Runtime.CompilerServices
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Interface | AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+        public readonly byte Flag;
         /// <summary>
         /// Gets the <see cref="NullableContextAttribute"/> with the <see cref="Flag"/> initialized to <paramref name="value"/>.
         /// </summary>
@@ -52,6 +54,7 @@ namespace System.Runtime.CompilerServices
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NativeIntegerAttribute : Attribute
     {
+        public readonly bool[] TransformFlags;
         /// <summary>
         /// Initializes a new instance of <see cref="System.Runtime.CompilerServices.NativeIntegerAttribute"/>.
         /// </summary>

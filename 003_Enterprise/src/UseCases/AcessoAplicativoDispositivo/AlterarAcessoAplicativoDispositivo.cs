@@ -4,7 +4,6 @@ using Enterprise.Models;
 using Enterprise.UseCases.LogOperacao;
 using Enterprise.Utils;
 using Enterprise.Validacoes;
-using static Enterprise.Utils.ConstantesEstaticas;
 
 namespace Enterprise.UseCases.AcessoAplicativoDispositivo;
 
@@ -113,7 +112,7 @@ public class AlterarAcessoAplicativoDispositivo
 
         _GravarLogOperacao(
             ConstantesAcessoAplicativoDispositivo.LogOperCad.GerarDados(
-                Operacao.ATUALIZACAO, registro.ID,
+                Operacao.ALTERACAO, registro.ID,
                 ConstantesAcessoAplicativoDispositivo.LogOperCad.HistoricoAlteracaoSituacao(situacaoAntiga, situacaoNova),
                 dados.UsuarioOid),
             dbContext, transactionContext).RBang();

@@ -6,7 +6,6 @@ using Enterprise.UseCases.LogOperacao;
 using Enterprise.Utils;
 using Enterprise.Validacoes;
 using Microsoft.EntityFrameworkCore;
-using static Enterprise.Utils.ConstantesEstaticas;
 
 namespace Enterprise.UseCases.AcessoAplicativoDispositivo;
 

@@ -135,7 +135,7 @@ public class AnexarPdfCelular
             NomeInterno = NucleoComum.Geral.FORMATO_ITEM_EXTERNO_TEXTO,
             OidItem = Oid.Categoria.GERAL
         }, dbContext);
-        if (parametroFormatoItemExterno.Status != ResultadoOperacao.StatusOperacao.Sucesso)
+        if (parametroFormatoItemExterno.Status != StatusOperacao.SUCESSO)
         {
             return ResultadoOperacao<AnexarPdfCelularOutput>.Falha(parametroFormatoItemExterno.Erro);
         }
@@ -173,7 +173,7 @@ public class AnexarPdfCelular
             },
             dbContext, transactionContext);
 
-        if (resultadoAnexarDocumento.Status != ResultadoOperacao.StatusOperacao.Sucesso)
+        if (resultadoAnexarDocumento.Status != StatusOperacao.SUCESSO)
         {
             transactionContext.Rollback();
             return ResultadoOperacao<AnexarPdfCelularOutput>.Falha(resultadoAnexarDocumento.Erro);

@@ -43,7 +43,7 @@ namespace Enterprise.UseCases.Historico
 
             return valorPadrao;
             // --> FIM INTELIGENCIA DE NEGOCIO
-        })).Obter();
+        }))._();
 
         /// <summary>
         /// Metodo para obter o texto do histórico da tesouraria
@@ -65,7 +65,7 @@ namespace Enterprise.UseCases.Historico
             }
 
             return historico;
-        })).Obter();
+        }))._();
 
         /// <summary>
         /// Obter o histórico da tesouraria a partir do TPO

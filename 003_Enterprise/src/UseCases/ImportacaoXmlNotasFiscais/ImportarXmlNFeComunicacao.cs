@@ -62,7 +62,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             if (!string.IsNullOrWhiteSpace(chaveRef))
                 return ExecutarSQL.ObterColuna<int>("NUMORD", tipoNotaRef == "E" ? "COMPLEMENTONFENTRA" : "COMPLEMENTONFSAIDA", "CHAVEDEACESSONFE", chaveRef, dbContext);
             return 0;
-        }).Memoizar();
+        })._();
 
         public ImportarXmlNFeComunicacao(IAutorizacaoUsuarioServices autorizacaoUsuarioServices)
         {

@@ -64,7 +64,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
         /// Looks up the order number of a recorded note by its access key, in COMPLEMENTONFENTRA
         /// for type "E" and COMPLEMENTONFSAIDA otherwise. A blank key returns 0 without querying.
         /// </summary>
-        private Func<string, string, EnterpriseDBContext, int> _ObterNumOrdPelaChave = new Func<string, string, EnterpriseDBContext, int>((chaveRef, tipoNotaRef, dbContext) =>
+        private Func<string, string, EnterpriseDBContext, int> _ObterNumOrdPelaChave = new Memoize<string, string, EnterpriseDBContext, int>((chaveRef, tipoNotaRef, dbContext) =>
         {
             if (!string.IsNullOrWhiteSpace(chaveRef))
             {
@@ -72,7 +72,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             }
 
             return 0;
-        }).Memoize();
+        })._();
 
         /// <summary>
         /// Construtor

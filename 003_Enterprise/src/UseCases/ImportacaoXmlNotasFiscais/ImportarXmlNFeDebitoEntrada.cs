@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Enterprise.DB;
-using Enterprise.DB.DataType;
 using Enterprise.DB.TransactionContext;
 using Enterprise.FiltrarRequisicao.Filtros;
 using Enterprise.Logging;
@@ -662,7 +661,7 @@ public partial class ImportarXmlNFeDebitoEntrada
         if (!string.IsNullOrWhiteSpace(chaveRef))
             return ExecutarSQL.ObterColuna<int>("NUMORD", tipoNotaRef == "E" ? "COMPLEMENTONFENTRA" : "COMPLEMENTONFSAIDA", "CHAVEDEACESSONFE", chaveRef, dbContext);
         return 0;
-    })).Funcao();
+    }))._();
 
     private string ObterFilialXml()
     {

@@ -1,4 +1,3 @@
-using Enterprise.Base;
 using Enterprise.DB;
 using Enterprise.Utils;
 using Enterprise.Logging;

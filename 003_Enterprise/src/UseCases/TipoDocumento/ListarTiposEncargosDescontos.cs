@@ -1,6 +1,5 @@
 using Enterprise.DB;
 using Enterprise.Validacoes;
-using Enterprise.Validacoes.ExtencoesForPipelineDeValidacao;
 using GalraRo.Core;
 using System.Data.Common;
 

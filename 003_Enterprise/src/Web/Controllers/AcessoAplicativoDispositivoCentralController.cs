@@ -75,7 +75,7 @@ namespace Enterprise.Web.Controllers
                     Situacoes = situacoes
                 }, dbContext);
 
-                if (resultado.Status != StatusResultado.Sucesso)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                 {
                     // Any non-success status is turned into an HTTP response by the error mapper,
                     // which expects Erro to be set whenever Status is not Sucesso.
@@ -114,7 +114,7 @@ namespace Enterprise.Web.Controllers
                     UsuarioOid = usuario?.OidUsuario ?? 0
                 }, dbContext, transactionContext);
 
-                if (resultado.Status != StatusResultado.Sucesso)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                 {
                     return AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!);
                 }
@@ -142,7 +142,7 @@ namespace Enterprise.Web.Controllers
                 // Revalidation takes only the id and the acting user; no body is read.
                 var resultado = revalidar.Executar(id, usuario?.OidUsuario ?? 0, dbContext, transactionContext);
 
-                if (resultado.Status != StatusResultado.Sucesso)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                 {
                     return AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!);
                 }
@@ -168,7 +168,7 @@ namespace Enterprise.Web.Controllers
                     dbContext,
                     transactionContext);
 
-                if (resultado.Status != StatusResultado.Sucesso)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                 {
                     return AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!);
                 }

@@ -55,7 +55,7 @@ namespace Enterprise.Web.Controllers
                 },
                 _dbContext);
 
-            return Task.FromResult(resultado.Status != StatusOperacao.ProcessamentoConcluido
+            return Task.FromResult(resultado.Status != StatusOperacao.SUCESSO
                 ? AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!)
                 : (IActionResult)Ok(resultado.Resultado));
         }
@@ -78,7 +78,7 @@ namespace Enterprise.Web.Controllers
                     },
                     _dbContext);
 
-                if (resultado.Status != StatusOperacao.ProcessamentoConcluido)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                 {
                     return AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!);
                 }
@@ -111,7 +111,7 @@ namespace Enterprise.Web.Controllers
             {
                 ResultadoOperacao<List<ListarAplicativosControleAcessoDispositivo.Output>> resultado = _listarAplicativos.Executar(_dbContext);
 
-                return resultado.Status != StatusOperacao.ProcessamentoConcluido
+                return resultado.Status != StatusOperacao.SUCESSO
                     ? AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!)
                     : Ok(resultado.Resultado);
             });
@@ -145,7 +145,7 @@ namespace Enterprise.Web.Controllers
                         _dbContext,
                         _transactionContext);
 
-                return resultado.Status != StatusOperacao.ProcessamentoConcluido
+                return resultado.Status != StatusOperacao.SUCESSO
                     ? AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!)
                     : Ok(resultado.Resultado);
             });

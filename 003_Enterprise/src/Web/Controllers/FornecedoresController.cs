@@ -40,9 +40,9 @@ namespace Enterprise.Web.Controllers
                 ResultadoOperacao<UseCases.Fornecedor.FornecedorOutput> resultado = new UseCases.Fornecedor.BuscarFornecedor()
                     .Executar(oid, dbContext);
 
-                // Any status other than Ok becomes a 400 carrying the use case's error, including
+                // Any status other than SUCESSO becomes a 400 carrying the use case's error, including
                 // a supplier that does not exist.
-                if (resultado.Status != StatusOperacao.Ok)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
 
                 return Ok(resultado.Resultado);
@@ -63,7 +63,7 @@ namespace Enterprise.Web.Controllers
                 ResultadoOperacao<UseCases.Fornecedor.ListarTodosFornecedoresOutput> resultado = new UseCases.Fornecedor.ListarFornecedores()
                     .Executar(cpfCnpjNome, codigoFornecedor, inscricaoEstadual, dbContext);
 
-                if (resultado.Status != StatusOperacao.Ok)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
 
                 // Only the supplier list is returned, not the output wrapper, so clients receive a

@@ -50,7 +50,7 @@ namespace Enterprise.Web.Controllers
                 // so clients get the page metadata with the rows.
                 ResultadoOperacao<PagedResult<ListarDocumentosImportacaoXmlOutput>> resultado = useCaseListarDocumentosImportacaoXml.ExecutarPaginado(input, dbContext);
 
-                if (resultado.Status != StatusOperacao.Ok)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
 
                 return Ok(resultado.Resultado);
@@ -71,11 +71,11 @@ namespace Enterprise.Web.Controllers
                 AutorizacaoUsuarioServices autorizacaoUsuarioServices = new AutorizacaoUsuarioServices(usuario);
                 ReprocessarImportacaoXmlNotaFiscal useCaseReprocessarImportacaoXmlNotaFiscal = new ReprocessarImportacaoXmlNotaFiscal(autorizacaoUsuarioServices);
 
-                // A refused permission, like any other non-Ok status, comes back as a 400 with the
+                // A refused permission, like any other non-SUCESSO status, comes back as a 400 with the
                 // use case's error rather than a 401 or 403.
                 ResultadoOperacao<ReprocessarImportacaoXmlNotaFiscalOutput> resultado = useCaseReprocessarImportacaoXmlNotaFiscal.Executar(input, dbContext);
 
-                if (resultado.Status != StatusOperacao.Ok)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
 
                 return Ok(resultado.Resultado);
@@ -97,7 +97,7 @@ namespace Enterprise.Web.Controllers
             {
                 ResultadoOperacao<ValidarSolucaoPendenciaImportacaoXmlOutput> resultado = new ValidarSolucaoPendenciaImportacaoXml().Executar(input, dbContext);
 
-                if (resultado.Status != StatusOperacao.Ok)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
 
                 return Ok(resultado.Resultado);
@@ -121,7 +121,7 @@ namespace Enterprise.Web.Controllers
 
                 ResultadoOperacao<ResolverPendenciasImportacaoXmlOutput> resultado = resolverPendenciasImportacaoXml.Executar(input, dbContext);
 
-                if (resultado.Status != StatusOperacao.Ok)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
 
                 return Ok(resultado.Resultado);

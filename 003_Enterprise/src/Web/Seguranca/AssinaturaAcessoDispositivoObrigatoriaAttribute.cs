@@ -21,8 +21,8 @@ public sealed class AssinaturaAcessoDispositivoObrigatoriaAttribute : Attribute,
 {
     public const string CODIGO_ERRO = "E0009";
 
-    //testabilidade — producao usa os padroes (embutidos + Env.Obter); teste injeta fakes
-    internal Func<string, string?> LerVariavel { get; set; } = Env.Obter;
+    //testabilidade — producao usa os padroes (embutidos + Env._); teste injeta fakes
+    internal Func<string, string?> LerVariavel { get; set; } = Env._;
     internal IReadOnlyDictionary<string, string> ChavesEmbutidas { get; set; } = ChavesAssinaturaEmbutidas.Chaves;
     internal Func<DateTimeOffset> Agora { get; set; } = () => DateTimeOffset.UtcNow;
     internal ValidadorAssinaturaAcessoDispositivo Validador { get; set; } = ValidadorAssinaturaAcessoDispositivo.Instancia;

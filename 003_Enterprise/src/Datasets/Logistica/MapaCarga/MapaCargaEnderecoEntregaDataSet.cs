@@ -18,7 +18,6 @@ using Enterprise.UseCases.CentralDeRelatorios.Filtros;
 using Enterprise.UseCases.CentralDeRelatorios.Filtros.Contratos.Inputs;
 using Enterprise.UseCases.Financeiro.Movimento.ObterMovimentoVisaoFluxoDeCaixa;
 using Enterprise.UseCases.Parametro;
-using Enterprise.Utils.Extensions;
 using Enterprise.Utils.Parametros.ControleDeEstoque;
 using Enterprise.Utils.Parametros.Fiscal;
 using Enterprise.Utils.Parametros.Funcionalidades;

@@ -3,7 +3,6 @@ using Enterprise.DB.Utils;
 using Enterprise.Model.BO;
 using Enterprise.Utils;
 using Enterprise.Validacoes;
-using Enterprise.Validacoes.Enums;
 using Enterprise.UseCases.Seguranca;
 using GalraRo.Core;
 

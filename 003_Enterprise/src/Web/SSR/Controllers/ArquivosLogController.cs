@@ -55,7 +55,7 @@ public class ArquivosLogController : Controller
     [HttpGet]
     public IActionResult Autenticar()
     {
-        ViewBag.TokenConfigurado = !string.IsNullOrEmpty(Env.Obter("TOKEN_ACESSO_LOGS"));
+        ViewBag.TokenConfigurado = !string.IsNullOrEmpty(Env._("TOKEN_ACESSO_LOGS"));
 
         return View();
     }
@@ -73,7 +73,7 @@ public class ArquivosLogController : Controller
             return RedirectToAction("Index");
         }
 
-        var tokenConfigurado = Env.Obter("TOKEN_ACESSO_LOGS");
+        var tokenConfigurado = Env._("TOKEN_ACESSO_LOGS");
 
         if (!string.IsNullOrEmpty(tokenConfigurado) && input.Token == tokenConfigurado)
         {

@@ -1,0 +1,8 @@
+namespace Enterprise.Validacoes;
+
+public enum TipoPessoa
+{
+    INDETERMINADO,
+    FISICA,
+    JURIDICA
+}
