@@ -30,5 +30,9 @@ public static class StringExtensions
     /// <summary>O número do texto, ou 0 quando o texto não é um byte.</summary>
     public static byte ToByte(this string valor) => byte.TryParse(valor, out byte numero) ? numero : (byte)0;
 
+    /// <summary>True when the text equals one of the values, ignoring case (null equals null).</summary>
+    public static bool IsInIgnoreCase(this string valor, params string[] valores) =>
+        valores.Any(v => string.Equals(valor, v, StringComparison.OrdinalIgnoreCase));
+
     private static string _SomenteDigitos(string valor) => new((valor ?? string.Empty).Where(char.IsDigit).ToArray());
 }

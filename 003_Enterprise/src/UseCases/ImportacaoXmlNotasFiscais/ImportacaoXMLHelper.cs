@@ -411,19 +411,19 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             else if (modelo == "65")
                 return ModeloDocumentoFiscalXml.NFCe;
             else if (modelo == "SE")
-                return ModeloDocumentoFiscalXml.NFSe;
+                return ModeloDocumentoFiscalXml.NFSeNacional;
             else if (modelo == "66")
                 return ModeloDocumentoFiscalXml.NF3e;
             else if (modelo == "75")
-                return ModeloDocumentoFiscalXml.CTe;
-            else if (modelo == "62")
-                return ModeloDocumentoFiscalXml.CTeOS;
-            else if (modelo == "57")
-                return ModeloDocumentoFiscalXml.ND;
-            else if (modelo == "67")
-                return ModeloDocumentoFiscalXml.NC;    
-            else if (modelo == "58")
                 return ModeloDocumentoFiscalXml.NFAg;
+            else if (modelo == "62")
+                return ModeloDocumentoFiscalXml.NFCom;
+            else if (modelo == "57")
+                return ModeloDocumentoFiscalXml.CTe;
+            else if (modelo == "67")
+                return ModeloDocumentoFiscalXml.CTeOS;    
+            else if (modelo == "58")
+                return ModeloDocumentoFiscalXml.MDFe;
             else
                 return ModeloDocumentoFiscalXml.NFCom;
         }

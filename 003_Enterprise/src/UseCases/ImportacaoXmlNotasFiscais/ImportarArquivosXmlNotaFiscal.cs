@@ -1,5 +1,4 @@
 using Enterprise.DB;
-using Enterprise.Enumeradores;
 using Enterprise.UseCases.Seguranca;
 using Enterprise.Utilitarios.IdentificacaoXmlNotaFiscal;
 using Enterprise.UseCases.ImportacaoXmlNotasFiscais.Contratos;
@@ -119,7 +118,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 {
                     resultado = new ImportarXmlNFeEnergiaEletrica(_autorizacaoUsuarioServices).Executar(inputXml, dbContext);
                 }
-                else if (info.Modelo == ModeloDocumentoFiscalXml.NFAgua)
+                else if (info.Modelo == ModeloDocumentoFiscalXml.NFAg)
                 {
                     resultado = new ImportarXmlNFeAgua(_autorizacaoUsuarioServices).Executar(inputXml, dbContext);
                 }

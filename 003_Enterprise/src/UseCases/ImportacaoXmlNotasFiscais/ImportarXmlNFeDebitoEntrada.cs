@@ -7,44 +7,20 @@ using System.IO;
 using System.Linq;
 using Enterprise.DB;
 using Enterprise.DB.TransactionContext;
-using Enterprise.FiltrarRequisicao.Filtros;
 using Enterprise.Logging;
 using Enterprise.Models;
 using Enterprise.Oids;
-using Enterprise.Server.Services.Cache;
-using Enterprise.Telemetria;
-using Enterprise.TransactionDispachers;
-using Enterprise.TransactionDispachers.AtualizarFilasRegistrosDefinidos;
-using Enterprise.UseCases.Categoria;
-using Enterprise.UseCases.ClassificacaoFinanceira;
-using Enterprise.UseCases.Empresa;
 using Enterprise.UseCases.Endereco;
-using Enterprise.UseCases.Filial;
-using Enterprise.UseCases.Fornecedor;
 using Enterprise.UseCases.ImportacaoXmlNotasFiscais;
 using Enterprise.UseCases.ImportacaoXmlNotasFiscais.Contratos;
-using Enterprise.UseCases.NotaFiscal;
 using Enterprise.UseCases.Parametro;
-using Enterprise.UseCases.Produto;
 using Enterprise.UseCases.Seguranca;
 using Enterprise.UseCases.TPO;
-using Enterprise.UseCases.TransferenciaExtratoFinanceiroHistorico;
-using Enterprise.UseCases.Unidade;
-using Enterprise.UseCases.Usuario;
-using Enterprise.UseCases.Usuario.UsuarioLogado;
-using Enterprise.UseCases.Workflow;
-using Enterprise.UseCases.Workflow.OcorrenciaWorkflow;
-using Enterprise.UseCases.Workflow.WorkflowFuncoes;
-using Enterprise.UseCases.Workflow.WorkflowRestricao;
 using Enterprise.Utilitarios;
 using Enterprise.Utilitarios.ImportadoresXml.Exceptions;
 using Enterprise.Utilitarios.NFeImporter;
 using Enterprise.Utilitarios.NFeImporter.Contracts;
-using Enterprise.Utilitarios.ZPLPrint;
 using Enterprise.Utils;
-using Enterprise.Utils.HangfireEmIisCorrecao;
-using Enterprise.Utils.ImportacaoCupomFiscalSAT;
-using Enterprise.Utils.TratamentoErroArquivo;
 using Enterprise.Validacoes;
 
 namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais;
@@ -741,10 +717,10 @@ public partial class ImportarXmlNFeDebitoEntrada
 
             pendenciaTpO = ImportacaoXmlHelper.MontarPendenciaTpO(
                 pendenciaTpO,
-                PagamentoAntecipado ? TipoImportacaoXmlNf.NFE_PAGAMENTO_ANTECIPADO : TipoImportacaoXmlNf.NFE_DEBITO,
+                PagamentoAntecipado ? TipoImportacaoXmlNf.NotaDebitoPagamentoAntecipado : TipoImportacaoXmlNf.NotaDebito,
                 oidFornecedor: oidFornecedor,
-                cnpj: NotaXml.Emitente.Cnpj,
-                nomeFilial: ExecutarSQL.ObterNome(oidFornecedor, _dbContext),
+                cnpjFornecedor: NotaXml.Emitente.Cnpj,
+                nomeFornecedor: ExecutarSQL.ObterNome(oidFornecedor, _dbContext),
                 NotaXml.Emitente.RazaoSocial,
                 null
             );

@@ -155,27 +155,27 @@ public class ReprocessarImportacaoXmlNotaFiscal
 
                 // Finalidade is compared as a string. An NF-e with any purpose other than "6" or
                 // "5" reaches the unsupported-model exception.
-                if (modelo == ModeloDocumentoFiscalXml.ModeloNFe && finalidade == "6")
+                if (modelo == ModeloDocumentoFiscalXml.NFe && finalidade == "6")
                 {
                     saidaRecriar = new ImportarXmlNFeDebitoEntrada(_autorizacaoUsuarioServices).Executar(importarXmlNfInput, dbContext);
                 }
-                else if (modelo == ModeloDocumentoFiscalXml.ModeloNFe && finalidade == "5")
+                else if (modelo == ModeloDocumentoFiscalXml.NFe && finalidade == "5")
                 {
                     saidaRecriar = new ImportarXmlNFeCreditoSaida(_autorizacaoUsuarioServices).Executar(importarXmlNfInput, dbContext);
                 }
-                else if (modelo == ModeloDocumentoFiscalXml.ModeloNFSe)
+                else if (modelo == ModeloDocumentoFiscalXml.NFSeNacional)
                 {
                     saidaRecriar = new ImportarXmlNFSeNacional(_autorizacaoUsuarioServices).Executar(importarXmlNfInput, dbContext);
                 }
-                else if (modelo == ModeloDocumentoFiscalXml.ModeloNFeEnergiaEletrica)
+                else if (modelo == ModeloDocumentoFiscalXml.NF3e)
                 {
                     saidaRecriar = new ImportarXmlNFeEnergiaEletrica(_autorizacaoUsuarioServices).Executar(importarXmlNfInput, dbContext);
                 }
-                else if (modelo == ModeloDocumentoFiscalXml.ModeloNFeAgua)
+                else if (modelo == ModeloDocumentoFiscalXml.NFAg)
                 {
                     saidaRecriar = new ImportarXmlNFeAgua(_autorizacaoUsuarioServices).Executar(importarXmlNfInput, dbContext);
                 }
-                else if (modelo == ModeloDocumentoFiscalXml.ModeloNFeComunicacao)
+                else if (modelo == ModeloDocumentoFiscalXml.NFCom)
                 {
                     saidaRecriar = new ImportarXmlNFeComunicacao(_autorizacaoUsuarioServices).Executar(importarXmlNfInput, dbContext);
                 }
