@@ -129,7 +129,7 @@ namespace Enterprise.Web.Controllers
 
         /// <summary>
         /// Unlike Put and Delete, this route requires an id segment; a value that does not parse as
-        /// an int fails route matching.
+        /// an int binds as null and is answered "ID não informado.".
         /// </summary>
         [HttpPut("{id}/Revalidar")]
         [AssinaturaAcessoDispositivoObrigatoria]
