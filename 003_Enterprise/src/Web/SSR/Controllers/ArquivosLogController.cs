@@ -84,6 +84,7 @@ public class ArquivosLogController : Controller
             return RedirectToAction("Index");
         }
 
+        ViewBag.TokenConfigurado = !string.IsNullOrEmpty(tokenConfigurado);
         return View();
     }
 
