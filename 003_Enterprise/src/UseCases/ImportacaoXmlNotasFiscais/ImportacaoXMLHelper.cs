@@ -118,7 +118,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                                    (idTipoEntidade == "CNPJ" ? ", Razão Social: " + razaoSocial?.Trim() : "") +
                                    (!string.IsNullOrWhiteSpace(inscricaoEstadual) ? ", Insc. Estadual: " + inscricaoEstadual : "") +
                                    (!string.IsNullOrWhiteSpace(inscricaoMunicipal) ? ", Insc. Municipal: " + inscricaoMunicipal : "");
-            pendencia.DadosInternos = "<Identificador>" + cnpjCpf + "</Identificador>";
+            pendencia.DadosInternos = "<" + idTipoEntidade + ">" + cnpjCpf + "</" + idTipoEntidade + ">";
 
             return pendencia;
         }
@@ -142,7 +142,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                                    (idTipoEntidade == "CNPJ" ? ", Razão Social: " + razaoSocial?.Trim() : "") +
                                    (!string.IsNullOrWhiteSpace(inscricaoEstadual) ? ", Insc. Estadual: " + inscricaoEstadual : "") +
                                    (!string.IsNullOrWhiteSpace(inscricaoMunicipal) ? ", Insc. Municipal: " + inscricaoMunicipal : "");
-            pendencia.DadosInternos = "<Identificador>" + StringExtensions.FormatarCpfOuCnpj(cnpjCpf) + "</Identificador>";
+            pendencia.DadosInternos = "<" + idTipoEntidade + ">" + StringExtensions.FormatarCpfOuCnpj(cnpjCpf) + "</" + idTipoEntidade + ">";
 
             return pendencia;
         }
