@@ -297,12 +297,12 @@ public class PedidosComprasDataSet : Dataset<PedidosComprasDataSet>
 
         if (Fornecedores.FiltroPreenchido())
         {
-            clausulaWhere += $" AND PD.CODFOR IN('{Fornecedores.Valor}')";
+            clausulaWhere += $" AND PD.CODFOR IN('{string.Join("', '", Fornecedores.Valor.Select(v => v?.Replace("'", "''")))}')";
         }
 
         if (Representantes.FiltroPreenchido())
         {
-            clausulaWhere += $" AND PD.CODREP IN('{Representantes.Valor}')";
+            clausulaWhere += $" AND PD.CODREP IN('{string.Join("', '", Representantes.Valor.Select(v => v?.Replace("'", "''")))}')";
         }
 
         if (DataInicial.FiltroPreenchido())
@@ -317,7 +317,7 @@ public class PedidosComprasDataSet : Dataset<PedidosComprasDataSet>
 
         if (Tpos.FiltroPreenchido())
         {
-            clausulaWhere += $" AND PD.TPO IN('{Tpos.Valor}')";
+            clausulaWhere += $" AND PD.TPO IN('{string.Join("', '", Tpos.Valor.Select(v => v?.Replace("'", "''")))}')";
         }
 
         if (NumeroPedido.FiltroPreenchido())

@@ -4,7 +4,6 @@ using Enterprise.DB;
 using Enterprise.Datasets.Lib;
 using Enterprise.UseCases.CentralDeRelatorios.Filtros.Contratos.Inputs;
 using System.Linq;
-using Enterprise.UseCases.Lib;
 using Enterprise.Utils;
 
 namespace Enterprise.Datasets.Estoque;

@@ -1,10 +1,9 @@
 using Enterprise.DB;
 using Enterprise.Datasets.Lib;
-using Enterprise.Datasets.Product.DadosFiscaisProduto.Dataset;
 using Enterprise.UseCases.CentralDeRelatorios.Filtros.Contratos.Inputs;
 using Enterprise.UseCases.Parametro;
-using Enterprise.UseCases.Parametro.Contrato.Inputs;
 using Enterprise.Utils;
+using Parametros = Enterprise.Utils.Parametros;
 using System;
 using System.Collections.Generic;
 using System.Data;

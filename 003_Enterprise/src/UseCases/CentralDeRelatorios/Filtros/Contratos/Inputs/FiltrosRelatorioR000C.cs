@@ -1,4 +1,3 @@
-using Enterprise.Datasets.DTO.Estoque;
 using Enterprise.Datasets.Estoque.GiroDeEstoque;
 
 namespace Enterprise.UseCases.CentralDeRelatorios.Filtros.Contratos.Inputs
