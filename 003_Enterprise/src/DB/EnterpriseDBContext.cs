@@ -68,7 +68,7 @@ public partial class EnterpriseDBContext : DbContext
 
     /// <summary>
     /// Given SQL text names tables and columns unquoted, which PostgreSQL folds to lower case, so
-    /// every name in the model is lower-cased. SQL Server types PostgreSQL lacks are mapped.
+    /// every name in the model is lower-cased. SQL Server's datetime and GETDATE() are mapped.
     /// </summary>
     private static void _AjustarParaPostgreSQL(ModelBuilder modelBuilder)
     {
@@ -79,41 +79,32 @@ public partial class EnterpriseDBContext : DbContext
             if (entidade.GetSchema() != null)
                 entidade.SetSchema(entidade.GetSchema().ToLowerInvariant());
 
-            foreach (var propriedade in entidade.GetProperties())
+            foreach (var propriedade in entidade.GetDeclaredProperties())
             {
                 propriedade.SetColumnName(propriedade.GetColumnName().ToLowerInvariant());
 
-                var tipo = propriedade.GetColumnType()?.ToLowerInvariant();
+                // SQL Server's datetime (no time zone) has no PostgreSQL type of that name.
                 if ((Nullable.GetUnderlyingType(propriedade.ClrType) ?? propriedade.ClrType) == typeof(DateTime))
                     propriedade.SetColumnType("timestamp without time zone");
-                else if (tipo != null && _TiposPostgreSQL.TryGetValue(tipo, out var tipoPostgreSQL))
-                    propriedade.SetColumnType(tipoPostgreSQL);
-                else if (tipo != null && tipo.StartsWith("nvarchar"))
-                    propriedade.SetColumnType(tipo.Substring(1));
 
                 if (string.Equals(propriedade.GetDefaultValueSql(), "GETDATE()", StringComparison.OrdinalIgnoreCase))
                     propriedade.SetDefaultValueSql("CURRENT_TIMESTAMP");
             }
+        }
 
-            foreach (var chave in entidade.GetKeys())
-                chave.SetName(chave.GetName()?.ToLowerInvariant());
-            foreach (var chaveEstrangeira in entidade.GetForeignKeys())
+        foreach (var entidade in modelBuilder.Model.GetEntityTypes())
+        {
+            // A key named here names it in every table of the hierarchy: leave the default
+            // (built from the lower-case table) when derived types have tables of their own.
+            if (entidade.GetDerivedTypes().All(d => d.GetTableName() == entidade.GetTableName()))
+                foreach (var chave in entidade.GetDeclaredKeys())
+                    chave.SetName(chave.GetName()?.ToLowerInvariant());
+            foreach (var chaveEstrangeira in entidade.GetDeclaredForeignKeys())
                 chaveEstrangeira.SetConstraintName(chaveEstrangeira.GetConstraintName()?.ToLowerInvariant());
-            foreach (var indice in entidade.GetIndexes())
+            foreach (var indice in entidade.GetDeclaredIndexes())
                 indice.SetDatabaseName(indice.GetDatabaseName()?.ToLowerInvariant());
         }
     }
-
-    private static readonly Dictionary<string, string> _TiposPostgreSQL = new()
-    {
-        ["bit"] = "boolean",
-        ["tinyint"] = "smallint",
-        ["money"] = "numeric(19,4)",
-        ["image"] = "bytea",
-        ["varbinary(max)"] = "bytea",
-        ["varchar(max)"] = "text",
-        ["nvarchar(max)"] = "text",
-    };
 
     private static readonly object _bloqueioEsquema = new();
     private static bool _esquemaVerificado;
