@@ -1,0 +1,43 @@
+namespace Enterprise.Oids;
+
+/// <summary>
+/// OIDs of fixed rows of the database (categories, classifications, situations, additional data)
+/// that the code names. ENCARGO/DESCONTO are the category roots ListarTiposEncargosDescontos
+/// lists (2330/2337) and ABERTO the situation the XML importers give a new open payable (2347);
+/// the other values are this program's own fixed rows.
+/// </summary>
+public static class Oid
+{
+    public static class Categoria
+    {
+        public const int GERAL = 10;
+        public const int ENCARGO = 2330;
+        public const int DESCONTO = 2337;
+    }
+
+    public static class Classificacao
+    {
+        public const int FINANCEIRA = 2320;
+        public const int ADMINISTRADORA_CARTOES = 2321;
+
+        public static class Endereco
+        {
+            public const int COMERCIAL = 2310;
+        }
+
+        public static class Financeiro
+        {
+            public const int DOCUMENTO_DE_ORIGEM_A_PAGAR = 2340;
+        }
+    }
+
+    public static class Situacao
+    {
+        public const int ABERTO = 2347;
+    }
+
+    public static class DadoAdicional
+    {
+        public const int CODIGO_MUNICIPIO_IBGE = 2400;
+    }
+}
