@@ -215,7 +215,7 @@ namespace Enterprise.UseCases.Mensageria
                     ContextoOperacao = JObject.FromObject(new
                     {
                         OidPessoa = c.OidCliente,
-                        OidsContas = c.OidsContas
+                        ContaAReceberOID = c.OidsContas
                     })
                 })
                 .ToList();

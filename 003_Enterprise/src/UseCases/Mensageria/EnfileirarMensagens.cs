@@ -11,7 +11,6 @@ using Enterprise.DB.TransactionContext;
 using Enterprise.Models;
 using Enterprise.UseCases.Contratos;
 using Enterprise.UseCases.Erros;
-using Enterprise.UseCases.Extensoes;
 using Enterprise.UseCases.Parametro;
 using Enterprise.Utils;
 using Enterprise.Utils.Parametros.NucleoComercial;
@@ -1704,7 +1703,7 @@ namespace Enterprise.UseCases.Mensageria
             };
         }
 
-        private static string _RenderizarTextoEmail(ModeloMensagem modelo, ContextoEventoProcessado contexto)
+        private static string _RenderizarTextoEmail(Models.ModeloMensagem modelo, ContextoEventoProcessado contexto)
         {
             if (contexto.TitulosContaAReceber == null)
                 return _AplicarMascaras(modelo.TextoMensagem, contexto.Mascaras);
@@ -1716,7 +1715,7 @@ namespace Enterprise.UseCases.Mensageria
                 contexto.Mascaras);
         }
 
-        private static string _RenderizarTextoWhatsapp(ModeloMensagem modelo, ContextoEventoProcessado contexto)
+        private static string _RenderizarTextoWhatsapp(Models.ModeloMensagem modelo, ContextoEventoProcessado contexto)
         {
             // A blank WhatsApp text falls back to the e-mail text.
             var textoBase = string.IsNullOrWhiteSpace(modelo.TextoWhatsapp) ? modelo.TextoMensagem : modelo.TextoWhatsapp;
@@ -2067,7 +2066,7 @@ namespace Enterprise.UseCases.Mensageria
         private class ContextoEventoProcessado
         {
             public EventoMensageria Evento { get; set; }
-            public ModeloMensagem ModeloMensagem { get; set; }
+            public Models.ModeloMensagem ModeloMensagem { get; set; }
             public int OidUsuario { get; set; }
             public int OidPessoa { get; set; }
             public int? NumeroOrdem { get; set; }

@@ -2,8 +2,8 @@ using Enterprise.DB;
 using Enterprise.Models;
 using Enterprise.Utils;
 using Microsoft.EntityFrameworkCore;
-using Enterprise.UseCases.Mensageria.EventoMensageria;
-using static Enterprise.UseCases.Mensageria.EventoMensageria.EventoMensageriaUtils;
+using Enterprise.UseCases.Mensageria.EventosMensagerias;
+using static Enterprise.UseCases.Mensageria.EventosMensagerias.EventoMensageriaUtils;
 
 namespace Enterprise.UseCases.Mensageria.ModeloMensagem
 {

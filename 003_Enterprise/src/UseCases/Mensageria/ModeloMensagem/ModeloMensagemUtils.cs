@@ -3,7 +3,6 @@ using Enterprise.Models;
 using Enterprise.Utils;
 using Enterprise.Web;
 using Enterprise.Validacoes;
-using Enterprise.UseCases.Filial;
 using Microsoft.EntityFrameworkCore;
 using System.Text.RegularExpressions;
 

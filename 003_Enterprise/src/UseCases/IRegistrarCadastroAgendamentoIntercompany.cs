@@ -1,0 +1,6 @@
+namespace Enterprise.UseCases;
+
+public interface IRegistrarCadastroAgendamentoIntercompany
+{
+    Task<ResultadoOperacao<bool>> Registrar(EventoCadastroAgendamentoIntercompanyInput dados);
+}
