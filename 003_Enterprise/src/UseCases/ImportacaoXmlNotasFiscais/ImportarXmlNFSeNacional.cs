@@ -1,7 +1,5 @@
 using Enterprise.Models;
-using Enterprise.Models.ETLs;
 using Enterprise.Oids;
-using Enterprise.Strings;
 using Enterprise.UseCases.ImportacaoXmlNotasFiscais.Contratos;
 using Enterprise.Utils;
 using Enterprise.Utilitarios.ImportadoresXml.Exceptions;
@@ -21,12 +19,7 @@ using Enterprise.DB;
 using Enterprise.DB.TransactionContext;
 using Enterprise.Logging;
 using Enterprise.UseCases.Endereco;
-using Enterprise.UseCases.FE.Service;
-using Enterprise.UseCases.Filial;
-using Enterprise.UseCases.Pessoa;
-using Enterprise.UseCases.Pessoa.Fornecedor;
 using Enterprise.UseCases.Seguranca;
-using Enterprise.UseCases.TextoPadrao;
 using Enterprise.UseCases.TPO;
 
 namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais

@@ -7,7 +7,6 @@ using Enterprise.Logging;
 using Enterprise.Models;
 using Enterprise.Oids;
 using Enterprise.UseCases.Endereco;
-using Enterprise.UseCases.Fornecedor;
 using Enterprise.UseCases.ImportacaoXmlNotasFiscais.Contratos;
 using Enterprise.UseCases.NotasFiscaisEntrada;
 using Enterprise.UseCases.Parametro;
@@ -509,7 +508,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             else
             {
                 pendenciaEmitente = ImportacaoXmlHelper.MontarPendenciaFornecedor(pendenciaEmitente,
-                                        NotaXml.Emitente.Cnpj, NotaXml.Emitente.NomeFantasia, NotaXml.Emitente.RazaoSocial, NotaXml.Emitente.InscricaoEstadual);
+                                        NotaXml.Emitente.Cnpj, NotaXml.Emitente.NomeFantasia, NotaXml.Emitente.RazaoSocial, NotaXml.Emitente.InscricaoEstadual, "");
                 Pendencias.Add(pendenciaEmitente);
                 Ocorrencias.Add(new OcorrenciaImportacaoXmlNfOutput() { TipoOcorrencia = "PENDENCIA", Descricao = pendenciaEmitente.Mensagem });
             }

@@ -1,6 +1,5 @@
 using Enterprise.DB;
 using Enterprise.DB.TransactionContext;
-using Enterprise.Facades;
 using Enterprise.Logging;
 using Enterprise.Models;
 using Enterprise.Oids;

@@ -1,0 +1,76 @@
+using Enterprise.Models;
+
+namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais;
+
+public partial class ImportarXmlNFSeNacional
+{
+    /// <summary>
+    /// Saves the entry note the Montar* steps prepared, all in one transaction: the header with its
+    /// service item first (the database gives its NumeroOrdem, which the output reads), then the rows
+    /// keyed by it (complements, item complement), the fiscal book lines, the payable document with
+    /// its classification and the NFS-e data keyed by that document. The document's pending row is
+    /// closed with the note; when the TpO integrates with payables it stays open instead, with the
+    /// note's order number and the CONTAPAGAR item that waits for the payable, and the items that
+    /// this import found resolved are removed from it.
+    /// </summary>
+    private void GravarNotaFiscal()
+    {
+        _transaction.BeginTransaction(_dbContext);
+        try
+        {
+            _dbContext.NotasFiscaisEntradas.Add(NotaFiscal.CapaNF);
+            _dbContext.SaveChanges();
+            var numeroOrdem = NotaFiscal.CapaNF.NumeroOrdem;
+
+            NotaFiscal.ComplementoNF.NumeroOrdem = numeroOrdem;
+            _dbContext.ComplementosNotaFiscalEntrada.Add(NotaFiscal.ComplementoNF);
+            NotaFiscal.ComplementoFaturamento.NumeroDeOrdem = numeroOrdem;
+            _dbContext.ComplementoNotaFiscalFaturamento.Add(NotaFiscal.ComplementoFaturamento);
+
+            foreach (var item in NotaFiscal.Itens)
+            {
+                item.Complemento.NumeroOrdem = numeroOrdem;
+                _dbContext.Add(item.Complemento);
+            }
+
+            _dbContext.NotasFiscaisEntradasCfo.AddRange(NotaFiscal.LivrosFiscais);
+
+            NotaFiscal.DocDeOrigem.Oid = new GerarOid().Executar<DocumentoDeOrigemAPagar>(_dbContext);
+            _dbContext.DocumentosDeOrigemAPagar.Add(NotaFiscal.DocDeOrigem);
+            NotaFiscal.ClassificacaoDocDeOrigem.ItemOid = NotaFiscal.DocDeOrigem.Oid;
+            _dbContext.Classificacoes.Add(NotaFiscal.ClassificacaoDocDeOrigem);
+            NotaFiscal.Tributos.OidDocDeOrigem = NotaFiscal.DocDeOrigem.Oid;
+            _dbContext.Add(NotaFiscal.Tributos);
+
+            GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
+
+            if (NotaFiscal.PendenciaImportacao != null)
+            {
+                NotaFiscal.PendenciaImportacao.NumeroOrdem = numeroOrdem;
+                NotaFiscal.PendenciaImportacao.ResolvidoEm = null;
+                if (NotaFiscal.PendenciaImportacao.Id == 0)
+                {
+                    _dbContext.ImportacaoXmlNfPendencias.Add(NotaFiscal.PendenciaImportacao);
+                    _dbContext.SaveChanges();
+                }
+
+                foreach (var detalhe in NotaFiscal.DetalhesPendencia)
+                {
+                    detalhe.ImportacaoXmlNfPendenciaId = NotaFiscal.PendenciaImportacao.Id;
+                    _dbContext.ImportacaoXmlNfPendenciaDetalhes.Add(detalhe);
+                }
+
+                foreach (var id in IdPendenciasRemover)
+                    _dbContext.ImportacaoXmlNfPendenciaDetalhes.Remove(PendenciasPreExistentes.First(x => x.Id == id));
+            }
+
+            _dbContext.SaveChanges();
+            _transaction.Commit();
+        }
+        catch (Exception)
+        {
+            _transaction.Rollback();
+            throw;
+        }
+    }
+}

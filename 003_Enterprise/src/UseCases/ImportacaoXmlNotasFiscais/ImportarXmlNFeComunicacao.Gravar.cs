@@ -1,0 +1,53 @@
+using Enterprise.Models;
+
+namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais;
+
+public partial class ImportarXmlNFeComunicacao
+{
+    /// <summary>
+    /// Saves the entry note the Montar* steps prepared for a communication bill (a header, no items),
+    /// all in one transaction: the header first (the database gives its NumeroOrdem, which the
+    /// output reads), then the rows keyed by it (complements, note taxes), the fiscal book lines,
+    /// the payable document with its classification and, when the TpO integrates with payables,
+    /// the payable. The document's pending row is closed with the note.
+    /// </summary>
+    private void GravarNotaFiscal()
+    {
+        _transaction.BeginTransaction(_dbContext);
+        try
+        {
+            _dbContext.NotasFiscaisEntradas.Add(NotaFiscal.CapaNF);
+            _dbContext.SaveChanges();
+            var numeroOrdem = NotaFiscal.CapaNF.NumeroOrdem;
+
+            NotaFiscal.ComplementoNF.NumeroOrdem = numeroOrdem;
+            _dbContext.ComplementosNotaFiscalEntrada.Add(NotaFiscal.ComplementoNF);
+            NotaFiscal.ComplementoFaturamento.NumeroDeOrdem = numeroOrdem;
+            _dbContext.ComplementoNotaFiscalFaturamento.Add(NotaFiscal.ComplementoFaturamento);
+            _dbContext.NotasFiscaisEntradasCfo.AddRange(NotaFiscal.LivrosFiscais);
+            NotaFiscal.Tributos.NumeroDeOrdem = numeroOrdem;
+            _dbContext.DadosNotasTributos.Add(NotaFiscal.Tributos);
+
+            NotaFiscal.DocDeOrigem.Oid = new GerarOid().Executar<DocumentoDeOrigemAPagar>(_dbContext);
+            _dbContext.DocumentosDeOrigemAPagar.Add(NotaFiscal.DocDeOrigem);
+            NotaFiscal.ClassificacaoDocDeOrigem.ItemOid = NotaFiscal.DocDeOrigem.Oid;
+            _dbContext.Classificacoes.Add(NotaFiscal.ClassificacaoDocDeOrigem);
+
+            if (NotaFiscal.ContaAPagar != null)
+            {
+                NotaFiscal.ContaAPagar.Oid = new GerarOid().Executar<ContaAPagar>(_dbContext);
+                _dbContext.ContasAPagar.Add(NotaFiscal.ContaAPagar);
+            }
+
+            GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
+
+            _dbContext.SaveChanges();
+            _transaction.Commit();
+        }
+        catch (Exception)
+        {
+            _transaction.Rollback();
+            throw;
+        }
+    }
+}
