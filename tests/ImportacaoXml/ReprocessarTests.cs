@@ -52,8 +52,9 @@ public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
         db.Filiais.Add(new Filial { Oid = oid, CodigoFilial = "01", Nome = "Filial 01", Empresa = new Empresa { Oid = oid, Nome = "Empresa" } });
         db.TPOs.Add(new TPO { Oid = oid + 1, HierarquiaNumero = hierarquia, AceitaLancamento = true });
         db.Aditivos.Add(new Aditivo { ItemOid = oid + 2, ValorTexto = (oid + 1).ToString(), DadoAdicional = new DadoAdicional { Oid = oid + 3, Valor = "TPO_PADRAO_IMPORTACAO_NFE_DEBITO" } });
+        int referenciada = debito ? GravarNotaFiscalImportadaXml.ObterProximoNumeroOrdem(db) : 0;
         if (debito)
-            db.NotasFiscaisSaidas.Add(new NotaFiscalSaida { NumeroNota = "000400", Serie = "1", ComplementoNotaFiscalSaida = new ComplementoNotaFiscalSaida { ChaveDeAcessoNFe = chaveReferenciada } });
+            db.NotasFiscaisSaidas.Add(new NotaFiscalSaida { NumeroOrdem = referenciada, NumeroNota = "000400", Serie = "1", ComplementoNotaFiscalSaida = new ComplementoNotaFiscalSaida { ChaveDeAcessoNFe = chaveReferenciada } });
         db.SaveChanges();
         db.Database.ExecuteSql($"UPDATE FILIALCAD SET CGC = {cnpjFilial.FormatarCNPJ()} WHERE OID = {oid}");
         if (emitenteCadastrado)
@@ -64,7 +65,6 @@ public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
             db.Database.ExecuteSql($"INSERT INTO TPOINTERFERENCIA (RTPO, RTPOINTEGRACAO, VALOR) VALUES ({oid + 1}, {integracao}, {valor})");
         db.Database.ExecuteSql($"INSERT INTO UNIDADE_R (OID, SIMBOLO, NOME) VALUES ({oid}, {unidade}, 'Unidade')");
         db.Database.ExecuteSql($"INSERT INTO LISTAGEMPRODUTOCAD_V (CODPRO, DV, DESCR, CODINTERNO, UNID1, ORIGEM, CF) VALUES ({ean1[..5]}, '1', 'Juros', {ean1}, {unidade}, '0', '1'), ({ean2[..5]}, '2', 'Multa', {ean2}, {unidade}, '0', '1')");
-        var referenciada = debito ? db.NotasFiscaisSaidas.Single(n => n.ComplementoNotaFiscalSaida.ChaveDeAcessoNFe == chaveReferenciada).NumeroOrdem : 0;
         return new Documento(xml, chave, oid + 1, referenciada);
     }
 

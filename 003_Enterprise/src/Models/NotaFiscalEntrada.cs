@@ -6,7 +6,8 @@ namespace Enterprise.Models;
 [Table("NFENTRACAD")]
 public class NotaFiscalEntrada
 {
-    [Key, Column("NUMORD")]
+    // Given by the program (GravarNotaFiscalImportadaXml.ObterProximoNumeroOrdem): entry and exit notes share it.
+    [Key, DatabaseGenerated(DatabaseGeneratedOption.None), Column("NUMORD")]
     public int NumeroOrdem { get; set; }
     [Column("NUMNOTA")]
     public string NumeroNota { get; set; }

@@ -6,7 +6,7 @@ public partial class ImportarXmlNFSeNacional
 {
     /// <summary>
     /// Saves the entry note the Montar* steps prepared, all in one transaction: the header with its
-    /// service item first (the database gives its NumeroOrdem, which the output reads), then the rows
+    /// service item first (under the next NumeroOrdem, which the output reads), then the rows
     /// keyed by it (complements, item complement), the fiscal book lines, the payable document with
     /// its classification and the NFS-e data keyed by that document. The document's pending row is
     /// closed with the note; when the TpO integrates with payables it stays open instead, with the
@@ -15,12 +15,10 @@ public partial class ImportarXmlNFSeNacional
     /// </summary>
     private void GravarNotaFiscal()
     {
-        _transaction.BeginTransaction(_dbContext);
-        try
+        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, numeroOrdem =>
         {
+            NotaFiscal.CapaNF.NumeroOrdem = numeroOrdem;
             _dbContext.NotasFiscaisEntradas.Add(NotaFiscal.CapaNF);
-            _dbContext.SaveChanges();
-            var numeroOrdem = NotaFiscal.CapaNF.NumeroOrdem;
 
             NotaFiscal.ComplementoNF.NumeroOrdem = numeroOrdem;
             _dbContext.ComplementosNotaFiscalEntrada.Add(NotaFiscal.ComplementoNF);
@@ -63,14 +61,6 @@ public partial class ImportarXmlNFSeNacional
                 foreach (var id in IdPendenciasRemover)
                     _dbContext.ImportacaoXmlNfPendenciaDetalhes.Remove(PendenciasPreExistentes.First(x => x.Id == id));
             }
-
-            _dbContext.SaveChanges();
-            _transaction.Commit();
-        }
-        catch (Exception)
-        {
-            _transaction.Rollback();
-            throw;
-        }
+        });
     }
 }

@@ -4,18 +4,16 @@ public partial class ImportarXmlNFeCreditoSaida
 {
     /// <summary>
     /// Saves the exit note the Montar* steps prepared, all in one transaction: the header with its
-    /// items first (the database gives its NumeroOrdem, which the output reads), then the rows keyed
+    /// items first (under the next NumeroOrdem, which the output reads), then the rows keyed
     /// by it (complements, item complements and taxes, references, note taxes) and the fiscal book
     /// lines. The document's pending row is closed with the note.
     /// </summary>
     private void GravarNotaFiscal()
     {
-        _transaction.BeginTransaction(_dbContext);
-        try
+        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, numeroOrdem =>
         {
+            NotaFiscal.CapaNF.NumeroOrdem = numeroOrdem;
             _dbContext.NotasFiscaisSaidas.Add(NotaFiscal.CapaNF);
-            _dbContext.SaveChanges();
-            var numeroOrdem = NotaFiscal.CapaNF.NumeroOrdem;
 
             NotaFiscal.ComplementoNF.NumeroOrdem = numeroOrdem;
             _dbContext.ComplementosNotaFiscalSaida.Add(NotaFiscal.ComplementoNF);
@@ -42,14 +40,6 @@ public partial class ImportarXmlNFeCreditoSaida
             _dbContext.DadosNotasTributos.Add(NotaFiscal.Tributos);
 
             GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
-
-            _dbContext.SaveChanges();
-            _transaction.Commit();
-        }
-        catch (Exception)
-        {
-            _transaction.Rollback();
-            throw;
-        }
+        });
     }
 }

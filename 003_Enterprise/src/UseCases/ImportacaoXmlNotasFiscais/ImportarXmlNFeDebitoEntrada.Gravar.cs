@@ -6,19 +6,17 @@ public partial class ImportarXmlNFeDebitoEntrada
 {
     /// <summary>
     /// Saves the entry note the Montar* steps prepared, all in one transaction: the header with its
-    /// items first (the database gives its NumeroOrdem, which the output reads), then the rows keyed
+    /// items first (under the next NumeroOrdem, which the output reads), then the rows keyed
     /// by it (complements, item complements and taxes, references, note taxes), the fiscal book
     /// lines and, for an advance payment, the payable document with its classification. The
     /// document's pending row is closed with the note.
     /// </summary>
     private void GravarNotaFiscal()
     {
-        _transaction.BeginTransaction(_dbContext);
-        try
+        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, numeroOrdem =>
         {
+            NotaFiscal.CapaNF.NumeroOrdem = numeroOrdem;
             _dbContext.NotasFiscaisEntradas.Add(NotaFiscal.CapaNF);
-            _dbContext.SaveChanges();
-            var numeroOrdem = NotaFiscal.CapaNF.NumeroOrdem;
 
             NotaFiscal.ComplementoNF.NumeroOrdem = numeroOrdem;
             _dbContext.ComplementosNotaFiscalEntrada.Add(NotaFiscal.ComplementoNF);
@@ -53,14 +51,6 @@ public partial class ImportarXmlNFeDebitoEntrada
             }
 
             GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
-
-            _dbContext.SaveChanges();
-            _transaction.Commit();
-        }
-        catch (Exception)
-        {
-            _transaction.Rollback();
-            throw;
-        }
+        });
     }
 }

@@ -6,19 +6,17 @@ public partial class ImportarXmlNFeEnergiaEletrica
 {
     /// <summary>
     /// Saves the entry note the Montar* steps prepared for a electricity bill (a header, no items),
-    /// all in one transaction: the header first (the database gives its NumeroOrdem, which the
+    /// all in one transaction: the header first (it takes the next NumeroOrdem of entry and exit notes, which the
     /// output reads), then the rows keyed by it (complements, note taxes), the fiscal book lines,
     /// the payable document with its classification and, when the TpO integrates with payables,
     /// the payable. The document's pending row is closed with the note.
     /// </summary>
     private void GravarNotaFiscal()
     {
-        _transaction.BeginTransaction(_dbContext);
-        try
+        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, numeroOrdem =>
         {
+            NotaFiscal.CapaNF.NumeroOrdem = numeroOrdem;
             _dbContext.NotasFiscaisEntradas.Add(NotaFiscal.CapaNF);
-            _dbContext.SaveChanges();
-            var numeroOrdem = NotaFiscal.CapaNF.NumeroOrdem;
 
             NotaFiscal.ComplementoNF.NumeroOrdem = numeroOrdem;
             _dbContext.ComplementosNotaFiscalEntrada.Add(NotaFiscal.ComplementoNF);
@@ -40,14 +38,6 @@ public partial class ImportarXmlNFeEnergiaEletrica
             }
 
             GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
-
-            _dbContext.SaveChanges();
-            _transaction.Commit();
-        }
-        catch (Exception)
-        {
-            _transaction.Rollback();
-            throw;
-        }
+        });
     }
 }
