@@ -69,6 +69,10 @@ public class AcessoAplicativoDispositivoTests(ApiWeb api)
 
         await Json(await cliente.SendAsync(ApiWeb.Assinada(HttpMethod.Delete, $"{BASE}/{id}")), HttpStatusCode.OK);
         Assert.Equal("NAO_CADASTRADO", await Verificar(HttpStatusCode.BadRequest));
+
+        using var banco = BancoDeTestes.NovoContexto();
+        Assert.Equal(["INCLUSAO", "ATUALIZACAO", "ALTERACAO", "EXCLUSAO"], banco.LogOperacoes
+            .Where(l => l.Historico.EndsWith($" ID = {id}")).OrderBy(l => l.Id).Select(l => l.Tipo).ToList());
     }
 
     [Fact]
