@@ -1,4 +1,5 @@
 using Enterprise.DB;
+using Microsoft.EntityFrameworkCore;
 using Enterprise.Models;
 using Enterprise.UseCases.Calendario;
 using Enterprise.UseCases.Parametro;
@@ -366,18 +367,19 @@ namespace Enterprise.UseCases.Financeiro
         }
 
         /// <summary>
-        /// Unlike the common flow, the configured weekend move runs even on weekdays. For weekdays
-        /// it has no effect, since every case only moves weekend days or loops to the target day.
+        /// Unlike the common flow, a weekend date first goes to Monday and the configured weekend
+        /// move then runs from there. Weekdays stay as they are.
         /// </summary>
         private static DateTime _AplicarFimDeSemanaAgrupado(DateTime data, int fimDeSemanaOid)
         {
             // No agrupado, o movimento de fim de semana é cumulativo:
             // 1) empurra para segunda (OID_FIM_DE_SEMANA_PROXIMO);
             // 2) depois aplica o movimento selecionado pelo cadastro.
+            var fimDeSemana = _SeFimDeSemana(data);
             data = _AplicarFimDeSemana(data, EnterpriseDBContext.OID_FIM_DE_SEMANA_PROXIMO);
             // After the forced move to Monday, the Friday option loops back from Monday to the
             // previous Friday.
-            return _MoverPorFimDeSemana(data, fimDeSemanaOid);
+            return fimDeSemana ? _MoverPorFimDeSemana(data, fimDeSemanaOid) : data;
         }
 
         private DateTime _AplicarFeriadoAgrupado(DateTime data, int feriadoOid)

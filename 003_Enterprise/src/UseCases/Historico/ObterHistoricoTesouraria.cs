@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Enterprise.DB;
-using Enterprise.UseCases.Inventario;
 using Enterprise.UseCases.TPO;
 using Enterprise.Utils;
 

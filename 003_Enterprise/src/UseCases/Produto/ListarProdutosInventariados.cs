@@ -1,7 +1,6 @@
 using Enterprise.DB.Utils;
 using Enterprise.Models;
 using Enterprise.UseCases.Erros;
-using Enterprise.UseCases.Filtros;
 using Enterprise.UseCases.Produto.Contratos;
 using Enterprise.Utils;
 using Enterprise.Validacoes;

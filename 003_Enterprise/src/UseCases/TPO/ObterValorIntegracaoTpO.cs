@@ -1,4 +1,3 @@
-using Enterprise.Base;
 using Enterprise.DB;
 using Enterprise.UseCases.Erros;
 using Enterprise.Utils;

@@ -1,14 +1,10 @@
 using System.Data.SqlClient;
 using Enterprise.Utils;
-using static Enterprise.UseCases.PesquisaAvancada;
 using System.Text.Json.Serialization;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using System.Security;
-using Enterprise.UseCases.NFE;
-using NPOI.SS.Formula.Functions;
 using Microsoft.AspNetCore.Mvc;
-using Enterprise.Write;
 using System.Diagnostics.Contracts;
 
 namespace Enterprise.UseCases.Tributacao

@@ -3,7 +3,6 @@ using Enterprise.UseCases.Seguranca;
 using Enterprise.Utils;
 using Enterprise.Validacoes;
 using GalraRo.Core;
-using MessageQueueServices;
 
 namespace Enterprise.UseCases.Financeiro.Pagar;
 

@@ -4,7 +4,6 @@ using Enterprise.UseCases.Seguranca;
 using Enterprise.Utils;
 using Enterprise.Validacoes;
 using GalraRo.Core;
-using MessageQueueServices;
 
 namespace Enterprise.UseCases.Financeiro.Pagar;
 

@@ -1,6 +1,5 @@
 using Enterprise.DB;
 using Enterprise.DB.Utils;
-using Enterprise.Model.BO;
 using Enterprise.Utils;
 using Enterprise.Validacoes;
 using Enterprise.UseCases.Seguranca;
