@@ -135,7 +135,7 @@ public class AnexarPdfCelular
             NomeInterno = NucleoComum.Geral.FORMATO_ITEM_EXTERNO_TEXTO,
             OidItem = Oid.Categoria.GERAL
         }, dbContext);
-        if (parametroFormatoItemExterno.Status != ResultadoOperacao.StatusOperacao.Sucesso)
+        if (parametroFormatoItemExterno.Status != StatusOperacao.SUCESSO)
         {
             return ResultadoOperacao<AnexarPdfCelularOutput>.Falha(parametroFormatoItemExterno.Erro);
         }
@@ -173,7 +173,7 @@ public class AnexarPdfCelular
             },
             dbContext, transactionContext);
 
-        if (resultadoAnexarDocumento.Status != ResultadoOperacao.StatusOperacao.Sucesso)
+        if (resultadoAnexarDocumento.Status != StatusOperacao.SUCESSO)
         {
             transactionContext.Rollback();
             return ResultadoOperacao<AnexarPdfCelularOutput>.Falha(resultadoAnexarDocumento.Erro);
@@ -266,4 +266,17 @@ public record AnexarPdfCelularInput
     public int? TwNumOrdNfs { get; set; }
     public DateTime Data { get; set; }
     public int UsuarioOid { get; set; }
+}
+
+public record AnexarPdfCelularOutput
+{
+    public bool Sucesso { get; set; }
+    public int AnexoOid { get; set; }
+    public int ItemExternoOid { get; set; }
+    public int? TwNumOrdNfs { get; set; }
+    public int EntidadeOid { get; set; }
+    public string? NomeAnexo { get; set; }
+    public string FormatoItemExternoTexto { get; set; } = null!;
+    public string ColunaGravada { get; set; } = null!;
+    public int TamanhoBytes { get; set; }
 }

@@ -109,3 +109,8 @@ public class ListarAnexos : IListarAnexos
     }
 
 }
+
+public interface IListarAnexos
+{
+    ResultadoOperacao<ListarAnexos.Output> Executar(ListarAnexos.Input input, EnterpriseDBContext dbContext);
+}

@@ -99,7 +99,7 @@ namespace Enterprise.Web.Controllers
                 TwNumOrdNfs = numeroOrdem
             }, dbContext);
 
-            if (resultado.Status == StatusOperacao.ProcessamentoConcluido)
+            if (resultado.Status == StatusOperacao.SUCESSO)
                 return Ok(resultado.Resultado!.Itens);
 
             if (resultado.Erro?.CodigoErro == "E0000")
@@ -115,7 +115,7 @@ namespace Enterprise.Web.Controllers
         {
             var resultado = new ObterConteudoAnexo().Executar(oidAnexo, dbContext);
 
-            if (resultado.Status != StatusOperacao.ProcessamentoConcluido)
+            if (resultado.Status != StatusOperacao.SUCESSO)
                 return StatusCode(StatusCodes.Status500InternalServerError, resultado.Erro);
 
             var conteudo = resultado.Resultado;
@@ -148,7 +148,7 @@ namespace Enterprise.Web.Controllers
         // ========================================================================================
         private IActionResult _ConverterResultado(ResultadoOperacao<AnexarPdfCelularOutput> resultado)
         {
-            if (resultado.Status == StatusOperacao.ProcessamentoConcluido)
+            if (resultado.Status == StatusOperacao.SUCESSO)
                 return Ok(resultado.Resultado);
 
             if (resultado.Erro?.CodigoErro == "E0000")

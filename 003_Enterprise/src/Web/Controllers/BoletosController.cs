@@ -30,7 +30,7 @@ namespace Enterprise.Web.Controllers
                 var useCase = new LiquidarBoletoIntegracaoTecnoSpeed();
                 var resultadoUseCase = useCase.Executar(input, usuario, dbContext, transactionContext);
                 // Any status other than Sucesso answers 400 with the use case's error.
-                if (resultadoUseCase.Status != GalvaLor.Utils.Enum.ResultadoStatus.Sucesso)
+                if (resultadoUseCase.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultadoUseCase.Erro);
 
                 return Ok(resultadoUseCase.Resultado);

@@ -42,7 +42,7 @@ namespace Enterprise.Web.Controllers
 
                 // Any status other than Ok becomes a 400 carrying the use case's error, including
                 // a supplier that does not exist.
-                if (resultado.Status != StatusOperacao.Ok)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
 
                 return Ok(resultado.Resultado);
@@ -63,7 +63,7 @@ namespace Enterprise.Web.Controllers
                 ResultadoOperacao<UseCases.Fornecedor.ListarTodosFornecedoresOutput> resultado = new UseCases.Fornecedor.ListarFornecedores()
                     .Executar(cpfCnpjNome, codigoFornecedor, inscricaoEstadual, dbContext);
 
-                if (resultado.Status != StatusOperacao.Ok)
+                if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
 
                 // Only the supplier list is returned, not the output wrapper, so clients receive a
