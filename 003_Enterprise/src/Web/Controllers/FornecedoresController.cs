@@ -40,7 +40,7 @@ namespace Enterprise.Web.Controllers
                 ResultadoOperacao<UseCases.Fornecedor.FornecedorOutput> resultado = new UseCases.Fornecedor.BuscarFornecedor()
                     .Executar(oid, dbContext);
 
-                // Any status other than Ok becomes a 400 carrying the use case's error, including
+                // Any status other than SUCESSO becomes a 400 carrying the use case's error, including
                 // a supplier that does not exist.
                 if (resultado.Status != StatusOperacao.SUCESSO)
                     return BadRequest(resultado.Erro);
