@@ -31,8 +31,8 @@ public class BuscarFornecedor
 
     private static FornecedorOutput? _BuscarNoBanco(int oid, EnterpriseDBContext dbContext)
     {
-        var sql = ListarFornecedores._MontarSelect().Adicionar("AND F.OID = @Oid");
-        sql.ParametrosSql.Add("@Oid", oid);
+        var sql = ListarFornecedores._MontarSelect()
+            .Adicionar("AND F.OID = @Oid").AdicionarParametro("@Oid", oid);
         return sql.BuscarDados<FornecedorOutput>(dbContext).FirstOrDefault();
     }
 }

@@ -64,26 +64,22 @@ public class ListarFornecedores
             var digitos = new string(texto.Where(char.IsDigit).ToArray());
             if (digitos.Length > 0 && texto.All(c => char.IsDigit(c) || c is '.' or '/' or '-' or ' '))
             {
-                sql.Adicionar("AND REPLACE(REPLACE(REPLACE(F.IDENTIFICADOR, '.', ''), '/', ''), '-', '') = @CpfCnpj");
-                sql.ParametrosSql.Add("@CpfCnpj", digitos);
+                sql.Adicionar("AND REPLACE(REPLACE(REPLACE(F.IDENTIFICADOR, '.', ''), '/', ''), '-', '') = @CpfCnpj").AdicionarParametro("@CpfCnpj", digitos);
             }
             else
             {
-                sql.Adicionar("AND UPPER(F.NOME) LIKE @Nome");
-                sql.ParametrosSql.Add("@Nome", $"%{texto.ToUpperInvariant()}%");
+                sql.Adicionar("AND UPPER(F.NOME) LIKE @Nome").AdicionarParametro("@Nome", $"%{texto.ToUpperInvariant()}%");
             }
         }
 
         if (!string.IsNullOrWhiteSpace(codigoFornecedor))
         {
-            sql.Adicionar("AND F.OID = @Codigo");
-            sql.ParametrosSql.Add("@Codigo", int.Parse(codigoFornecedor.Trim()));
+            sql.Adicionar("AND F.OID = @Codigo").AdicionarParametro("@Codigo", int.Parse(codigoFornecedor.Trim()));
         }
 
         if (!string.IsNullOrWhiteSpace(inscricaoEstadual))
         {
-            sql.Adicionar("AND F.INSCRICAOESTADUAL = @InscricaoEstadual");
-            sql.ParametrosSql.Add("@InscricaoEstadual", inscricaoEstadual.Trim());
+            sql.Adicionar("AND F.INSCRICAOESTADUAL = @InscricaoEstadual").AdicionarParametro("@InscricaoEstadual", inscricaoEstadual.Trim());
         }
 
         sql.Adicionar("ORDER BY F.NOME");
