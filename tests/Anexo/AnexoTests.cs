@@ -9,7 +9,8 @@ using Xunit;
 
 namespace Enterprise.Tests.Anexo;
 
-public class AnexoTests : IClassFixture<ApiWeb>
+[Collection("Web")]
+public class AnexoTests
 {
     private readonly HttpClient cliente;
 

@@ -10,7 +10,8 @@ using Xunit;
 
 namespace Enterprise.Tests.Fornecedores;
 
-public class FornecedoresEBoletosTests : IClassFixture<ApiWeb>
+[Collection("Web")]
+public class FornecedoresEBoletosTests
 {
     private readonly HttpClient cliente;
     private readonly int oid = Random.Shared.Next(1_000_000, int.MaxValue - 1);

@@ -34,6 +34,8 @@ public static class Oid
     public static class Situacao
     {
         public const int ABERTO = 2347;
+        // A receivable with nothing left to pay (LiquidarBoletoIntegracaoTecnoSpeed): this program's own row.
+        public const int LIQUIDADO = 2348;
     }
 
     public static class DadoAdicional

@@ -2,6 +2,7 @@ using Enterprise.DB;
 using Enterprise.DB.TransactionContext;
 using Enterprise.Models;
 using Enterprise.Oids;
+using Enterprise.Utils;
 using Enterprise.Validacoes;
 using Enterprise.Web;
 

@@ -1,4 +1,5 @@
 using Enterprise.DB;
+using Enterprise.Utils;
 using Enterprise.Validacoes;
 
 namespace Enterprise.UseCases.Fornecedor;

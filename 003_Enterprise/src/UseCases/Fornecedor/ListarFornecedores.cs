@@ -1,4 +1,5 @@
 using Enterprise.DB;
+using Enterprise.Utils;
 using Enterprise.Validacoes;
 
 namespace Enterprise.UseCases.Fornecedor;
@@ -24,7 +25,7 @@ public class ListarFornecedores
                                 || !string.IsNullOrWhiteSpace(codigoFornecedor)
                                 || !string.IsNullOrWhiteSpace(inscricaoEstadual),
                     "Informe CPF/CNPJ ou nome, código ou inscrição estadual do fornecedor.")
-                .Adicionar(_ => string.IsNullOrWhiteSpace(codigoFornecedor) || int.TryParse(codigoFornecedor.Trim(), out _),
+                .Adicionar(_ => string.IsNullOrWhiteSpace(codigoFornecedor) || int.TryParse(codigoFornecedor.Trim(), out int codigo),
                     "Código do fornecedor deve ser numérico.")
                 .Executar();
 
