@@ -267,3 +267,16 @@ public record AnexarPdfCelularInput
     public DateTime Data { get; set; }
     public int UsuarioOid { get; set; }
 }
+
+public record AnexarPdfCelularOutput
+{
+    public bool Sucesso { get; set; }
+    public int AnexoOid { get; set; }
+    public int ItemExternoOid { get; set; }
+    public int? TwNumOrdNfs { get; set; }
+    public int EntidadeOid { get; set; }
+    public string? NomeAnexo { get; set; }
+    public string FormatoItemExternoTexto { get; set; } = null!;
+    public string ColunaGravada { get; set; } = null!;
+    public int TamanhoBytes { get; set; }
+}
