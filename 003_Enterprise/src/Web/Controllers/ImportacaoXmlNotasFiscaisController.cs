@@ -1,4 +1,3 @@
-using DocumentFormat.OpenXml.Drawing;
 using Enterprise.DB;
 using Enterprise.DB.TransactionContext;
 using Enterprise.DB.Utils;
