@@ -297,12 +297,12 @@ public class PedidosComprasDataSet : Dataset<PedidosComprasDataSet>
 
         if (Fornecedores.FiltroPreenchido())
         {
-            clausulaWhere += $" AND PD.CODFOR IN('{string.Join("', '", Fornecedores.Valor.Select(v => v?.Replace("'", "''")))}')";
+            clausulaWhere += $" AND {Fornecedores.ToSqlWhere("PD.CODFOR")}";
         }
 
         if (Representantes.FiltroPreenchido())
         {
-            clausulaWhere += $" AND PD.CODREP IN('{string.Join("', '", Representantes.Valor.Select(v => v?.Replace("'", "''")))}')";
+            clausulaWhere += $" AND {Representantes.ToSqlWhere("PD.CODREP")}";
         }
 
         if (DataInicial.FiltroPreenchido())
@@ -317,7 +317,7 @@ public class PedidosComprasDataSet : Dataset<PedidosComprasDataSet>
 
         if (Tpos.FiltroPreenchido())
         {
-            clausulaWhere += $" AND PD.TPO IN('{string.Join("', '", Tpos.Valor.Select(v => v?.Replace("'", "''")))}')";
+            clausulaWhere += $" AND {Tpos.ToSqlWhere("PD.TPO")}";
         }
 
         if (NumeroPedido.FiltroPreenchido())
