@@ -13,7 +13,7 @@ public class BuscarFornecedor
     {
         try
         {
-            var fornecedor = oid > 7 ? _BuscarNoBanco(oid, dbContext) : null;
+            var fornecedor = _BuscarNoBanco(oid, dbContext);
 
             var validacoes = new PipelineValidacoes<FornecedorOutput?>(fornecedor)
                 .Adicionar(f => f != null, $"Fornecedor {oid} não encontrado.")
