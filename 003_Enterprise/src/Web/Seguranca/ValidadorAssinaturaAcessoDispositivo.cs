@@ -79,7 +79,7 @@ public class ValidadorAssinaturaAcessoDispositivo
             requisicao.Metodo,
             requisicao.Path,
             requisicao.Query,
-            B64Url.Encode(SHA256.HashData(requisicao.Corpo ?? Array.Empty<byte>())),
+            B64Url.Encode(SHA256.HashData(requisicao.Corpo)),
             requisicao.Timestamp,
             requisicao.Nonce,
             requisicao.KeyId);
