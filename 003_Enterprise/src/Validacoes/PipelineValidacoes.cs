@@ -17,9 +17,9 @@ public class PipelineValidacoes<T>
     public PipelineValidacoes<T> Adicionar(Func<T, bool> regra, string resultado) =>
         Adicionar(dados => regra(dados) ? null : resultado);
 
-    /// <summary>A mensagem só é montada quando a regra falha; a regra só roda quando aplicarSe é nulo ou verdadeiro.</summary>
-    public PipelineValidacoes<T> Adicionar(Func<T, bool> regra, Func<T, string> mensagem, Func<T, bool>? aplicarSe = null) =>
-        Adicionar(dados => (aplicarSe != null && !aplicarSe(dados)) || regra(dados) ? null : mensagem(dados));
+    /// <summary>A mensagem só é montada quando a regra falha.</summary>
+    public PipelineValidacoes<T> Adicionar(Func<T, bool> regra, Func<T, string> mensagem) =>
+        Adicionar(dados => regra(dados) ? null : mensagem(dados));
 
     /// <summary>Regra que devolve a mensagem de erro, ou null (ou vazio) quando os dados são válidos.</summary>
     public PipelineValidacoes<T> Adicionar(Func<T, string?> regra)
