@@ -6,9 +6,7 @@ public class ObterMensagemErro
     {
         ["E0000"] = "Erro inesperado: %mensagem",
         ["E0009"] = "Assinatura de acesso do dispositivo recusada: %mensagem",
-        ["E000A"] = "Dados inválidos: %mensagem",
-        ["E000C"] = "Falha na comunicação com o serviço de WhatsApp: %mensagem",
-        ["E000E"] = "Falha na comunicação com a NeoCredit: %mensagem"
+        ["E000A"] = "Dados inválidos: %mensagem"
     };
 
     /// <summary>Mensagem do código de erro, com cada chave (ex.: %mensagem) trocada pelo seu valor.</summary>
