@@ -59,10 +59,6 @@ public static partial class ExecutarSQL
     public static IEnumerable<dynamic> ReadAsDynamic(string sql, EnterpriseDBContext db)
         => ComandoSql.Ler(db, sql, null).Select(l => (dynamic)new LinhaDinamica(l)).ToList();
 
-    /// <summary>True when the query returns a row.</summary>
-    public static bool VerificarExisteRegistro(string sql, EnterpriseDBContext db, Dictionary<string, object> parametros)
-        => ComandoSql.Ler(db, sql, parametros).Count > 0;
-
     /// <summary>True when the table has a row whose column equals the value (never for null).</summary>
     public static bool VerificarExisteRegistro(string tabela, string coluna, int? valor, EnterpriseDBContext db)
         => _Ler(coluna, tabela, coluna, valor, db, null).Count > 0;

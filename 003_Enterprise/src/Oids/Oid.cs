@@ -2,8 +2,7 @@ namespace Enterprise.Oids;
 
 /// <summary>
 /// OIDs of fixed rows of the database (categories, classifications, situations, additional data)
-/// that the code names. ENCARGO/DESCONTO are the category roots ListarTiposEncargosDescontos
-/// lists (2330/2337) and ABERTO the situation the XML importers give a new open payable (2347);
+/// that the code names. ABERTO is the situation the XML importers give a new open payable (2347);
 /// the other values are this program's own fixed rows.
 /// </summary>
 public static class Oid
@@ -11,8 +10,6 @@ public static class Oid
     public static class Categoria
     {
         public const int GERAL = 10;
-        public const int ENCARGO = 2330;
-        public const int DESCONTO = 2337;
     }
 
     public static class Classificacao
