@@ -112,15 +112,14 @@ public partial class EnterpriseDBContext : DbContext
     /// <summary>
     /// On PostgreSQL, creates the model's tables when the database has none, then runs
     /// db/postgresql.sql (the tables and views that only SQL text reads), when it ships beside
-    /// the program. Returns true when it created the schema. Does nothing on SQL Server, and
-    /// only once per process.
+    /// the program. Does nothing on SQL Server, and only once per process.
     /// </summary>
-    public static bool CriarEsquemaPostgreSQL(EnterpriseDBContext dbContext)
+    public static void CriarEsquemaPostgreSQL(EnterpriseDBContext dbContext)
     {
         lock (_bloqueioEsquema)
         {
             if (_esquemaVerificado || !dbContext.Database.IsNpgsql())
-                return false;
+                return;
 
             var criou = dbContext.Database.EnsureCreated();
             var script = Path.Combine(AppContext.BaseDirectory, "db", "postgresql.sql");
@@ -141,7 +140,6 @@ public partial class EnterpriseDBContext : DbContext
             }
 
             _esquemaVerificado = true;
-            return criou;
         }
     }
 }
