@@ -1,29 +1,34 @@
 using Enterprise.DB;
 using Enterprise.DB.TransactionContext;
+using Enterprise.Models;
 
 namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais;
 
 /// <summary>
 /// What every importer's GravarNotaFiscal shares: the transaction and the order number of the note,
-/// and closing the document's pending row.
+/// closing the document's pending row and the payable document of an entry note.
 /// </summary>
 public static class GravarNotaFiscalImportadaXml
 {
     private static readonly object _numeracao = new();
 
     /// <summary>
-    /// Saves a note in one transaction: <paramref name="gravar"/> adds the note under the order
-    /// number it is given and the rows keyed by it, then all is saved and committed (rolled back on
-    /// a failure). One note at a time in this process, so that two imports never take one number.
+    /// Saves a note in one transaction: the pending row of its document (access key) is closed with
+    /// the order number (FecharPendencias), <paramref name="gravar"/> adds the note under that number
+    /// and the rows keyed by it (and may open the pending row again), then all is saved and committed
+    /// (rolled back on a failure). One note at a time in this process, so that two imports never take
+    /// one number.
     /// </summary>
-    public static void Gravar(EnterpriseDBContext dbContext, ITransactionContext transacao, Action<int> gravar)
+    public static void Gravar(EnterpriseDBContext dbContext, ITransactionContext transacao, string chaveAcesso, Action<int> gravar)
     {
         lock (_numeracao)
         {
             transacao.BeginTransaction(dbContext);
             try
             {
-                gravar(ObterProximoNumeroOrdem(dbContext));
+                int numeroOrdem = ObterProximoNumeroOrdem(dbContext);
+                FecharPendencias(chaveAcesso, numeroOrdem, dbContext);
+                gravar(numeroOrdem);
                 dbContext.SaveChanges();
                 transacao.Commit();
             }
@@ -52,9 +57,9 @@ public static class GravarNotaFiscalImportadaXml
     /// <summary>
     /// The document (access key) is no longer pending: its pending row gets the note's order number
     /// and ResolvidoEm (kept when already set), and its error rows are marked resolved, so that the
-    /// list of imported documents shows the saved note only. Saved by the caller's SaveChanges.
+    /// list of imported documents shows the saved note only.
     /// </summary>
-    public static void FecharPendencias(string chaveAcesso, int numeroOrdem, EnterpriseDBContext dbContext)
+    private static void FecharPendencias(string chaveAcesso, int numeroOrdem, EnterpriseDBContext dbContext)
     {
         var agora = new ObterDataHoraBD().Executar(dbContext);
 
@@ -66,5 +71,16 @@ public static class GravarNotaFiscalImportadaXml
 
         foreach (var erro in dbContext.ImportacaoXmlNfErros.Where(x => x.ChaveAcesso == chaveAcesso && !x.Resolvido).ToList())
             erro.Resolvido = true;
+    }
+
+    /// <summary>
+    /// The payable document of an entry note, under a new OID, and its classification keyed by it.
+    /// </summary>
+    public static void AdicionarDocumentoDeOrigem(EnterpriseDBContext dbContext, DocumentoDeOrigemAPagar docDeOrigem, Classificacao classificacao)
+    {
+        docDeOrigem.Oid = new GerarOid().Executar<DocumentoDeOrigemAPagar>(dbContext);
+        dbContext.DocumentosDeOrigemAPagar.Add(docDeOrigem);
+        classificacao.ItemOid = docDeOrigem.Oid;
+        dbContext.Classificacoes.Add(classificacao);
     }
 }

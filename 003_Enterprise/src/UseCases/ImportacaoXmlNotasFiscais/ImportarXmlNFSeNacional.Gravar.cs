@@ -1,5 +1,3 @@
-using Enterprise.Models;
-
 namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais;
 
 public partial class ImportarXmlNFSeNacional
@@ -15,7 +13,7 @@ public partial class ImportarXmlNFSeNacional
     /// </summary>
     private void GravarNotaFiscal()
     {
-        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, numeroOrdem =>
+        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, NotaXml.ChaveAcesso, numeroOrdem =>
         {
             NotaFiscal.CapaNF.NumeroOrdem = numeroOrdem;
             _dbContext.NotasFiscaisEntradas.Add(NotaFiscal.CapaNF);
@@ -33,14 +31,9 @@ public partial class ImportarXmlNFSeNacional
 
             _dbContext.NotasFiscaisEntradasCfo.AddRange(NotaFiscal.LivrosFiscais);
 
-            NotaFiscal.DocDeOrigem.Oid = new GerarOid().Executar<DocumentoDeOrigemAPagar>(_dbContext);
-            _dbContext.DocumentosDeOrigemAPagar.Add(NotaFiscal.DocDeOrigem);
-            NotaFiscal.ClassificacaoDocDeOrigem.ItemOid = NotaFiscal.DocDeOrigem.Oid;
-            _dbContext.Classificacoes.Add(NotaFiscal.ClassificacaoDocDeOrigem);
+            GravarNotaFiscalImportadaXml.AdicionarDocumentoDeOrigem(_dbContext, NotaFiscal.DocDeOrigem, NotaFiscal.ClassificacaoDocDeOrigem);
             NotaFiscal.Tributos.OidDocDeOrigem = NotaFiscal.DocDeOrigem.Oid;
             _dbContext.Add(NotaFiscal.Tributos);
-
-            GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
 
             if (NotaFiscal.PendenciaImportacao != null)
             {

@@ -10,7 +10,7 @@ public partial class ImportarXmlNFeCreditoSaida
     /// </summary>
     private void GravarNotaFiscal()
     {
-        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, numeroOrdem =>
+        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, NotaXml.ChaveAcesso, numeroOrdem =>
         {
             NotaFiscal.CapaNF.NumeroOrdem = numeroOrdem;
             _dbContext.NotasFiscaisSaidas.Add(NotaFiscal.CapaNF);
@@ -38,8 +38,6 @@ public partial class ImportarXmlNFeCreditoSaida
 
             NotaFiscal.Tributos.NumeroDeOrdem = numeroOrdem;
             _dbContext.DadosNotasTributos.Add(NotaFiscal.Tributos);
-
-            GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
         });
     }
 }

@@ -1,5 +1,3 @@
-using Enterprise.Models;
-
 namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais;
 
 public partial class ImportarXmlNFeDebitoEntrada
@@ -13,7 +11,7 @@ public partial class ImportarXmlNFeDebitoEntrada
     /// </summary>
     private void GravarNotaFiscal()
     {
-        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, numeroOrdem =>
+        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, NotaXml.ChaveAcesso, numeroOrdem =>
         {
             NotaFiscal.CapaNF.NumeroOrdem = numeroOrdem;
             _dbContext.NotasFiscaisEntradas.Add(NotaFiscal.CapaNF);
@@ -43,14 +41,7 @@ public partial class ImportarXmlNFeDebitoEntrada
             _dbContext.DadosNotasTributos.Add(NotaFiscal.Tributos);
 
             if (NotaFiscal.DocDeOrigem != null)
-            {
-                NotaFiscal.DocDeOrigem.Oid = new GerarOid().Executar<DocumentoDeOrigemAPagar>(_dbContext);
-                _dbContext.DocumentosDeOrigemAPagar.Add(NotaFiscal.DocDeOrigem);
-                NotaFiscal.ClassificacaoDocDeOrigem.ItemOid = NotaFiscal.DocDeOrigem.Oid;
-                _dbContext.Classificacoes.Add(NotaFiscal.ClassificacaoDocDeOrigem);
-            }
-
-            GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
+                GravarNotaFiscalImportadaXml.AdicionarDocumentoDeOrigem(_dbContext, NotaFiscal.DocDeOrigem, NotaFiscal.ClassificacaoDocDeOrigem);
         });
     }
 }

@@ -13,7 +13,7 @@ public partial class ImportarXmlNFeEnergiaEletrica
     /// </summary>
     private void GravarNotaFiscal()
     {
-        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, numeroOrdem =>
+        GravarNotaFiscalImportadaXml.Gravar(_dbContext, _transaction, NotaXml.ChaveAcesso, numeroOrdem =>
         {
             NotaFiscal.CapaNF.NumeroOrdem = numeroOrdem;
             _dbContext.NotasFiscaisEntradas.Add(NotaFiscal.CapaNF);
@@ -26,10 +26,7 @@ public partial class ImportarXmlNFeEnergiaEletrica
             NotaFiscal.Tributos.NumeroDeOrdem = numeroOrdem;
             _dbContext.DadosNotasTributos.Add(NotaFiscal.Tributos);
 
-            NotaFiscal.DocDeOrigem.Oid = new GerarOid().Executar<DocumentoDeOrigemAPagar>(_dbContext);
-            _dbContext.DocumentosDeOrigemAPagar.Add(NotaFiscal.DocDeOrigem);
-            NotaFiscal.ClassificacaoDocDeOrigem.ItemOid = NotaFiscal.DocDeOrigem.Oid;
-            _dbContext.Classificacoes.Add(NotaFiscal.ClassificacaoDocDeOrigem);
+            GravarNotaFiscalImportadaXml.AdicionarDocumentoDeOrigem(_dbContext, NotaFiscal.DocDeOrigem, NotaFiscal.ClassificacaoDocDeOrigem);
 
             if (NotaFiscal.ContaAPagar != null)
             {
@@ -37,7 +34,6 @@ public partial class ImportarXmlNFeEnergiaEletrica
                 _dbContext.ContasAPagar.Add(NotaFiscal.ContaAPagar);
             }
 
-            GravarNotaFiscalImportadaXml.FecharPendencias(NotaXml.ChaveAcesso, numeroOrdem, _dbContext);
         });
     }
 }
