@@ -6,7 +6,8 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais;
 
 /// <summary>
 /// What every importer's GravarNotaFiscal shares: the transaction and the order number of the note,
-/// closing the document's pending row and the payable document of an entry note.
+/// closing the document's pending row and the payable document of an entry note; and the whole
+/// save of a bill (water, communication, electricity), whose three importers prepare the same rows.
 /// </summary>
 public static class GravarNotaFiscalImportadaXml
 {
@@ -83,4 +84,52 @@ public static class GravarNotaFiscalImportadaXml
         classificacao.ItemOid = docDeOrigem.Oid;
         dbContext.Classificacoes.Add(classificacao);
     }
+
+    /// <summary>
+    /// Saves the entry note an importer of a bill prepared (a header, no items), all in one
+    /// transaction: the header first (it takes the next NumeroOrdem of entry and exit notes, which
+    /// the output reads), then the rows keyed by it (complements, note taxes), the fiscal book lines,
+    /// the payable document with its classification and, when the TpO integrates with payables, the
+    /// payable. The document's pending row is closed with the note.
+    /// </summary>
+    internal static void GravarConta(EnterpriseDBContext dbContext, ITransactionContext transacao, string chaveAcesso, INotaFiscalContaSalvar nota)
+    {
+        Gravar(dbContext, transacao, chaveAcesso, numeroOrdem =>
+        {
+            nota.CapaNF.NumeroOrdem = numeroOrdem;
+            dbContext.NotasFiscaisEntradas.Add(nota.CapaNF);
+
+            nota.ComplementoNF.NumeroOrdem = numeroOrdem;
+            dbContext.ComplementosNotaFiscalEntrada.Add(nota.ComplementoNF);
+            nota.ComplementoFaturamento.NumeroDeOrdem = numeroOrdem;
+            dbContext.ComplementoNotaFiscalFaturamento.Add(nota.ComplementoFaturamento);
+            dbContext.NotasFiscaisEntradasCfo.AddRange(nota.LivrosFiscais);
+            nota.Tributos.NumeroDeOrdem = numeroOrdem;
+            dbContext.DadosNotasTributos.Add(nota.Tributos);
+
+            AdicionarDocumentoDeOrigem(dbContext, nota.DocDeOrigem, nota.ClassificacaoDocDeOrigem);
+
+            if (nota.ContaAPagar != null)
+            {
+                nota.ContaAPagar.Oid = new GerarOid().Executar<ContaAPagar>(dbContext);
+                dbContext.ContasAPagar.Add(nota.ContaAPagar);
+            }
+        });
+    }
+}
+
+/// <summary>
+/// What the importers of a bill (ImportarXmlNFeAgua, ImportarXmlNFeComunicacao,
+/// ImportarXmlNFeEnergiaEletrica) prepare for one note in their NotaFiscalEntradaSalvar.
+/// </summary>
+internal interface INotaFiscalContaSalvar
+{
+    NotaFiscalEntrada CapaNF { get; }
+    ComplementoNotaFiscalEntrada ComplementoNF { get; }
+    ComplementoNotaFiscalFaturamento ComplementoFaturamento { get; }
+    List<NotaFiscalEntradaCfo> LivrosFiscais { get; }
+    DadosNotaTributos Tributos { get; }
+    DocumentoDeOrigemAPagar DocDeOrigem { get; }
+    Classificacao ClassificacaoDocDeOrigem { get; }
+    ContaAPagar ContaAPagar { get; }
 }

@@ -671,10 +671,12 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             }
         }
 
+        private void GravarNotaFiscal() => GravarNotaFiscalImportadaXml.GravarConta(_dbContext, _transaction, NotaXml.ChaveAcesso, NotaFiscal);
+
         /// <summary>
         /// Aggregate of all records built for one invoice. GravarNotaFiscal saves it.
         /// </summary>
-        private class NotaFiscalEntradaSalvar
+        private class NotaFiscalEntradaSalvar : INotaFiscalContaSalvar
         {
             public NotaFiscalEntrada CapaNF { get; set; }
             public ComplementoNotaFiscalEntrada ComplementoNF { get; set; }

@@ -23,7 +23,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
 {
     public partial class ImportarXmlNFeComunicacao
     {
-        private class NotaFiscalEntradaSalvar
+        private class NotaFiscalEntradaSalvar : INotaFiscalContaSalvar
         {
             public NotaFiscalEntrada CapaNF { get; set; }
             public ComplementoNotaFiscalEntrada ComplementoNF { get; set; }
@@ -35,6 +35,8 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             public Classificacao ClassificacaoDocDeOrigem { get; set; }
             public ContaAPagar ContaAPagar { get; set; }
         }
+
+        private void GravarNotaFiscal() => GravarNotaFiscalImportadaXml.GravarConta(_dbContext, _transaction, NotaXml.ChaveAcesso, NotaFiscal);
 
         private readonly IAutorizacaoUsuarioServices _autorizacaoUsuario;
         private EnterpriseDBContext _dbContext { get; set; }

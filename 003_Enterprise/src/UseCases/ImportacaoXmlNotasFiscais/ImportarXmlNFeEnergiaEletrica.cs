@@ -736,11 +736,13 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
       }
     }
 
+    private void GravarNotaFiscal() => GravarNotaFiscalImportadaXml.GravarConta(_dbContext, _transaction, NotaXml.ChaveAcesso, NotaFiscal);
+
     /// <summary>
     /// Groups every record one imported invoice produces so they can be saved together; Referencias
     /// and ContaAPagar may stay null.
     /// </summary>
-    private class NotaFiscalEntradaSalvar
+    private class NotaFiscalEntradaSalvar : INotaFiscalContaSalvar
     {
       public NotaFiscalEntrada CapaNF { get; set; }
       public ComplementoNotaFiscalEntrada ComplementoNF { get; set; }
