@@ -1,36 +1,34 @@
 // Attributes that describe a use case as a feature of a module (ReprocessarImportacaoXmlNotaFiscal).
 // They live in the top-level namespace Utils, the one that file imports: under Enterprise they would
-// make the controllers' [Route("api/[controller]")] ambiguous with ASP.NET Core's.
+// make the controllers' [Route("api/[controller]")] ambiguous with ASP.NET Core's. Nothing reads them
+// in this program: their arguments stay in the metadata only.
 namespace Utils;
 
 /// <summary>The modules that features belong to, named with nameof in [Module].</summary>
 public static class NotasFiscais { }
 
 [AttributeUsage(AttributeTargets.Class)]
-public class ModuleAttribute(string nome) : Attribute
+public class ModuleAttribute : Attribute
 {
-    public string Nome { get; } = nome;
+    public ModuleAttribute(string nome) { }
 }
 
 /// <summary>The feature's route name and the use case it belongs to (its input and output records name the use case only).</summary>
 [AttributeUsage(AttributeTargets.Class)]
 public class RouteAttribute : Attribute
 {
-    public RouteAttribute(string nome, Type useCase) { Nome = nome; UseCase = useCase; }
-    public RouteAttribute(Type useCase) { UseCase = useCase; }
-
-    public string Nome { get; }
-    public Type UseCase { get; }
+    public RouteAttribute(string nome, Type useCase) { }
+    public RouteAttribute(Type useCase) { }
 }
 
 [AttributeUsage(AttributeTargets.Class)]
-public class FuncionalidadeAttribute(string descricao) : Attribute
+public class FuncionalidadeAttribute : Attribute
 {
-    public string Descricao { get; } = descricao;
+    public FuncionalidadeAttribute(string descricao) { }
 }
 
 [AttributeUsage(AttributeTargets.Class)]
-public class FuncionalidadeHabilitadaPadraoAttribute(bool habilitada) : Attribute
+public class FuncionalidadeHabilitadaPadraoAttribute : Attribute
 {
-    public bool Habilitada { get; } = habilitada;
+    public FuncionalidadeHabilitadaPadraoAttribute(bool habilitada) { }
 }
