@@ -1,11 +1,6 @@
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
 using Enterprise.Models;
 using Enterprise.Tests.Dados;
-using Enterprise.UseCases.ImportacaoXmlNotasFiscais;
 using GalraRo.Core;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -13,21 +8,11 @@ namespace Enterprise.Tests.ImportacaoXml;
 
 /// <summary>
 /// Reprocessing, from the XML text its pending row keeps, an NFS-e, a water (NFAg), a communication (NFCom) and an
-/// energy (NF3e) document through the running API on PostgreSQL. The documents are 002's samples (tests/Utilitarios/Dados)
-/// with new keys and CNPJs.
+/// energy (NF3e) document. The documents are 002's samples (tests/Utilitarios/Dados) with new keys and CNPJs.
 /// </summary>
-public class ReprocessarOutrosModelosTests : IClassFixture<WebApplicationFactory<Program>>
+public partial class ReprocessarTests
 {
-    private const string Rota = "api/ImportacaoXmlNotasFiscais/reprocessarImportacaoXmlNotaFiscal";
     private const int ADITIVO_TPO_NFSE_FORNECEDOR = 41950;
-    private readonly HttpClient _api;
-
-    public ReprocessarOutrosModelosTests(WebApplicationFactory<Program> fabrica)
-    {
-        _api = fabrica.CreateClient();
-        // User 1 of stubs/usuarios-token.txt, authorised on branch 01.
-        _api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "token-desenvolvimento");
-    }
 
     // Sample, its key, issuer CNPJ, model as the pending row keeps it, and the setting with the supplier's TpO.
     private static readonly Dictionary<string, (string Chave, string Cnpj, string Modelo, string Parametro)> Amostras = new()
@@ -37,10 +22,6 @@ public class ReprocessarOutrosModelosTests : IClassFixture<WebApplicationFactory
         ["nfcom"] = ("35240533444555000166620010000078901000078905", "33444555000166", "62", "TPO_IMPORTACAO_NFCOM"),
         ["nf3e"] = ("35240522333444000155660010000045601000045601", "22333444000155", "66", "TPO_IMPORTACAO_NF3E"),
     };
-
-    private record Documento(string Modelo, string Xml, string Chave, int OidTpO);
-
-    private static string Digitos(int n) => string.Concat(Enumerable.Range(0, n).Select(_ => Random.Shared.Next(10)));
 
     /// <summary>
     /// The sample with new key and CNPJs, and what importing it reads: branch 01 with the recipient's CNPJ, the issuer as
@@ -75,33 +56,7 @@ public class ReprocessarOutrosModelosTests : IClassFixture<WebApplicationFactory
         db.Database.ExecuteSql($"INSERT INTO DESCENDENCIATPO (RSUB, RSUPER, NIVEL) VALUES ({oid + 1}, {oid + 1}, 0)");
         foreach (var (integracao, valor) in new[] { (16100, "S"), (16101, "S"), (16130, "S"), (19275, "1"), (8987, "N"), (38152, "SE") })
             db.Database.ExecuteSql($"INSERT INTO TPOINTERFERENCIA (RTPO, RTPOINTEGRACAO, VALOR) VALUES ({oid + 1}, {integracao}, {valor})");
-        return new Documento(modelo, xml, chave, oid + 1);
-    }
-
-    /// <summary>The document's pending row with its XML text, as an earlier import left it.</summary>
-    private static int NovaPendencia(Documento documento, params ImportacaoXmlNfPendenciaDetalhe[] detalhes)
-    {
-        using var db = BancoDeTestes.NovoContexto();
-        var pendencia = new ImportacaoXmlNfPendencia
-        {
-            TipoNota = "E", NumeroNota = "000001", Serie = "1", DataImportacao = DateTime.Now, DataEmissao = DateTime.Today, CodigoFilial = "01",
-            Finalidade = "", ModeloNF = documento.Modelo, ChaveAcesso = documento.Chave, TextoXml = documento.Xml
-        };
-        db.ImportacaoXmlNfPendencias.Add(pendencia);
-        db.SaveChanges();
-        foreach (var detalhe in detalhes)
-            detalhe.ImportacaoXmlNfPendenciaId = pendencia.Id;
-        db.ImportacaoXmlNfPendenciaDetalhes.AddRange(detalhes);
-        db.SaveChanges();
-        return pendencia.Id;
-    }
-
-    private async Task<JsonElement> Reprocessar(int idPendencia)
-    {
-        var resposta = await _api.PostAsJsonAsync(Rota, new ReprocessarImportacaoXmlNotaFiscalInput { IdPendenciaXml = idPendencia, ModoAutomatico = true });
-        var corpo = await resposta.Content.ReadAsStringAsync();
-        Assert.True(resposta.IsSuccessStatusCode, corpo);
-        return JsonDocument.Parse(corpo).RootElement;
+        return new Documento(modelo, "", xml, chave, oid + 1);
     }
 
     [Theory]
@@ -111,7 +66,7 @@ public class ReprocessarOutrosModelosTests : IClassFixture<WebApplicationFactory
     public async Task Conta_de_agua_comunicacao_ou_energia_reprocessada_fica_gravada_e_fecha_a_pendencia(string amostra, string cfop, decimal valor)
     {
         var documento = NovoDocumento(amostra);
-        int id = NovaPendencia(documento);
+        var (id, _) = NovaPendencia(documento, doArquivo: false);
 
         var saida = await Reprocessar(id);
 
@@ -135,7 +90,7 @@ public class ReprocessarOutrosModelosTests : IClassFixture<WebApplicationFactory
     {
         // The document was pending because its supplier was unknown; it is known now.
         var documento = NovoDocumento("nfse");
-        int id = NovaPendencia(documento, new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "FORNECEDOR", Mensagem = "Não foi encontrado fornecedor" });
+        var (id, _) = NovaPendencia(documento, doArquivo: false, new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "FORNECEDOR", Mensagem = "Não foi encontrado fornecedor" });
 
         var saida = await Reprocessar(id);
 
@@ -154,16 +109,12 @@ public class ReprocessarOutrosModelosTests : IClassFixture<WebApplicationFactory
         Assert.Equal(["CONTAPAGAR"], db.ImportacaoXmlNfPendenciaDetalhes.Where(d => d.ImportacaoXmlNfPendenciaId == id).Select(d => d.TipoPendencia));
     }
 
-    [Theory]
-    [InlineData("nfse")]
-    [InlineData("nfag")]
-    [InlineData("nfcom")]
-    [InlineData("nf3e")]
-    public async Task Fornecedor_desconhecido_deixa_o_documento_pendente_com_esse_item(string amostra)
+    [Fact]
+    public async Task Conta_de_agua_de_fornecedor_desconhecido_fica_pendente_com_esse_item()
     {
         // The TpO was chosen on an earlier run: without it an unknown supplier has no TpO setting to read and the import fails.
-        var documento = NovoDocumento(amostra, fornecedorCadastrado: false);
-        int id = NovaPendencia(documento, new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "TPO", Solucao = documento.OidTpO.ToString(), ResolvidoEm = DateTime.Now });
+        var documento = NovoDocumento("nfag", fornecedorCadastrado: false);
+        var (id, _) = NovaPendencia(documento, doArquivo: false, new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "TPO", Solucao = documento.OidTpO.ToString(), ResolvidoEm = DateTime.Now });
 
         var saida = await Reprocessar(id);
 

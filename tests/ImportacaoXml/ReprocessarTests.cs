@@ -1,34 +1,31 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Enterprise.Models;
 using Enterprise.Tests.Dados;
+using Enterprise.Tests.Web;
 using Enterprise.UseCases.ImportacaoXmlNotasFiscais;
 using GalraRo.Core;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace Enterprise.Tests.ImportacaoXml;
 
 /// <summary>
-/// Reprocessing an imported NF-e debit note (finNFe 6) or credit note (finNFe 5) through the running API on
-/// PostgreSQL, from the file or the XML text its pending row keeps, with the rows and files each test makes.
+/// Reprocessing an imported document through the running API on PostgreSQL, from the file or the XML text its
+/// pending row keeps, with the rows and files each test makes: here an NF-e debit note (finNFe 6) or credit note
+/// (finNFe 5); the other models in ReprocessarOutrosModelosTests.cs.
 /// </summary>
-public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
+[Collection("Web")]
+public partial class ReprocessarTests
 {
     private const string Rota = "api/ImportacaoXmlNotasFiscais/reprocessarImportacaoXmlNotaFiscal";
     private readonly HttpClient _api;
 
-    public ReprocessarTests(WebApplicationFactory<Program> fabrica)
-    {
-        _api = fabrica.CreateClient();
-        // User 1 of stubs/usuarios-token.txt, authorised on branch 01.
-        _api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "token-desenvolvimento");
-    }
+    // User 1 of stubs/usuarios-token.txt, authorised on branch 01.
+    public ReprocessarTests(ApiWeb api) => _api = api.Cliente();
 
-    private record Documento(string Xml, string Chave, int OidTpO, int NumOrdReferenciada);
+    private record Documento(string Modelo, string Finalidade, string Xml, string Chave, int OidTpO, int NumOrdReferenciada = 0);
 
     private static string Digitos(int n) => string.Concat(Enumerable.Range(0, n).Select(_ => Random.Shared.Next(10)));
 
@@ -38,7 +35,7 @@ public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
     /// setting TPO_PADRAO_IMPORTACAO_NFE_DEBITO, that TpO (billing, books, the note's finNFe), the two products
     /// (by EAN) and their unit, and for the debit note the exit note it refers to.
     /// </summary>
-    private static Documento NovoDocumento(bool debito, bool emitenteCadastrado = true)
+    private static Documento NovaNFe(bool debito, bool emitenteCadastrado = true)
     {
         int oid = Random.Shared.Next(100_000_000, 2_000_000_000);
         string chave = Digitos(44), cnpjFilial = Digitos(14), cnpjEmitente = Digitos(14), ean1 = Digitos(13), ean2 = Digitos(13);
@@ -65,10 +62,10 @@ public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
             db.Database.ExecuteSql($"INSERT INTO TPOINTERFERENCIA (RTPO, RTPOINTEGRACAO, VALOR) VALUES ({oid + 1}, {integracao}, {valor})");
         db.Database.ExecuteSql($"INSERT INTO UNIDADE_R (OID, SIMBOLO, NOME) VALUES ({oid}, {unidade}, 'Unidade')");
         db.Database.ExecuteSql($"INSERT INTO LISTAGEMPRODUTOCAD_V (CODPRO, DV, DESCR, CODINTERNO, UNID1, ORIGEM, CF) VALUES ({ean1[..5]}, '1', 'Juros', {ean1}, {unidade}, '0', '1'), ({ean2[..5]}, '2', 'Multa', {ean2}, {unidade}, '0', '1')");
-        return new Documento(xml, chave, oid + 1, referenciada);
+        return new Documento("55", debito ? "6" : "5", xml, chave, oid + 1, referenciada);
     }
 
-    /// <summary>The document's pending row, as the first import left it: its file (in a new import folder) or its text.</summary>
+    /// <summary>The document's pending row, as an earlier import left it: its file (in a new import folder) or its text.</summary>
     private static (int Id, string Arquivo) NovaPendencia(Documento documento, bool doArquivo, params ImportacaoXmlNfPendenciaDetalhe[] detalhes)
     {
         string arquivo = null;
@@ -82,7 +79,7 @@ public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
         var pendencia = new ImportacaoXmlNfPendencia
         {
             TipoNota = "E", NumeroNota = "000501", Serie = "1", DataImportacao = DateTime.Now, DataEmissao = DateTime.Today, CodigoFilial = "01",
-            Finalidade = documento.Xml.Contains("<finNFe>6") ? "6" : "5", ModeloNF = "55", ChaveAcesso = documento.Chave,
+            Finalidade = documento.Finalidade, ModeloNF = documento.Modelo, ChaveAcesso = documento.Chave,
             TextoXml = doArquivo ? "" : documento.Xml, ArquivoXml = arquivo
         };
         db.ImportacaoXmlNfPendencias.Add(pendencia);
@@ -109,7 +106,7 @@ public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
     [InlineData(false, false)]
     public async Task Nota_de_debito_ou_de_credito_reprocessada_fica_gravada_com_itens_e_tributos_e_fecha_a_pendencia(bool debito, bool doArquivo)
     {
-        var documento = NovoDocumento(debito);
+        var documento = NovaNFe(debito);
         var (id, arquivo) = NovaPendencia(documento, doArquivo);
 
         var saida = await Reprocessar(id);
@@ -148,7 +145,7 @@ public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
     public async Task Fornecedor_desconhecido_deixa_o_documento_pendente_com_esse_item()
     {
         // The TpO was chosen on an earlier run: without it an unknown supplier has no TpO setting to read and the import fails.
-        var documento = NovoDocumento(debito: true, emitenteCadastrado: false);
+        var documento = NovaNFe(debito: true, emitenteCadastrado: false);
         var (id, _) = NovaPendencia(documento, doArquivo: false, new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "TPO", Solucao = documento.OidTpO.ToString() });
 
         var saida = await Reprocessar(id);
@@ -163,7 +160,7 @@ public class ReprocessarTests : IClassFixture<WebApplicationFactory<Program>>
     [Fact]
     public async Task Arquivo_que_nao_existe_mais_responde_com_a_mensagem_do_codigo()
     {
-        var documento = NovoDocumento(debito: true);
+        var documento = NovaNFe(debito: true);
         var (id, arquivo) = NovaPendencia(documento, doArquivo: true);
         File.Delete(arquivo);
 
