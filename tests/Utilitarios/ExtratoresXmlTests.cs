@@ -113,6 +113,7 @@ public class ExtratoresXmlTests
         Assert.Equal("Cliente Exemplo SA", nota.Dps?.Tomador?.RazaoSocial);
         Assert.Equal("3304557", nota.Dps?.Tomador?.Endereco?.CodigoMunicipio);
         Assert.Equal("115013000", nota.Dps?.Servico?.CodigoServico?.CodigoNbs);
+        Assert.Equal(new[] { "IT-1", "IT-2" }, nota.Dps?.Servico?.InformacoesComplementares?.ItensPedido);
         Assert.Equal(1000.00m, nota.Dps?.Valores?.ServicoPrestado?.ValorServico);
         Assert.Equal(new decimal?[] { 150.00m, 50.00m }, nota.Dps?.Valores?.DeducaoReducao?.Documentos.Select(d => d.ValorDeducaoReducao));
         Assert.Equal("35240512345678000195550010000012341000012345", nota.Dps?.Valores?.DeducaoReducao?.Documentos[0].ChaveNFe);
@@ -147,6 +148,7 @@ public class ExtratoresXmlTests
             nota.Assinante?.TerminaisAdicionais.Select(t => (t.Numero, t.CodigoUf)));
         Assert.Equal(new (string?, decimal?, decimal?)[] { ("INT", 100.00m, 25.00m), ("TEL", 50.00m, 12.50m) },
             nota.Itens.Select(i => (i.CodigoProduto, i.ValorProduto, i.Impostos?.Icms?.Valor)));
+        Assert.Equal("33", Assert.Single(nota.Itens[0].Impostos!.IcmsUfDestino).CodigoUfDestino);
         Assert.Equal((150.00m, 37.50m), (nota.Totais?.ValorTotalNota, nota.Totais?.ValorIcms));
         Assert.Equal(new DateOnly(2024, 6, 10), nota.Faturamento?.DataVencimento);
         Assert.Equal("335240000007890", nota.Protocolo?.NumeroProtocolo);

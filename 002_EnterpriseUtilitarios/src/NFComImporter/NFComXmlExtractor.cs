@@ -412,7 +412,7 @@ public sealed class NFComXmlExtractor
 
         return new IcmsUfDestinoNFCom
         {
-            CodigoUfDestino = (string?)icmsUfDest.Attribute("cUFDest"),
+            CodigoUfDestino = GetString(icmsUfDest, "cUFDest"),
             BaseCalculo = GetDecimal(icmsUfDest, "vBCUFDest"),
             PercentualFcp = GetDecimal(icmsUfDest, "pFCPUFDest"),
             AliquotaInterna = GetDecimal(icmsUfDest, "pICMSUFDest"),

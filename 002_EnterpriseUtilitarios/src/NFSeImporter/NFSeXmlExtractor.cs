@@ -548,10 +548,9 @@ public sealed class NFSeXmlExtractor
                     IdentificadorDocumentoTecnico = GetString(infoCompl, "idDocTec"),
                     DocumentoReferencia = GetString(infoCompl, "docRef"),
                     NumeroPedido = GetString(infoCompl, "xPed"),
-                    ItensPedido = infoCompl.Elements(Ns + "gItemPed")
-                        .Select(g => GetString(g, "xItemPed"))
-                        .Where(s => s is not null)
-                        .ToList()!,
+                    ItensPedido = infoCompl.Elements(Ns + "gItemPed").Elements(Ns + "xItemPed")
+                        .Select(x => x.Value.Trim())
+                        .ToList(),
                     InformacoesLivres = GetString(infoCompl, "xInfComp")
                 }
                 : null
