@@ -158,5 +158,34 @@ public class PendenciasTests
         Assert.Contains("AND P.DataImportacao <= @DataHoraConsulta", sql);
         Assert.Contains("_Linha BETWEEN 11 AND 20", sql);
         Assert.Contains("LEFT JOIN ImportacaoXmlNfPendenciaDetalhe PD (NOLOCK)", sql);
+
+        // A code the user is not authorised on, though it trims to one, is refused before any SQL.
+        var outraFilial = await _api.PostAsJsonAsync(Rota + "listarDocumentosImportacaoXml", new ListarDocumentosImportacaoXmlInput { TipoNota = "E", CodigoFilial = [" 01"], DataHoraConsulta = DateTime.Now });
+        Assert.Contains("filial(is) [ 01]", (await outraFilial.Content.ReadFromJsonAsync<ErroSistema>())!.Mensagem);
+        Assert.Single(enviados);
+    }
+
+    [Fact]
+    public async Task Documento_sem_filial_tem_o_item_FILIAL_resolvido_pelo_usuario()
+    {
+        int oid = Random.Shared.Next(100_000_000, 2_000_000_000);
+        using var db = BancoDeTestes.NovoContexto();
+        db.Database.ExecuteSql($"INSERT INTO FILIAL_R (OID, FILIAL, NOME, IDENTIFICADOR) VALUES ({oid}, '01', 'Filial 01', {CnpjDocumento.FormatarCNPJ(true)})");
+        var pendencia = new ImportacaoXmlNfPendencia
+        {
+            TipoNota = "E", NumeroNota = "1", Serie = "1", DataImportacao = DateTime.Now, DataEmissao = DateTime.Today,
+            Finalidade = "1", CodigoFilial = "", ModeloNF = "55", ChaveAcesso = Guid.NewGuid().ToString("N"), TextoXml = "<NFe/>", ArquivoXml = ""
+        };
+        db.ImportacaoXmlNfPendencias.Add(pendencia);
+        db.SaveChanges();
+        var filial = ImportacaoXmlHelper.MontarPendenciaFilial(null, CnpjDocumento, "Destinatário");
+        filial.ImportacaoXmlNfPendenciaId = pendencia.Id;
+        db.ImportacaoXmlNfPendenciaDetalhes.Add(filial);
+        db.SaveChanges();
+
+        var resposta = await Resolver(pendencia.Id, (filial.Id, oid.ToString()));
+
+        Assert.Equal(HttpStatusCode.OK, resposta.StatusCode);
+        Assert.True((await resposta.Content.ReadFromJsonAsync<ResolverPendenciasImportacaoXmlOutput>())!.TotalmenteResolvido);
     }
 }

@@ -877,6 +877,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     return new ProdutoLocalizadoXml()
                     {
                         CodigoProduto = produto.Codigo,
+                        DigitoVerificador = produto.DigitoVerificador,
                         Descricao = produto.DescricaoCurta,
                         Unidade1 = produto.Unidade1,
                         Unidade2 = produto.Unidade2,

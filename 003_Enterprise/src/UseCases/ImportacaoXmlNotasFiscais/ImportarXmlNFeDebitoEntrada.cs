@@ -796,6 +796,7 @@ public partial class ImportarXmlNFeDebitoEntrada
                 return new ProdutoLocalizadoXml
                 {
                     CodigoProduto = produto.Codigo,
+                    DigitoVerificador = produto.DigitoVerificador,
                     Descricao = produto.DescricaoCurta,
                     Unidade1 = produto.Unidade1,
                     Unidade2 = produto.Unidade2,

@@ -68,7 +68,7 @@ public class ResolverPendenciasImportacaoXml
             if (pendencia.ResolvidoEm.HasValue)
                 return $"Pendência já foi completamente resolvida.";
 
-            if (!_autorizacaoUsuario.ValidarPermissaoFiliais(new[] { pendencia.CodigoFilial }))
+            if (!string.IsNullOrWhiteSpace(pendencia.CodigoFilial) && !_autorizacaoUsuario.ValidarPermissaoFiliais(new[] { pendencia.CodigoFilial }))
                 return $"Usuário não possui permissão para a filial da nota fiscal [{pendencia.CodigoFilial}].";
 
             List<ImportacaoXmlNfPendenciaDetalhe> pendenciasDetalhesBD = dbContext.ImportacaoXmlNfPendenciaDetalhes.Where(x => x.ImportacaoXmlNfPendenciaId == input.IdPendencia).ToList();

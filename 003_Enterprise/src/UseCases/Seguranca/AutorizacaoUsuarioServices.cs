@@ -32,7 +32,7 @@ public class AutorizacaoUsuarioServices : IAutorizacaoUsuarioServices
     public bool ValidarPermissaoFiliais(params string[] codigosFiliais)
     {
         var autorizadas = _Filiais().Select(f => f.Codigo).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        return codigosFiliais != null && codigosFiliais.Length > 0 && codigosFiliais.All(c => c != null && autorizadas.Contains(c.Trim()));
+        return codigosFiliais != null && codigosFiliais.Length > 0 && codigosFiliais.All(c => c != null && autorizadas.Contains(c));
     }
 
     public string? ValidarUsuarioAcessoFiliaisPipeline()
