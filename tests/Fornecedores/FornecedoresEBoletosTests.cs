@@ -50,6 +50,7 @@ public class FornecedoresEBoletosTests
 
         Assert.Equal([oid, oid + 1], await Buscar($"cpfCnpjNome={Uri.EscapeDataString(nome[^20..].ToLower())}"));
         Assert.Equal([oid + 1], await Buscar($"codigoFornecedor={oid + 1}"));
+        Assert.Superset(new HashSet<int> { oid, oid + 1 }, (await Buscar("")).ToHashSet());
         Assert.Equal([oid], await Buscar($"cpfCnpjNome=12345678000190&inscricaoEstadual=IE{oid}"));
         Assert.Equal(HttpStatusCode.BadRequest, (await cliente.GetAsync("api/Fornecedores?codigoFornecedor=x")).StatusCode);
     }

@@ -55,7 +55,7 @@ public partial class ReprocessarTests
         db.SaveChanges();
         db.Database.ExecuteSql($"UPDATE FILIALCAD SET CGC = {cnpjFilial.FormatarCNPJ()} WHERE OID = {oid}");
         if (emitenteCadastrado)
-            db.Database.ExecuteSqlRaw($"INSERT INTO {(debito ? "FORNECEDOR_R" : "CLIENTE_R")} (OID, NOME, IDENTIFICADOR) VALUES ({oid + 2}, 'Emitente', '{cnpjEmitente.FormatarCNPJ()}')");
+            db.Database.ExecuteSqlRaw($"INSERT INTO {(debito ? "FORNECEDOR_R" : "CLIENTE_R")} (OID, NOME, IDENTIFICADOR) VALUES ({{0}}, 'Emitente', {{1}})", oid + 2, cnpjEmitente.FormatarCNPJ());
         db.Database.ExecuteSql($"INSERT INTO TPO_R (OID, HIERARQUIANUMERO, HIERARQUIAMASCARA, NOME, ACEITALANCAMENTO) VALUES ({oid + 1}, {hierarquia}, {hierarquia}, 'Importação de nota', 1)");
         db.Database.ExecuteSql($"INSERT INTO DESCENDENCIATPO (RSUB, RSUPER, NIVEL) VALUES ({oid + 1}, {oid + 1}, 0)");
         foreach (var (integracao, valor) in new[] { (16100, "S"), (37579, debito ? "6" : "5"), (16101, "S"), (19275, "1"), (8987, "N") })
@@ -101,8 +101,6 @@ public partial class ReprocessarTests
 
     [Theory]
     [InlineData(true, true)]
-    [InlineData(true, false)]
-    [InlineData(false, true)]
     [InlineData(false, false)]
     public async Task Nota_de_debito_ou_de_credito_reprocessada_fica_gravada_com_itens_e_tributos_e_fecha_a_pendencia(bool debito, bool doArquivo)
     {

@@ -46,4 +46,17 @@ public class ArquivosLogTests(ApiWeb api)
         Assert.Contains($"GET /api/{nome} 404",
             await cliente.GetStringAsync($"/logs/VisualizarArquivoLog/ERRO_EM_REQUISICAO_{DateTime.Now:yyyy-MM-dd}.log"));
     }
+
+    [Fact]
+    public async Task Requisicao_que_lanca_excecao_deixa_sua_linha_no_log_de_erros()
+    {
+        var cliente = api.Cliente();
+        await cliente.PostAsync("/logs/Autenticar", Token(ApiWeb.TOKEN_LOGS));
+        var arquivo = $"naoexiste{Guid.NewGuid():N}.log";
+
+        await Record.ExceptionAsync(() => cliente.GetAsync("/logs/VisualizarArquivoLog/" + arquivo));
+
+        Assert.Contains($"GET /logs/VisualizarArquivoLog/{arquivo} 500",
+            await cliente.GetStringAsync($"/logs/VisualizarArquivoLog/ERRO_EM_REQUISICAO_{DateTime.Now:yyyy-MM-dd}.log"));
+    }
 }

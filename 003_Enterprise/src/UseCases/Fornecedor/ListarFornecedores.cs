@@ -21,10 +21,6 @@ public class ListarFornecedores
         try
         {
             var validacoes = new PipelineValidacoes<bool>(true)
-                .Adicionar(_ => !string.IsNullOrWhiteSpace(cpfCnpjNome)
-                                || !string.IsNullOrWhiteSpace(codigoFornecedor)
-                                || !string.IsNullOrWhiteSpace(inscricaoEstadual),
-                    "Informe CPF/CNPJ ou nome, código ou inscrição estadual do fornecedor.")
                 .Adicionar(_ => string.IsNullOrWhiteSpace(codigoFornecedor) || int.TryParse(codigoFornecedor.Trim(), out int codigo),
                     "Código do fornecedor deve ser numérico.")
                 .Executar();

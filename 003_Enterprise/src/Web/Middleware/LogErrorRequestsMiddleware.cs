@@ -28,9 +28,15 @@ public static class LogErrorRequestsMiddleware
                 var requestBody = await new StreamReader(context.Request.Body).ReadToEndAsync();
                 context.Request.Body.Position = 0;
 
-                // An exception thrown downstream skips the copy below, so nothing buffered reaches
-                // the client and no log entry is written.
-                await next();
+                try
+                {
+                    await next();
+                }
+                catch (Exception ex)
+                {
+                    new Logging.Log("ERRO_EM_REQUISICAO").Error($"{context.Request.Method} {context.Request.PathBase}{context.Request.Path} 500 REQUISICAO: {requestBody} EXCECAO: {ex}");
+                    throw;
+                }
 
                 responseBodyMemoryStream.Position = 0;
                 string responseBody = new StreamReader(responseBodyMemoryStream).ReadToEnd();
