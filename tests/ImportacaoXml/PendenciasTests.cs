@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
+using Enterprise.DB;
 using Enterprise.Models;
 using Enterprise.Tests.Dados;
 using Enterprise.Tests.Web;
@@ -39,14 +40,7 @@ public class PendenciasTests
         using var db = BancoDeTestes.NovoContexto();
         db.Database.ExecuteSql($"INSERT INTO FORNECEDOR_R (OID, NOME, IDENTIFICADOR) VALUES ({oid}, 'Fornecedor certo', {CnpjDocumento.FormatarCNPJ()}), ({oid + 1}, 'Outro fornecedor', '11.111.111/0001-11')");
         db.Produtos.Add(new Produto { Codigo = codPro, DescricaoCurta = "Parafuso de teste" });
-
-        var pendencia = new ImportacaoXmlNfPendencia
-        {
-            TipoNota = "E", NumeroNota = "1", Serie = "1", DataImportacao = DateTime.Now, DataEmissao = DateTime.Today,
-            Finalidade = "1", CodigoFilial = "01", ModeloNF = "55", ChaveAcesso = Guid.NewGuid().ToString("N"), TextoXml = "<NFe/>", ArquivoXml = ""
-        };
-        db.ImportacaoXmlNfPendencias.Add(pendencia);
-        db.SaveChanges();
+        var pendencia = NovaPendencia(db, "01");
 
         var fornecedor = ImportacaoXmlHelper.MontarPendenciaFornecedor(null, CnpjDocumento, "Fantasia", "Razão Social", null, null);
         var produto = ImportacaoXmlHelper.MontarPendenciaProduto(null, new ItemNFe { NumeroItem = 1, CodigoProduto = "X-1", Descricao = "Parafuso" }, CnpjDocumento);
@@ -54,6 +48,19 @@ public class PendenciasTests
         db.ImportacaoXmlNfPendenciaDetalhes.AddRange(fornecedor, produto);
         db.SaveChanges();
         return new Cenario(pendencia.Id, fornecedor.Id, produto.Id, oid, oid + 1, codPro);
+    }
+
+    /// <summary>A pending NF-e of the given branch ('' when the recipient was no branch).</summary>
+    private static ImportacaoXmlNfPendencia NovaPendencia(EnterpriseDBContext db, string codigoFilial)
+    {
+        var pendencia = new ImportacaoXmlNfPendencia
+        {
+            TipoNota = "E", NumeroNota = "1", Serie = "1", DataImportacao = DateTime.Now, DataEmissao = DateTime.Today,
+            Finalidade = "1", CodigoFilial = codigoFilial, ModeloNF = "55", ChaveAcesso = Guid.NewGuid().ToString("N"), TextoXml = "<NFe/>", ArquivoXml = ""
+        };
+        db.ImportacaoXmlNfPendencias.Add(pendencia);
+        db.SaveChanges();
+        return pendencia;
     }
 
     private Task<HttpResponseMessage> Validar(int idPendencia, params (int Id, string Valor)[] solucoes)
@@ -171,13 +178,7 @@ public class PendenciasTests
         int oid = Random.Shared.Next(100_000_000, 2_000_000_000);
         using var db = BancoDeTestes.NovoContexto();
         db.Database.ExecuteSql($"INSERT INTO FILIAL_R (OID, FILIAL, NOME, IDENTIFICADOR) VALUES ({oid}, '01', 'Filial 01', {CnpjDocumento.FormatarCNPJ(true)})");
-        var pendencia = new ImportacaoXmlNfPendencia
-        {
-            TipoNota = "E", NumeroNota = "1", Serie = "1", DataImportacao = DateTime.Now, DataEmissao = DateTime.Today,
-            Finalidade = "1", CodigoFilial = "", ModeloNF = "55", ChaveAcesso = Guid.NewGuid().ToString("N"), TextoXml = "<NFe/>", ArquivoXml = ""
-        };
-        db.ImportacaoXmlNfPendencias.Add(pendencia);
-        db.SaveChanges();
+        var pendencia = NovaPendencia(db, "");
         var filial = ImportacaoXmlHelper.MontarPendenciaFilial(null, CnpjDocumento, "Destinatário");
         filial.ImportacaoXmlNfPendenciaId = pendencia.Id;
         db.ImportacaoXmlNfPendenciaDetalhes.Add(filial);
