@@ -44,9 +44,8 @@ public partial class App : Application
 		{
 			// An empty or missing title falls back to "Enterprise".
 			string text = (string.IsNullOrEmpty(o.Titulo) ? "Enterprise" : o.Titulo);
-			// An unknown type value throws KeyNotFoundException from this lookup, so Shutdown
-			// below is skipped.
-			new Dictionary<string, Action>
+			// An unknown type value is reported on the error output before Shutdown below.
+			if (new Dictionary<string, Action>
 			{
 				{
 					"MESSAGE_BOX_OK",
@@ -69,7 +68,14 @@ public partial class App : Application
 						MostrarMessageBoxInput(o.Mensagem, text);
 					}
 				}
-			}[o.TipoMessageBox]();
+			}.TryGetValue(o.TipoMessageBox, out Action acao))
+			{
+				acao();
+			}
+			else
+			{
+				Console.Error.WriteLine("Tipo de message box desconhecido: " + o.TipoMessageBox);
+			}
 			// Each dialog blocks until closed, so the process exits only after the answer is
 			// written.
 			Application.Current.Shutdown();
