@@ -208,10 +208,10 @@ namespace Enterprise.Datasets.Compras
             ParamVendedores = Vendedores!.FiltroPreenchido() ? "Sim" : "Não";
             ParamFornecedores = Fornecedores!.FiltroPreenchido() ? "Sim" : "Não";
             ParamCompradores = Compradores!.FiltroPreenchido() ? "Sim" : "Não";
-            // Requires both dates to be set. Keeps only the first ten characters of the date text,
+            // An unset date prints as empty text. Keeps only the first ten characters of the date text,
             // so the time is not shown.
-            ParamDataInicial = DataInicial!.Valor.ToString()!.Substring(0,10);
-            ParamDataFinal = DataFinal!.Valor.ToString()!.Substring(0,10);
+            ParamDataInicial = DataInicial!.Valor?.ToString()?.Substring(0,10) ?? string.Empty;
+            ParamDataFinal = DataFinal!.Valor?.ToString()?.Substring(0,10) ?? string.Empty;
             // Only this option checks FiltroPreenchido. The next two compare Valor directly, and
             // anything but "S" prints "Não".
             ParamImprimeCustoUltimaCompra = ImprimeCustoUltimaCompra!.FiltroPreenchido() && ImprimeCustoUltimaCompra.Valor == "S" ? "Sim" : "Não";
@@ -239,7 +239,8 @@ namespace Enterprise.Datasets.Compras
                 Adicionar(new Dictionary<string, object>
                 {
                     ["QuantidadeComprar"] = Convert.ToDecimal(resultadoConsulta["QTDECOMPRAR"]),
-                    ["ComprarTotal"] = Convert.ToDecimal(resultadoConsulta["COMPRARTOTAL"]),
+                    ["ComprarTotal"] = string.IsNullOrEmpty(resultadoConsulta["COMPRARTOTAL"])
+                        ? decimal.Zero : Convert.ToDecimal(resultadoConsulta["COMPRARTOTAL"]),
                     ["CodigoFornecedor"] = Convert.ToInt32(resultadoConsulta["CODFOR"]),
                     ["DataVenda"] = !String.IsNullOrEmpty(resultadoConsulta["DTVEN"])
                         ? Convert.ToDateTime(resultadoConsulta["DTVEN"]) : null,
@@ -301,6 +302,7 @@ namespace Enterprise.Datasets.Compras
                 var estoque = string.IsNullOrEmpty(item["ESTOQUE"]) ? decimal.Zero : Convert.ToDecimal(item["ESTOQUE"]);
                 var estoqueEstrate = string.IsNullOrEmpty(item["ESTESTRATE"]) ? decimal.Zero : Convert.ToDecimal(item["ESTESTRATE"]);
                 var quantidadeCompra = string.IsNullOrEmpty(item["QUANT"]) ? decimal.Zero : Convert.ToDecimal(item["QUANT"]);
+                var comprarTotal = string.IsNullOrEmpty(item["COMPRARTOTAL"]) ? 0 : Convert.ToInt32(item["COMPRARTOTAL"]);
                 // Coverage = open supplier orders + stock + strategic stock. Empty values count as
                 // zero.
                 var necessidade = quantidadeFornecedor + estoque + estoqueEstrate;
@@ -316,7 +318,7 @@ namespace Enterprise.Datasets.Compras
                 // Buys only the shortfall. Example: supplier 2 + stock 3 + strategic 0 = 5,
                 // reserved 1, order 7: 5 - 1 - 7 = -3, so buy 3. A non-negative result means buy
                 // 0.
-                if (Convert.ToInt32(item["COMPRARTOTAL"]) == 0 && necessidade > 0) 
+                if (comprarTotal == 0 && necessidade > 0) 
                 {
                     quantidadeCalculo = necessidade - quantidadeReservadaDeposito - quantidadeCompra < decimal.Zero ? 
                         (necessidade - quantidadeReservadaDeposito - quantidadeCompra) * decimal.MinusOne : 
@@ -327,7 +329,7 @@ namespace Enterprise.Datasets.Compras
                 // With COMPRARTOTAL 1 the shortfall rule applies only when coverage is at least
                 // the order quantity. Otherwise the full undelivered quantity stays. This also
                 // holds for zero or negative coverage, and for any other COMPRARTOTAL value.
-                if (Convert.ToInt32(item["COMPRARTOTAL"]) == 1 && necessidade > 0 && quantidadeCompra <= necessidade)
+                if (comprarTotal == 1 && necessidade > 0 && quantidadeCompra <= necessidade)
                 {
                     quantidadeCalculo = necessidade - quantidadeReservadaDeposito - quantidadeCompra < decimal.Zero ? 
                         (necessidade - quantidadeReservadaDeposito - quantidadeCompra) * decimal.MinusOne : 
