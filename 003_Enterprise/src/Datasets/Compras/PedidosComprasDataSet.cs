@@ -329,12 +329,12 @@ public class PedidosComprasDataSet : Dataset<PedidosComprasDataSet>
         {
             if (SituacaoDoItem.FiltroPreenchido() && SituacaoDoItem.Valor == "EM ABERTO")
             {
-                clausulaWhere += " AND (IT.QUANT - IT.QUANTREC > 0) ";
+                clausulaWhere += " AND (IT.QUANT - IT.QUANTREC - IT.QUANTCAN > 0) ";
             }
 
             if (SituacaoDoItem.FiltroPreenchido() && SituacaoDoItem.Valor == "ENTREGUES")
             {
-                clausulaWhere += " AND (IT.QUANT - (IT.QUANTREC - IT.QUANTCAN)) = 0 ";
+                clausulaWhere += " AND (IT.QUANT - (IT.QUANTREC + IT.QUANTCAN)) = 0 ";
             }
 
             if (SituacaoDoItem.FiltroPreenchido() && SituacaoDoItem.Valor == "CANCELADOS")
