@@ -136,7 +136,10 @@ public class CustoMedioAnaliticoDataSet: Dataset<CustoMedioAnaliticoDataSet>
                         Codigo = codigoProduto,
                         Descricao = produto["DESCR"],
                         NomeClienteFornecedor = "Saldo Inicial",
-                        Data = DataInicial.Valor.Value
+                        SFQuantidade = Convert.ToDecimal(produto["SALDOINIC"]),
+                        SFValorUnitario = Convert.ToDecimal(produto["CUSTOINIC"]),
+                        SFValorTotal = Convert.ToDecimal(produto["SALDOINIC"]) * Convert.ToDecimal(produto["CUSTOINIC"]),
+                        Data = DataInicial.Valor
                     }
                 );
 
@@ -191,15 +194,25 @@ public class CustoMedioAnaliticoDataSet: Dataset<CustoMedioAnaliticoDataSet>
             }
         }
 
+        string chaveAnterior = null;
+        decimal saldoQuantidade = 0;
+        decimal saldoValor = 0;
         foreach (var objetoFinalRelatorio in objetoFinalRelatorioLst)
         {
-            // The balance columns are computed per row, not accumulated across rows: each row's
-            // SFQuantidade is its own entry minus its own exit quantity, and SFValorTotal is its
-            // Custo minus its SaidaValorTotal. An entry row with quantity 10 and Custo 150 gets 10
-            // and 150; an exit row with quantity 4 at CUSTTRAN 12 gets -4 and -48. The opening
-            // line has all amounts zero, so its balances are zero.
-            objetoFinalRelatorio.SFQuantidade = objetoFinalRelatorio.EntradaQuantidade - objetoFinalRelatorio.SaidaQuantidade;
-            objetoFinalRelatorio.SFValorTotal = objetoFinalRelatorio.Custo - objetoFinalRelatorio.SaidaValorTotal;                
+            // The balance columns are accumulated per product and branch, starting from the
+            // opening line's initial balance: each row adds its entry quantity minus its exit
+            // quantity, and its Custo minus its SaidaValorTotal.
+            var chave = objetoFinalRelatorio.Filial + "|" + objetoFinalRelatorio.Codigo;
+            if (chave != chaveAnterior)
+            {
+                saldoQuantidade = objetoFinalRelatorio.SFQuantidade;
+                saldoValor = objetoFinalRelatorio.SFValorTotal;
+                chaveAnterior = chave;
+            }
+            saldoQuantidade += objetoFinalRelatorio.EntradaQuantidade - objetoFinalRelatorio.SaidaQuantidade;
+            saldoValor += objetoFinalRelatorio.Custo - objetoFinalRelatorio.SaidaValorTotal;
+            objetoFinalRelatorio.SFQuantidade = saldoQuantidade;
+            objetoFinalRelatorio.SFValorTotal = saldoValor;                
         }
 
         foreach (var objetoFinalRelatorio in objetoFinalRelatorioLst)
@@ -346,7 +359,7 @@ public class CustoMedioAnaliticoDataSet: Dataset<CustoMedioAnaliticoDataSet>
     private List<Dictionary<string, string>> ObterProdutos(int oidFilial, int empresaAtividade)
     {
         // One row per product and branch stock record. The initial balance columns are read here
-        // but never copied into the opening line.
+        // and copied into the opening line.
         var sql = @"SELECT P.CODPRO,
                                        P.DESCR,
                                        P.CODINTERNO,
