@@ -13,7 +13,7 @@ namespace Enterprise.Datasets.Estoque.PosicaoFisicaEstoque
             // Combined flags or undefined values have no matching field, so fi is null there.
             FieldInfo fi = value.GetType().GetField(value.ToString());
 
-            DescriptionAttribute attribute = (DescriptionAttribute)fi.GetCustomAttribute(typeof(DescriptionAttribute));
+            DescriptionAttribute attribute = (DescriptionAttribute)fi?.GetCustomAttribute(typeof(DescriptionAttribute));
 
              return (attribute != null) ? attribute.Description : value.ToString();
         }
