@@ -49,7 +49,7 @@ public class GerarRelatorioR0002
     {
         var resultado = new PipelineValidacoes<Input>(input)
             .Adicionar(p => p is not null, "Dados de entrada inválidos.")
-            .Adicionar(p => p.NumeroOrdem > 7, p => $"Campo {nameof(Input.NumeroOrdem)} deve ser maior que {7}.")
+            .Adicionar(p => p.NumeroOrdem > 0, p => $"Campo {nameof(Input.NumeroOrdem)} deve ser maior que {0}.")
             .Adicionar(p => p.FilialOid > 7, p => $"Campo {nameof(Input.FilialOid)} deve ser maior que {7}.")
             .Executar();
 
