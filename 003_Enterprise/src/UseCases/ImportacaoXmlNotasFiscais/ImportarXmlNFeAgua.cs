@@ -517,8 +517,8 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
         }
 
         /// <summary>
-        /// Returns "" when a pending issue is raised. It throws only when no supplier is known,
-        /// because a TpO issue needs a supplier to attach the setting to.
+        /// Returns "" when a pending issue is raised. It throws only when no supplier is known and
+        /// no supplier issue is pending, because a TpO issue needs a supplier to attach the setting to.
         /// </summary>
         private string ObterTpOParaImportacao(int oidFornecedor)
         {
@@ -556,7 +556,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 Pendencias.Add(pendenciaTpO);
                 Ocorrencias.Add(new OcorrenciaImportacaoXmlNfOutput() { TipoOcorrencia = "PENDENCIA", Descricao = pendenciaTpO.Mensagem });
             }
-            else
+            else if (!Pendencias.Any(x => x.TipoPendencia == "FORNECEDOR"))
                 throw new DocumentoFiscalXmlException("O TpO da NFAg não foi configurado nem informado.");
 
             return "";
