@@ -614,7 +614,8 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
         /// <summary>
         /// Order of resolution: a prior user resolution, then the supplier parameter
         /// "TPO_IMPORTACAO_NFCOM" (stored as a TpO oid), then a pending issue. With no supplier
-        /// resolved there is nothing to configure from, so it throws.
+        /// resolved and no supplier pending issue queued there is nothing to configure from, so it
+        /// throws.
         /// </summary>
         private string ObterTpOParaImportacao(int oidFornecedor)
         {
@@ -660,7 +661,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     Descricao = pendenciaPreExistente.Mensagem,
                 });
             }
-            else
+            else if (!Pendencias.Any(x => x.TipoPendencia == "FORNECEDOR"))
             {
                 throw new DocumentoFiscalXmlException("O TpO da NFCom não foi configurado nem informado.");
             }
