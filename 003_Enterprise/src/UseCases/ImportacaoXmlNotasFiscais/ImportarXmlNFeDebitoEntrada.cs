@@ -649,6 +649,7 @@ public partial class ImportarXmlNFeDebitoEntrada
             var escolhido = ExecutarSQL.ObterColuna<string>("FILIAL", "FILIAL_R", "OID", pendenciaFilial.Solucao.ToInt32(), _dbContext);
             if (!string.IsNullOrWhiteSpace(escolhido))
                 return escolhido;
+            IdPendenciasRemover.Add(pendenciaFilial.Id);
             pendenciaFilial = null;
         }
 
@@ -695,6 +696,7 @@ public partial class ImportarXmlNFeDebitoEntrada
                 OidTpONota = pendenciaTpO.Solucao.ToInt32();
                 return hierarquiaNumeroTpO;
             }
+            IdPendenciasRemover.Add(pendenciaTpO.Id);
             pendenciaTpO = null;
         }
 
@@ -750,6 +752,7 @@ public partial class ImportarXmlNFeDebitoEntrada
             if (oidFornecedor > 0)
                 return pendenciaFornecedor.Solucao.ToInt32();
 
+            IdPendenciasRemover.Add(pendenciaFornecedor.Id);
             pendenciaFornecedor = null;
         }
 
@@ -807,6 +810,7 @@ public partial class ImportarXmlNFeDebitoEntrada
                     CodigoClassificacaoFiscal = produto.CodigoClassificacaoFiscal,
                 };
 
+            IdPendenciasRemover.Add(pendenciaProduto.Id);
             pendenciaProduto = null;
         }
 
@@ -846,6 +850,7 @@ public partial class ImportarXmlNFeDebitoEntrada
                 if (pendenciaUnidade.Solucao.Trim().IsInIgnoreCase(produto.Unidade1?.Trim(), produto.Unidade2?.Trim(), produto.Unidade3?.Trim()))
                     return pendenciaUnidade.Solucao;
             }
+            IdPendenciasRemover.Add(pendenciaUnidade.Id);
             pendenciaUnidade = null;
         }
 
