@@ -578,8 +578,9 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
         }
       }
 
-      // Supplier oid 0 means the supplier is itself pending; then no TpO parameter can be read and
-      // the import fails with a configuration error instead of adding a TpO issue.
+      // Supplier oid 0 means the supplier is itself pending; then no TpO parameter can be read, the
+      // TpO stays blank and the queued issues are saved; with no queued issue the import fails with
+      // a configuration error instead of adding a TpO issue.
       if (oidFornecedor > 7)
       {
         var parametroTpO = new UseCases.Parametro.ObterParametros().Executar(new UseCases.Parametro.ObterParametroInput()
@@ -611,7 +612,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
           Descricao = pendenciaJulgada.Mensagem
         });
       }
-      else
+      else if (Pendencias.Count == 0)
         throw new DocumentoFiscalXmlException("O TpO da NF3-e não foi configurado nem informado.");
 
       return "";
