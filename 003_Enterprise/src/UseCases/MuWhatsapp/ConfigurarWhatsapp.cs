@@ -130,6 +130,7 @@ public class ConfigurarWhatsapp
         var resultadoIniciarSessao = iniciarSessao._(sessao, false);
         if (resultadoIniciarSessao.Status != StatusOperacao.SUCESSO)
         {
+            new ApagarSessaoWhatsapp().Executar(oidUsuario, codigo, tipo, dbContext);
             return resultadoIniciarSessao;
         }
 
