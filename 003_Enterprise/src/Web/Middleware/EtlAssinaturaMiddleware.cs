@@ -320,8 +320,9 @@ public class EtlAssinaturaMiddleware
             return false;
         }
 
-        NoncesUtilizados[chave] = expiraEm;
-        return true;
+        // TryAdd/TryUpdate make the claim atomic, so only one concurrent request can take the nonce.
+        return NoncesUtilizados.TryAdd(chave, expiraEm)
+            || NoncesUtilizados.TryUpdate(chave, expiraEm, expiraAtual);
     }
 
     private static void _LimparNoncesExpirados(DateTimeOffset agora)
