@@ -607,13 +607,14 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     return h_numeroTpO;
                 }
 
-                // Clearing the reference keeps the stale TPO pendency row from being reused or
-                // removed through this path; a new TPO pendency may still be added further down.
-                pendenciaTpO = null;//Para não deletar.
+                // The stale TPO pendency row is removed; a new TPO pendency may still be added
+                // further down.
+                IdPendenciasRemover.Add(pendenciaTpO.Id);
+                pendenciaTpO = null;
             }
 
             // Without a supplier (OID 0 or reserved) there is no way to raise a TPO pendency tied
-            // to a supplier, so the import fails.
+            // to a supplier: the TpO stays blank while the supplier is pending, else the import fails.
             if (oidFornecedor > 7) //Data Reservada 1, 2 e Raiz 7,7
             {
                 //Parametrizacao constando aditivos do fornecedor e empresa
@@ -695,7 +696,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     Descricao = pendenciaTpO.Mensagem
                 });
             }
-            else
+            else if (!Pendencias.Any(x => x.TipoPendencia == "FORNECEDOR"))
             {
                 throw new DocumentoFiscalXmlException("O TpO da NFS-e não foi configurado nem informado.");
             }
@@ -823,6 +824,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 // Setting this to null makes the later steps build a new pendency row instead of
                 // reusing the stored one; only pendencies whose Solucao resolves to a branch are
                 // returned directly.
+                IdPendenciasRemover.Add(pendenciaFilial.Id);
                 pendenciaFilial = null;//Se Solução for inválida, então remove e tenta buscar novamente.
             }
 
@@ -874,6 +876,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 }
                 // With the stored supplier no longer found, the lookup falls back to the CNPJ
                 // search, and any new pendency is built from scratch rather than from the old row.
+                IdPendenciasRemover.Add(pendenciaFornecedor.Id);
                 pendenciaFornecedor = null;//Se Solução for inválida, então remove e tenta buscar novamente.
             }
 
@@ -925,6 +928,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 }
                 // An unknown standard text code in Solucao is discarded so the supplier
                 // parametrisation decides again.
+                IdPendenciasRemover.Add(pendencia.Id);
                 pendencia = null;
             }
 

@@ -457,7 +457,10 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 if (!string.IsNullOrWhiteSpace(filialSolucao))
                     return filialSolucao;
                 else
+                {
+                    this.IdPendenciasRemover.Add(pendenciaFilial.Id);
                     pendenciaFilial = null;
+                }
             }
 
             var filialXml = new ObterFilialXmlNFe().Executar(NotaXml.Destinatario.Cnpj, _dbContext).RBang();
@@ -492,7 +495,10 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 if (ExecutarSQL.ObterColuna<int>("OID", "FORNECEDOR_R", "OID", pendenciaEmitente.Solucao.ToInt32(), _dbContext) > 0)
                     return pendenciaEmitente.Solucao.ToInt32();
                 else
+                {
+                    this.IdPendenciasRemover.Add(pendenciaEmitente.Id);
                     pendenciaEmitente = null;
+                }
             }
 
             // Throws if the emitter has no CNPJ, because Cnpj is dereferenced here without a null
@@ -532,7 +538,10 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     return tpoSolucao;
                 }
                 else
+                {
+                    this.IdPendenciasRemover.Add(pendenciaTpO.Id);
                     pendenciaTpO = null;
+                }
             }
 
             var tpoIdNFAgNoFornecedor = "";

@@ -540,6 +540,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     return codigoFilialPreExistente;
 
                 // Por alguma razão a filial não foi localizada, limpar as variaveis para tentar localizar novamente
+                IdPendenciasRemover.Add(pendenciaPreExistente.Id);
                 pendenciaPreExistente = null;
             }
 
@@ -587,6 +588,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     return pendenciaPreExistente.Solucao.ToInt32();
 
                 // Por alguma razão o fornecedor não foi localizado, limpar as variaveis para tentar localizar novamente
+                IdPendenciasRemover.Add(pendenciaPreExistente.Id);
                 pendenciaPreExistente = null;
             }
 
@@ -631,6 +633,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 }
 
                 // Por alguma razão o TPO não foi localizado, limpar as variaveis para tentar localizar novamente
+                IdPendenciasRemover.Add(pendenciaPreExistente.Id);
                 pendenciaPreExistente = null;
                 
             }

@@ -702,6 +702,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     // The stored solution no longer points to a branch, so the pendency is dropped
                     // here and the regular lookup runs. Because the variable is cleared, a
                     // pendency created below is built as new rather than reusing the old row.
+                    IdPendenciasRemover.Add(pendenciaFilial.Id);
                     pendenciaFilial = null; //processar regras para encontrar uma solução
                 }
             }
@@ -758,13 +759,14 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 }
                 else
                 {
+                    IdPendenciasRemover.Add(pendenciaTpO.Id);
                     pendenciaTpO = null; //processar regras para encontrar uma solução
                 }
             }
 
             // Without an identified customer (oid 7 or less) there is neither a default to read
-            // nor a customer to attach a pendency to, so the missing operation type becomes a hard
-            // error.
+            // nor a customer to attach a pendency to: the TpO stays blank while the customer is
+            // pending, else the missing operation type becomes a hard error.
             if (oidCliente > 7)
             {
                 // The default operation type per customer is read from the parameter with internal
@@ -803,7 +805,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     Descricao = pendenciaTpO.Mensagem
                 });
             }
-            else
+            else if (!Pendencias.Any(x => x.TipoPendencia == "CLIENTE"))
             {
                 throw new DocumentoFiscalXmlException("O TpO da Nota de Crédito não foi configurado nem informado.");
             }
@@ -827,6 +829,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 }
                 else
                 {
+                    IdPendenciasRemover.Add(pendenciaCliente.Id);
                     pendenciaCliente = null; //processar regras para encontrar uma solução
                 }
             }
@@ -860,7 +863,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             });
 
             // Zero marks the customer as unresolved. ObterTpOParaImportacao treats 7 or less as
-            // unresolved too and then throws instead of building a pendency.
+            // unresolved too and then leaves the TpO blank instead of building a pendency.
             return 0; //cliente será identificado nas pendências
         }
 
@@ -890,6 +893,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 }
                 else
                 {
+                    IdPendenciasRemover.Add(pendencia.Id);
                     pendencia = null; //processar regras para encontrar uma solução
                 }
             }
@@ -942,6 +946,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     }
                 }
 
+                IdPendenciasRemover.Add(pendencia.Id);
                 pendencia = null; //processar regras para encontrar uma solução
             }
 

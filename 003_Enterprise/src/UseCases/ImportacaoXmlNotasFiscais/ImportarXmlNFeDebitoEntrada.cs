@@ -700,8 +700,8 @@ public partial class ImportarXmlNFeDebitoEntrada
             pendenciaTpO = null;
         }
 
-        // Without a resolved supplier there is no parameter to read. The import fails unless a TpO
-        // is supplied, because no pendency is raised for the TpO.
+        // Without a resolved supplier there is no parameter to read. The TpO stays blank while the
+        // supplier is pending; with no supplier pendency the import fails unless a TpO is supplied.
         if (oidFornecedor > 7)
         {
             var parametro = PagamentoAntecipado ? "TPO_IMPORTACAO_NFE_PAGAMENTO_ANTECIPADO" : "TPO_PADRAO_IMPORTACAO_NFE_DEBITO";
@@ -733,7 +733,7 @@ public partial class ImportarXmlNFeDebitoEntrada
                 Descricao = pendenciaTpO.Mensagem
             });
         }
-        else
+        else if (!Pendencias.Any(x => x.TipoPendencia == "FORNECEDOR"))
             throw new DocumentoFiscalXmlException($"O TpO da Nota de Débito não foi configurado nem informado.");
 
         // An empty result means the TpO is pending. The caller then skips validation because of

@@ -475,6 +475,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
           if (!string.IsNullOrWhiteSpace(apelido))
             return apelido;
 
+          IdPendenciasRemover.Add(pendenciaJulgada.Id);
           pendenciaJulgada = null;
         }
       }
@@ -525,6 +526,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
           if (apelido > 0)
             return pendenciaJulgada.Solucao.ToInt32();
 
+          IdPendenciasRemover.Add(pendenciaJulgada.Id);
           pendenciaJulgada = null;
         }
       }
@@ -574,6 +576,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
             return hierarquiaNumeroTPOPendencia;
           }
 
+          IdPendenciasRemover.Add(pendenciaJulgada.Id);
           pendenciaJulgada = null;
         }
       }
