@@ -109,18 +109,23 @@ public partial class ReprocessarTests
         Assert.Equal(["CONTAPAGAR"], db.ImportacaoXmlNfPendenciaDetalhes.Where(d => d.ImportacaoXmlNfPendenciaId == id).Select(d => d.TipoPendencia));
     }
 
-    [Fact]
-    public async Task Conta_de_agua_de_fornecedor_desconhecido_fica_pendente_com_esse_item()
+    [Theory]
+    [InlineData("nfag", true)]
+    [InlineData("nfag", false)]
+    [InlineData("nfcom", false)]
+    [InlineData("nf3e", false)]
+    public async Task Conta_de_agua_comunicacao_ou_energia_de_fornecedor_desconhecido_fica_pendente_com_esse_item(string amostra, bool tpoEscolhido)
     {
-        // The TpO was chosen on an earlier run: without it an unknown supplier has no TpO setting to read and the import fails.
-        var documento = NovoDocumento("nfag", fornecedorCadastrado: false);
-        var (id, _) = NovaPendencia(documento, doArquivo: false, new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "TPO", Solucao = documento.OidTpO.ToString(), ResolvidoEm = DateTime.Now });
+        // Without a TpO chosen on an earlier run, the TpO waits for the supplier.
+        var documento = NovoDocumento(amostra, fornecedorCadastrado: false);
+        var detalhes = tpoEscolhido ? [new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "TPO", Solucao = documento.OidTpO.ToString(), ResolvidoEm = DateTime.Now }] : Array.Empty<ImportacaoXmlNfPendenciaDetalhe>();
+        var (id, _) = NovaPendencia(documento, doArquivo: false, detalhes);
 
         var saida = await Reprocessar(id);
 
         Assert.True(saida.GetProperty("aguardandoResolverPendencias").GetBoolean(), saida.ToString());
         using var db = BancoDeTestes.NovoContexto();
-        Assert.Equal(["FORNECEDOR", "TPO"], db.ImportacaoXmlNfPendenciaDetalhes.Where(d => d.ImportacaoXmlNfPendenciaId == id).Select(d => d.TipoPendencia).OrderBy(t => t));
+        Assert.Equal(tpoEscolhido ? ["FORNECEDOR", "TPO"] : new[] { "FORNECEDOR" }, db.ImportacaoXmlNfPendenciaDetalhes.Where(d => d.ImportacaoXmlNfPendenciaId == id).Select(d => d.TipoPendencia).OrderBy(t => t));
         Assert.Null(db.ImportacaoXmlNfPendencias.Single(p => p.Id == id).ResolvidoEm);
         Assert.False(db.ComplementosNotaFiscalEntrada.Any(c => c.ChaveDeAcessoNFe == documento.Chave));
     }

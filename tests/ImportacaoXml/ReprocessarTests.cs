@@ -139,20 +139,36 @@ public partial class ReprocessarTests
             Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(arquivo)!, "Importadas", Path.GetFileName(arquivo))));
     }
 
-    [Fact]
-    public async Task Fornecedor_desconhecido_deixa_o_documento_pendente_com_esse_item()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Fornecedor_desconhecido_deixa_o_documento_pendente_com_esse_item(bool tpoEscolhido)
     {
-        // The TpO was chosen on an earlier run: without it an unknown supplier has no TpO setting to read and the import fails.
+        // Without a TpO chosen on an earlier run, the TpO waits for the supplier.
         var documento = NovaNFe(debito: true, emitenteCadastrado: false);
-        var (id, _) = NovaPendencia(documento, doArquivo: false, new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "TPO", Solucao = documento.OidTpO.ToString() });
+        var detalhes = tpoEscolhido ? [new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "TPO", Solucao = documento.OidTpO.ToString() }] : Array.Empty<ImportacaoXmlNfPendenciaDetalhe>();
+        var (id, _) = NovaPendencia(documento, doArquivo: false, detalhes);
 
         var saida = await Reprocessar(id);
 
         Assert.True(saida.GetProperty("aguardandoResolverPendencias").GetBoolean(), saida.ToString());
         using var db = BancoDeTestes.NovoContexto();
-        Assert.Equal(["FORNECEDOR", "TPO"], db.ImportacaoXmlNfPendenciaDetalhes.Where(d => d.ImportacaoXmlNfPendenciaId == id).Select(d => d.TipoPendencia).OrderBy(t => t));
+        Assert.Equal(tpoEscolhido ? ["FORNECEDOR", "TPO"] : new[] { "FORNECEDOR" }, db.ImportacaoXmlNfPendenciaDetalhes.Where(d => d.ImportacaoXmlNfPendenciaId == id).Select(d => d.TipoPendencia).OrderBy(t => t));
         Assert.Null(db.ImportacaoXmlNfPendencias.Single(p => p.Id == id).ResolvidoEm);
         Assert.False(db.ComplementosNotaFiscalEntrada.Any(c => c.ChaveDeAcessoNFe == documento.Chave));
+    }
+
+    [Fact]
+    public async Task Fornecedor_escolhido_que_nao_existe_mais_volta_a_ser_um_so_item_pendente()
+    {
+        var documento = NovaNFe(debito: true, emitenteCadastrado: false);
+        var (id, _) = NovaPendencia(documento, doArquivo: false, new ImportacaoXmlNfPendenciaDetalhe { TipoPendencia = "FORNECEDOR", Solucao = (documento.OidTpO + 1).ToString() });
+
+        var saida = await Reprocessar(id);
+
+        Assert.True(saida.GetProperty("aguardandoResolverPendencias").GetBoolean(), saida.ToString());
+        using var db = BancoDeTestes.NovoContexto();
+        Assert.Equal("FORNECEDOR", Assert.Single(db.ImportacaoXmlNfPendenciaDetalhes.Where(d => d.ImportacaoXmlNfPendenciaId == id)).TipoPendencia);
     }
 
     [Fact]
