@@ -11,9 +11,9 @@ namespace GalraRo.Core
         public static string GetEnumDescription(this Enum value)
         {
             // GetField returns null when ToString() names no single member, as with a combined
-            // flags value or an undefined number, so the attribute lookup below throws.
+            // flags value or an undefined number; the name is then returned.
             var fi = value.GetType().GetField(value.ToString());
-            var attribute = fi.GetCustomAttribute<DescriptionAttribute>();
+            var attribute = fi?.GetCustomAttribute<DescriptionAttribute>();
             if (attribute != null)
                 return attribute.Description;
             else
@@ -23,7 +23,7 @@ namespace GalraRo.Core
         public static string GetEnumValueStringValue(this Enum value)
         {
             var fi = value.GetType().GetField(value.ToString());
-            var attribute = fi.GetCustomAttribute<Enterprise.ProjetoWeb.Core.StringValueAttribute>();
+            var attribute = fi?.GetCustomAttribute<Enterprise.ProjetoWeb.Core.StringValueAttribute>();
             if (attribute != null)
                 return attribute.Value;
             else
@@ -33,7 +33,7 @@ namespace GalraRo.Core
         public static string GetEnumDescriptionStringValue(this Enum value)
         {
             var fi = value.GetType().GetField(value.ToString());
-            var attribute = fi.GetCustomAttribute<Enterprise.ProjetoWeb.Core.StringValueAttribute>();
+            var attribute = fi?.GetCustomAttribute<Enterprise.ProjetoWeb.Core.StringValueAttribute>();
             if (attribute != null)
                 return attribute.Description;
             else
@@ -47,7 +47,7 @@ namespace GalraRo.Core
         public static string GetEnumDescriptionCompleta(this Enum value)
         {
             var fi = value.GetType().GetField(value.ToString());
-            // Unlike the methods above, an unnamed value here yields null instead of throwing.
+            // Unlike the methods above, an unnamed value here yields null instead of its name.
             if (fi == null)
                 return null;
 

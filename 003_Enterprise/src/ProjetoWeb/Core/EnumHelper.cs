@@ -11,8 +11,8 @@ namespace Enterprise.ProjetoWeb.Core
         public static char GetCharValue(this Enum enumerator)
         {
             Type type = enumerator.GetType();
-            // A combined or undefined value makes GetField return null and the call throw.
-            object[] attribute = type.GetField(enumerator.ToString()).GetCustomAttributes(typeof(StringValueAttribute), false);
+            // A combined or undefined value makes GetField return null; its name's first character is then used.
+            object[] attribute = type.GetField(enumerator.ToString())?.GetCustomAttributes(typeof(StringValueAttribute), false) ?? new object[0];
             if (attribute.Length > 0)
             {
                 StringValueAttribute attr = (StringValueAttribute)attribute[0];
