@@ -6,24 +6,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Enterprise.UseCases.AcessoAplicativoDispositivo;
 
-#region ListarAcessoAplicativoDispositivoInput
-public record ListarAcessoAplicativoDispositivoInput
-{
-    public int? Pagina { get; set; }
-    public int? TamanhoPagina { get; set; }
-    public string? Filtro { get; set; }
-    public string? Inclusoes { get; set; }
-    public string? Ordem { get; set; }
-    public string? CriadoDe { get; set; }
-    public string? CriadoAte { get; set; }
-    public int? OidAplicativo { get; set; }
-    public int? CriadoPor { get; set; }
-    public string? Dispositivo { get; set; }
-    public string? Descricao { get; set; }
-    public string? Situacoes { get; set; }
-}
-#endregion
-
 #region ListarAplicativosControleAcessoDispositivoOutput
 // Lista os aplicativos habilitados a usar o controle de acesso por dispositivo, ordenados pelo nome.
 public class ListarAplicativosControleAcessoDispositivo
