@@ -222,7 +222,7 @@ public class AnexarPdfCelular
     {
         // When more than one attachment matches, the one with the lowest Oid is taken, so the
         // reply stays the same across repeated uploads.
-        var primeiroNome = (from anexo in dbContext.Anexos.AsNoTracking()
+        var anexoExistente = (from anexo in dbContext.Anexos.AsNoTracking()
                             join itemExterno in dbContext.ItensExternos.AsNoTracking()
                                 on anexo.ItemOid equals itemExterno.Oid
                             where itemExterno.Codigo == nomeAnexo
@@ -239,7 +239,7 @@ public class AnexarPdfCelular
                             })
             .FirstOrDefault();
 
-        if (primeiroNome == null)
+        if (anexoExistente == null)
         {
             return null;
         }
@@ -247,13 +247,13 @@ public class AnexarPdfCelular
         return new AnexarPdfCelularOutput()
         {
             Sucesso = true,
-            AnexoOid = primeiroNome.AnexoOid,
-            ItemExternoOid = primeiroNome.ItemExternoOid,
-            TwNumOrdNfs = primeiroNome.TwNumOrdNfs,
-            EntidadeOid = primeiroNome.EntidadeOid,
-            NomeAnexo = primeiroNome.Codigo?.Trim(),
-            FormatoItemExternoTexto = primeiroNome.GravadoEmTexto ? "S" : "N",
-            ColunaGravada = primeiroNome.GravadoEmTexto ? ColunaDadoTexto : ColunaDado,
+            AnexoOid = anexoExistente.AnexoOid,
+            ItemExternoOid = anexoExistente.ItemExternoOid,
+            TwNumOrdNfs = anexoExistente.TwNumOrdNfs,
+            EntidadeOid = anexoExistente.EntidadeOid,
+            NomeAnexo = anexoExistente.Codigo?.Trim(),
+            FormatoItemExternoTexto = anexoExistente.GravadoEmTexto ? "S" : "N",
+            ColunaGravada = anexoExistente.GravadoEmTexto ? ColunaDadoTexto : ColunaDado,
             TamanhoBytes = tamanhoBytes
         };
     }

@@ -90,15 +90,15 @@ namespace Enterprise.UseCases.Historico
                         foreach (Match match in matchs)
                         {
                             string matchValue = match.Groups[1].Value;
-                            string obterValorPropriedade = dados.Propriedades.Obter(matchValue);
+                            string valorPropriedade = dados.Propriedades.Obter(matchValue);
                             // Placeholders with no value or a blank value stay in the text as
                             // written, braces included.
-                            if (!String.IsNullOrWhiteSpace(obterValorPropriedade))
+                            if (!String.IsNullOrWhiteSpace(valorPropriedade))
                             {
                                 // Replace swaps every occurrence of the placeholder, so a repeated
                                 // key is filled on its first match and later matches find nothing
                                 // left.
-                                historico = historico.Replace("{" + matchValue + "}", obterValorPropriedade);
+                                historico = historico.Replace("{" + matchValue + "}", valorPropriedade);
                             }
                         }
                     }

@@ -183,22 +183,22 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             // rows that belong to other copies of the same key untouched.
             if(resultadoOutput?.ImportacaoComSucesso != true &&  !string.IsNullOrWhiteSpace(resultadoOutput?.ChaveAcesso))
             {
-                var updEnvioLog = new SqlTextBuilder();
-                updEnvioLog.Adicionar("UPDATE ImportacaoXmlNfPendencia SET ArquivoXML = @ArquivoNovo WHERE ChaveAcesso = @Chave AND ArquivoXML = @ArquivoAntes")
+                var sqlAtualizarArquivoXml = new SqlTextBuilder();
+                sqlAtualizarArquivoXml.Adicionar("UPDATE ImportacaoXmlNfPendencia SET ArquivoXML = @ArquivoNovo WHERE ChaveAcesso = @Chave AND ArquivoXML = @ArquivoAntes")
                         .AdicionarParametro("@Chave", resultadoOutput?.ChaveAcesso)
                         .AdicionarParametro("@ArquivoNovo", arquivoFinal)
                         .AdicionarParametro("@ArquivoAntes", arquivoXml);
-                updEnvioLog.Executar(dbContext);
+                sqlAtualizarArquivoXml.Executar(dbContext);
 
                 // The builder is cleared so the second statement does not inherit the first
                 // statement's SQL text and parameters.
-                updEnvioLog.Limpar(false);
+                sqlAtualizarArquivoXml.Limpar(false);
 
-                updEnvioLog.Adicionar("UPDATE ImportacaoXmlNfErro SET ArquivoXML = @ArquivoNovo WHERE ChaveAcesso = @Chave AND ArquivoXML = @ArquivoAntes")
+                sqlAtualizarArquivoXml.Adicionar("UPDATE ImportacaoXmlNfErro SET ArquivoXML = @ArquivoNovo WHERE ChaveAcesso = @Chave AND ArquivoXML = @ArquivoAntes")
                     .AdicionarParametro("@Chave", resultadoOutput?.ChaveAcesso)
                     .AdicionarParametro("@ArquivoNovo", arquivoFinal)
                     .AdicionarParametro("@ArquivoAntes", arquivoXml);
-                updEnvioLog.Executar(dbContext);
+                sqlAtualizarArquivoXml.Executar(dbContext);
             }
         }
     }

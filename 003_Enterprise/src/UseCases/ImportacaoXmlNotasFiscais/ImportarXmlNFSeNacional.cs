@@ -118,19 +118,19 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 if (!hierarquiaNumeroTpO.StartsWith("1") && !hierarquiaNumeroTpO.StartsWith("7"))
                     return $"O TpO da Nota de Serviço deve ser de Entradas ou Outras Entradas [{hierarquiaNumeroTpO}].";
 
-                var tpoControler = _dbContext.TPOs
+                var tpo = _dbContext.TPOs
                     .Where(x => x.HierarquiaNumero == hierarquiaNumeroTpO)
                     .FirstOrDefault();
-                OidTpONota = tpoControler?.Oid ?? 0;
+                OidTpONota = tpo?.Oid ?? 0;
 
                 // OID 0 (not found) and reserved OIDs 1, 2 and 7 all fail here, so a TpO is
                 // accepted only with OID greater than 7.
                 if (OidTpONota <= 7)
                     return $"TpO {hierarquiaNumeroTpO} não encontrado."; //Data Reservada 1, 2 e Raiz 7,7
 
-                // tpoControler is non-null here because a null result gives OID 0 and returns
+                // tpo is non-null here because a null result gives OID 0 and returns
                 // above.
-                if (!tpoControler.AceitaLancamento)
+                if (!tpo.AceitaLancamento)
                     return $"TpO {hierarquiaNumeroTpO} não aceita lançamento.";
 
                 var integracoesTpO = new ObterValorIntegracoesTpO()

@@ -209,9 +209,9 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     hierarquiaNumeroTpO = ObterTpOParaImportacao(oidFornecedor);
                     if (!string.IsNullOrWhiteSpace(hierarquiaNumeroTpO))
                     {
-                        var tpoValida = ValidarTpO(hierarquiaNumeroTpO);
-                        if (!string.IsNullOrWhiteSpace(tpoValida))
-                            throw new DocumentoFiscalXmlException(tpoValida);
+                        var mensagemErroValidacaoTpO = ValidarTpO(hierarquiaNumeroTpO);
+                        if (!string.IsNullOrWhiteSpace(mensagemErroValidacaoTpO))
+                            throw new DocumentoFiscalXmlException(mensagemErroValidacaoTpO);
                     }
                 }
 

@@ -116,10 +116,10 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 if (!hierarquiaNumeroTpO.StartsWith("1") && !hierarquiaNumeroTpO.StartsWith("7"))
                     return $"O TpO da Nota de Comunicação deve ser de Entradas ou Outras Entradas [{hierarquiaNumeroTpO}].";
 
-                var tpOExiste = _dbContext.TPOs.Where(x => x.HierarquiaNumero == hierarquiaNumeroTpO)
+                var tpo = _dbContext.TPOs.Where(x => x.HierarquiaNumero == hierarquiaNumeroTpO)
                                                 .FirstOrDefault();
 
-                OidTpONota = tpOExiste?.Oid ?? 0;
+                OidTpONota = tpo?.Oid ?? 0;
 
                     // Any resolved oid of 7 or less, including 0 when no TpO row matches the
                     // hierarchy, is reported as not found; the same "greater than 7" threshold is
@@ -128,7 +128,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     if(OidTpONota <= 7)
                         return $"TpO {hierarquiaNumeroTpO} não encontrado.";
 
-                    if(!tpOExiste.AceitaLancamento)
+                    if(!tpo.AceitaLancamento)
                         return $"TpO {hierarquiaNumeroTpO} não aceita lançamento.";
 
                     var integracoesTpONota = new ObterValorIntegracoesTpO().Executar(new ObterValorIntegracoesTpOInput
@@ -545,18 +545,18 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             }
 
             // Define a filial e caso dê erro, apresenta a mensagem de erro customizada
-            var ofre = new ObterFilialXmlNFe().Executar(NotaXml.Destinatario.Cnpj, _dbContext).RBang();
+            var resultadoFilial = new ObterFilialXmlNFe().Executar(NotaXml.Destinatario.Cnpj, _dbContext).RBang();
 
-            if (ofre.FilialEscolhida != null)
+            if (resultadoFilial.FilialEscolhida != null)
             {
                 // The old pending record is marked for removal now that the branch resolves on its
                 // own.
                 if (pendenciaPreExistente != null)
                     IdPendenciasRemover.Add(pendenciaPreExistente.Id);
 
-                return ofre.FilialEscolhida.Codigo;
+                return resultadoFilial.FilialEscolhida.Codigo;
             }
-            else if ((ofre.FiliaisLocalizadas?.Count ?? 0) == 0)
+            else if ((resultadoFilial.FiliaisLocalizadas?.Count ?? 0) == 0)
             {
                 throw new DocumentoFiscalXmlException($"CNPJ do destinatário não cadastrado como filial. CNPJ {new FormatarCpfCnpj().FormatarCNPJ(NotaXml.Destinatario.Cnpj)}. [{NotaXml.ChaveAcesso}]");
             }
@@ -644,14 +644,14 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     OidItem = oidFornecedor,
                     NomeInterno = "TPO_IMPORTACAO_NFCOM",
                 }, _dbContext).RBang();
-                var hierarquiaNumeroTpONotaTexto = tpOFornecedor.Valor;
-                if (!string.IsNullOrWhiteSpace(hierarquiaNumeroTpONotaTexto))
+                var oidTpOParametro = tpOFornecedor.Valor;
+                if (!string.IsNullOrWhiteSpace(oidTpOParametro))
                 {
                     // Verifica se o TPO existe                
-                    string tpoRetorno = ExecutarSQL.ObterColuna<string>("HIERARQUIANUMERO", "TPO", "OID", Convert.ToInt32(hierarquiaNumeroTpONotaTexto), _dbContext);
+                    string tpoRetorno = ExecutarSQL.ObterColuna<string>("HIERARQUIANUMERO", "TPO", "OID", Convert.ToInt32(oidTpOParametro), _dbContext);
                     if (!string.IsNullOrWhiteSpace(tpoRetorno))
                     {
-                        OidTpONota = Convert.ToInt32(hierarquiaNumeroTpONotaTexto);
+                        OidTpONota = Convert.ToInt32(oidTpOParametro);
                         return tpoRetorno;
                     }
                 }
@@ -727,9 +727,9 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
 
                 foreach (var id in IdPendenciasRemover)
                 {
-                    var pd = PendenciasPreExistentes.Where(x => x.Id == id).FirstOrDefault();
-                    if (pd != null)
-                        _dbContext.ImportacaoXmlNfPendenciaDetalhes.Remove(pd);
+                    var pendenciaRemover = PendenciasPreExistentes.Where(x => x.Id == id).FirstOrDefault();
+                    if (pendenciaRemover != null)
+                        _dbContext.ImportacaoXmlNfPendenciaDetalhes.Remove(pendenciaRemover);
                 }
 
                 _dbContext.SaveChanges();

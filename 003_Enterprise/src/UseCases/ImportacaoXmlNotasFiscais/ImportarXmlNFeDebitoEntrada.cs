@@ -198,9 +198,9 @@ public partial class ImportarXmlNFeDebitoEntrada
                 hierarquiaNumeroTpO = ObterTpOParaImportacao(oidFornecedor);
                 if (!string.IsNullOrWhiteSpace(hierarquiaNumeroTpO))
                 {
-                    var tpoAjustado = ValidarTpO(hierarquiaNumeroTpO);
-                    if (!string.IsNullOrWhiteSpace(tpoAjustado))
-                        throw new DocumentoFiscalXmlException(tpoAjustado);
+                    var mensagemErroValidacaoTpO = ValidarTpO(hierarquiaNumeroTpO);
+                    if (!string.IsNullOrWhiteSpace(mensagemErroValidacaoTpO))
+                        throw new DocumentoFiscalXmlException(mensagemErroValidacaoTpO);
                 }
             }
 
@@ -353,7 +353,7 @@ public partial class ImportarXmlNFeDebitoEntrada
     {
         // The supplier state comes from the billing complement, so MontarComplementoFaturamento
         // must run before this method.
-        var estadoFilial = NotaFiscal.ComplementoFaturamento.Estado;
+        var estadoFornecedor = NotaFiscal.ComplementoFaturamento.Estado;
         NotaFiscal.Itens = new List<ItemNotaSalvar>();
         NotaFiscal.CapaNF.ItensNota = new List<ItemNotaFiscalEntrada>();
         foreach (var itemXml in NotaXml.Itens)
@@ -373,7 +373,7 @@ public partial class ImportarXmlNFeDebitoEntrada
                 Quantidade = itemXml.QuantidadeComercial ?? 0,
                 PrecoTotal = MathHelper.Arredondar((itemXml.ValorUnitarioComercial ?? 0) * (itemXml.QuantidadeComercial ?? 0), 2),
                 EstoqueAtualizado = false,
-                CFOP = TratarCFOP(itemXml.Cfop, NotaFiscal.CapaNF.Estado, estadoFilial),
+                CFOP = TratarCFOP(itemXml.Cfop, NotaFiscal.CapaNF.Estado, estadoFornecedor),
                 CodigoProduto = produto?.CodigoProduto,
                 DigitoVerificador = produto?.DigitoVerificador,
                 CodigoMensagemTributaria = "",

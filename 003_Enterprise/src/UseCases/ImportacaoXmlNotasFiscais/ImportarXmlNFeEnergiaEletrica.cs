@@ -102,7 +102,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
         if (!tpOPropria.AceitaLancamento)
           return "TpO " + hierarquiaNumeroTpO + " não aceita lançamento.";
 
-        var obj2 = new UseCases.TPO.ObterValorIntegracoesTpO()
+        var integracoesTpO = new UseCases.TPO.ObterValorIntegracoesTpO()
           .Executar(new UseCases.TPO.ObterValorIntegracoesTpOInput()
           {
             TpOOid = OidTpONota,
@@ -111,7 +111,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
 
         // The TpO must have the billing-integration value "S" (case-insensitive); a missing
         // integration row counts as not integrating.
-        if (obj2.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARFATURAMENTO).Select(x => x.Valor).FirstOrDefault()?.ToUpper() != "S")
+        if (integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARFATURAMENTO).Select(x => x.Valor).FirstOrDefault()?.ToUpper() != "S")
           return "TpO " + hierarquiaNumeroTpO + " não integra com faturamento.";
       }
 
@@ -520,10 +520,10 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
       {
         if (pendenciaJulgada.Solucao.ToInt32() > 7)
         {
-          var apelido = ExecutarSQL.ObterColuna<int>("OID", "FORNECEDOR_R", "OID", pendenciaJulgada.Solucao.ToInt32(), _dbContext);
+          var oidFornecedorExistente = ExecutarSQL.ObterColuna<int>("OID", "FORNECEDOR_R", "OID", pendenciaJulgada.Solucao.ToInt32(), _dbContext);
 
           // The solution is accepted only while that supplier oid still exists.
-          if (apelido > 0)
+          if (oidFornecedorExistente > 0)
             return pendenciaJulgada.Solucao.ToInt32();
 
           IdPendenciasRemover.Add(pendenciaJulgada.Id);

@@ -841,8 +841,8 @@ namespace Enterprise.UseCases.Mensageria
 
         private string _ObterMensagemErroCanal(ContextoEventoProcessado contexto, List<CanalPreparado> canaisComErro, string canal)
         {
-            var mensagemErro = canaisComErro.FirstOrDefault(item => string.Equals(item.Canal, canal, StringComparison.OrdinalIgnoreCase));
-            return mensagemErro?.MensagemErro ?? _ObterMensagemCanalNaoAutorizado(contexto, canal);
+            var canalComErro = canaisComErro.FirstOrDefault(item => string.Equals(item.Canal, canal, StringComparison.OrdinalIgnoreCase));
+            return canalComErro?.MensagemErro ?? _ObterMensagemCanalNaoAutorizado(contexto, canal);
         }
 
         private static string _ObterMensagemCanalNaoAutorizado(ContextoEventoProcessado contexto, string canal)
@@ -1001,17 +1001,17 @@ namespace Enterprise.UseCases.Mensageria
             if (pedidoExiste == null)
                 return ResultadoResolucaoContexto.Erro($"O NumeroPedido [{numeroPedido}] não existe em PedicliCad.NumPed.");
 
-            var itensFaturologicos = dbContext.ItensFaturados
+            var itensFaturados = dbContext.ItensFaturados
                 .AsNoTracking()
                 .Where(i => i.NumeroCarga == numeroCarga && i.NumeroPedido == numeroPedido)
                 .ToList();
 
-            if (!itensFaturologicos.Any())
+            if (!itensFaturados.Any())
                 return ResultadoResolucaoContexto.Erro($"O NumeroPedido [{numeroPedido}] não corresponde ao NumeroCarga [{numeroCarga}].");
 
-            var dadosFilial = _ObterDadosFilial(itensFaturologicos[0].CodigoFilial, dbContext);
+            var dadosFilial = _ObterDadosFilial(itensFaturados[0].CodigoFilial, dbContext);
             if (dadosFilial == null)
-                return ResultadoResolucaoContexto.Erro($"CodigoFilial [{itensFaturologicos[0].CodigoFilial}] não cadastrado.");
+                return ResultadoResolucaoContexto.Erro($"CodigoFilial [{itensFaturados[0].CodigoFilial}] não cadastrado.");
 
             var parametroCarregamentoCompleto = _ObterParametro(
                 _ParametrosInputEmpresa(Enterprise.Utils.Parametros.NucleoComercial.Empresa.ADOTAR_MONTAGEM_CARGA_COMPLETA, dadosFilial.OidEmpresa),
@@ -1026,7 +1026,7 @@ namespace Enterprise.UseCases.Mensageria
                     // With full-load assembly turned on, every item of the load must belong to the
                     // order's issuing branch. A mixed load is rejected as a transfer. A blank
                     // issuing branch skips the check.
-                    var cargaPertenceFilialEmissao = itensFaturologicos.All(i =>
+                    var cargaPertenceFilialEmissao = itensFaturados.All(i =>
                         string.Equals((i.CodigoFilial ?? string.Empty).Trim(), filialEmissao.Trim(), StringComparison.OrdinalIgnoreCase));
 
                     if (!cargaPertenceFilialEmissao)
@@ -1040,7 +1040,7 @@ namespace Enterprise.UseCases.Mensageria
 
             if (_ParametroAtivado(parametroBloquearRoteirizador))
             {
-                var roteirizadorAtivo = itensFaturologicos.Any(i => i.Roteirizador == 1);
+                var roteirizadorAtivo = itensFaturados.Any(i => i.Roteirizador == 1);
                 if (roteirizadorAtivo)
                     return ResultadoResolucaoContexto.Erro($"A Carga [{numeroCarga}] gerada para o pedido [{numeroPedido}] não gera mensageria, pois possui integração com Roteirizador de Entrega.");
             }
