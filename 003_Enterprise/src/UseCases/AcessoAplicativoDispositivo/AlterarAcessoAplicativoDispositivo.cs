@@ -71,7 +71,7 @@ public class AlterarAcessoAplicativoDispositivo
                 p => SituacaoAcessoDispositivo.Normalizar(p.Situacao) != null,
                 "Situação inválida. Valores válidos:  AUTORIZADO, NAO_AUTORIZADO, AUTORIZACAO_PENDENTE.")
             .Adicionar(
-                p => p.Descricao == null || p.Descricao.Length <= 200,
+                p => p.Descricao == null || p.Descricao.Length <= ConstantesAcessoAplicativoDispositivo.TAMANHO_MAXIMO_DESCRICAO,
                 ConstantesAcessoAplicativoDispositivo.Mensagens.DESCRICAO_MAIOR_QUE_PERMITIDO)
             .Adicionar(
                 _ => SituacaoHashValor.Obter(registro) == "VALIDO",

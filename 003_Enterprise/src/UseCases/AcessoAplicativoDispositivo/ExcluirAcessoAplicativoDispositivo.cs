@@ -22,8 +22,7 @@ namespace Enterprise.UseCases.AcessoAplicativoDispositivo
                     dbContext.AcessoAplicativoDispositivo.FirstOrDefault(x => x.ID == id) :
                     null;
 
-                var query = new PipelineValidacoes<int?>(id);
-                var validacoesOk = query
+                var validacoesOk = new PipelineValidacoes<int?>(id)
                     .Adicionar(p => p > 0, "ID não informado.")
                     .Adicionar(_ => registro != null, "Dispositivo não cadastrado.")
                     .Executar();

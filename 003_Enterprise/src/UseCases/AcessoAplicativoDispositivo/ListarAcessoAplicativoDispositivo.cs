@@ -72,7 +72,7 @@ namespace Enterprise.UseCases.AcessoAplicativoDispositivo
                 IQueryable<Enterprise.Models.AcessoAplicativoDispositivo> consulta =
                     dbContext.AcessoAplicativoDispositivo.AsNoTracking();
 
-                consulta = _AplicarFiltroFechado(consulta, entrada.Filtro);
+                consulta = _AplicarFiltroLivre(consulta, entrada.Filtro);
                 consulta = _AplicarFiltrosDaCentral(consulta, entrada);
 
                 IReadOnlyList<string> situacoesAutorizacao = InterpretarSituacoes(entrada.Situacoes);
@@ -133,7 +133,7 @@ namespace Enterprise.UseCases.AcessoAplicativoDispositivo
         // Filtro livre (Filtro): procura o termo, sem diferenciar maiúsculas,
         // nos campos de texto do registro.
         // ============================================================
-        public IQueryable<Enterprise.Models.AcessoAplicativoDispositivo> _AplicarFiltroFechado(
+        public IQueryable<Enterprise.Models.AcessoAplicativoDispositivo> _AplicarFiltroLivre(
             IQueryable<Enterprise.Models.AcessoAplicativoDispositivo> consulta,
             string filtro)
         {

@@ -86,8 +86,6 @@ public class ListarAnexos : IListarAnexos
     //Continua nesse outro método para desafogar.
     private static Output _ContinuarAposValidacoes(Input input, EnterpriseDBContext dbContext)
     {
-        Output result;
-
         var output = new Output();
 
         // Only attachments with a matching Itens row are listed, since the join is inner. With
@@ -104,8 +102,7 @@ public class ListarAnexos : IListarAnexos
                             DataAnexo = a.Data,
                             TWNUMORDNFS = a.TwNumOrdNfs,
                         }).ToList();
-        result = output;
-        return result;
+        return output;
     }
 
 }

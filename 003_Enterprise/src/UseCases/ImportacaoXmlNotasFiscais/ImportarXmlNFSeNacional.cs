@@ -881,25 +881,25 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             }
 
             //Primeiro verifica se fornecedor pelo CNPJ existe, após a primeira digitação de nota.
-            List<int> oidForn = ExecutarSQL.ObterColunaList<int>(
+            List<int> fornecedoresLocalizados = ExecutarSQL.ObterColunaList<int>(
                 "OID",
                 "FORNECEDOR_R",
                 "IDENTIFICADOR", NotaXml.Emitente.Cnpj.FormatarCNPJ(true), _dbContext);
 
-            if (oidForn.Count == 1)
+            if (fornecedoresLocalizados.Count == 1)
             {
                 if (pendenciaFornecedor != null)
                 {
                     IdPendenciasRemover.Add(pendenciaFornecedor.Id);
                 }
-                return oidForn[0];
+                return fornecedoresLocalizados[0];
             }
                 
 
             //Todos fornecedores têm RazaoSocial
-            string doc = !string.IsNullOrWhiteSpace(NotaXml.Emitente.Cnpj) ? NotaXml.Emitente.Cnpj : NotaXml.Emitente.Cpf;
+            string cnpjOuCpf = !string.IsNullOrWhiteSpace(NotaXml.Emitente.Cnpj) ? NotaXml.Emitente.Cnpj : NotaXml.Emitente.Cpf;
 
-            pendenciaFornecedor = ImportacaoXmlHelper.MontarPendenciaFornecedor(pendenciaFornecedor, doc, NotaXml.Emitente.NomeFantasia,
+            pendenciaFornecedor = ImportacaoXmlHelper.MontarPendenciaFornecedor(pendenciaFornecedor, cnpjOuCpf, NotaXml.Emitente.NomeFantasia,
                 NotaXml.Emitente.RazaoSocial, "", NotaXml.Emitente.InscricaoMunicipal);
 
             Pendencias.Add(pendenciaFornecedor);

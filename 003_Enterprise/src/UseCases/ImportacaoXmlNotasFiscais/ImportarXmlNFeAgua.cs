@@ -435,7 +435,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     ValorNaMoeda1 = NotaFiscal.DocDeOrigem.ValorNaMoeda1,
                     Vencimento = NotaXml.Faturamento.DataVencimento?.ToDateTime(TimeOnly.MinValue),
                     CodigoBarra = NotaXml.Faturamento.CodigoBarras,
-                    SituacaoOid = 2347,
+                    SituacaoOid = Oid.Situacao.ABERTO,
                     SituacaoPrevisao = SituacaoPrevisao.Confirmado,
                 };
             }

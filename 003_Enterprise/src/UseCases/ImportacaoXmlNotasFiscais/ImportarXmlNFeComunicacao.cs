@@ -451,8 +451,8 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
             NotaFiscal.Tributos = new DadosNotaTributos
             {
                 PercentualRedutor = NotaXml.CompraGovernamental?.PercentualRedutor,
-                TipoEnteGovernamental = (byte?)NotaXml.CompraGovernamental?.TipoEnteGovernamental?.ToByte(),
-                TipoOperacaoGovernamental = (byte?)NotaXml.CompraGovernamental?.TipoOperacaoGovernamental?.ToByte(),
+                TipoEnteGovernamental = NotaXml.CompraGovernamental?.TipoEnteGovernamental?.ToByte(),
+                TipoOperacaoGovernamental = NotaXml.CompraGovernamental?.TipoOperacaoGovernamental?.ToByte(),
                 CodigoMunicipioFatoGeradorIBS = NotaXml.CodigoMunicipioFatoGerador?.ToInt32(),
                 TotalBaseCalculoIBSCBS = NotaXml.Totais.IbsCbs?.BaseCalculo,
                 TotalCBS = NotaXml.Totais.IbsCbs?.ValorCbs,
@@ -516,7 +516,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     ValorNaMoeda1 = NotaFiscal.DocDeOrigem.ValorNaMoeda1,
                     Vencimento = NotaXml.Faturamento.DataVencimento?.ToDateTime(new TimeOnly(0, 0, 0)),
                     CodigoBarra = NotaXml.Faturamento.CodigoBarras,
-                    SituacaoOid = 2347,
+                    SituacaoOid = Oid.Situacao.ABERTO,
                     SituacaoPrevisao = SituacaoPrevisao.Confirmado,
                 };
             }

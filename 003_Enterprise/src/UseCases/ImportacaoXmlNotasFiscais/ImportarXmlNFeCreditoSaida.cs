@@ -898,14 +898,14 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 }
             }
 
-            var produtoXml = new ObterProdutoXmlNFeInput()
+            var input = new ObterProdutoXmlNFeInput()
             {
                 CodigoProdutoXml = itemXml.CodigoProduto,
                 CodigoEanXml = itemXml.CodigoBarras,
                 CnpjEmitente = cnpj
             };
 
-            var retorno = new ObterProdutoXmlNFe().Executar(produtoXml, _dbContext).RBang();
+            var retorno = new ObterProdutoXmlNFe().Executar(input, _dbContext).RBang();
 
             if (retorno.ProdutoEscolhido != null)
             {
@@ -950,7 +950,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 pendencia = null; //processar regras para encontrar uma solução
             }
 
-            var retorno = new ObterUnidadeProdutoXmlNFeInput()
+            var input = new ObterUnidadeProdutoXmlNFeInput()
             {
                 UnidadeXml = itemXml.UnidadeComercial,
                 Unidade1 = produto?.Unidade1,
@@ -958,7 +958,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 Unidade3 = produto?.Unidade3
             };
 
-            var unidade = new ObterUnidadeProdutoXmlNFe().Executar(retorno, _dbContext).RBang();
+            var unidade = new ObterUnidadeProdutoXmlNFe().Executar(input, _dbContext).RBang();
             // The unit counts as found only for an oid above 7. A matching symbol from the unit
             // lookup is what gets written to the item.
             if (unidade.Oid > 7)

@@ -282,9 +282,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
 
     void MontarCapaNF(string codigoFilial, int oidFornecedor, string hierarquiaNumeroTpO, List<UseCases.TPO.ValorIntegracaoTpOOutput> integracoesTpO)
     {
-      var notaFiscal = NotaFiscal;
-
-      notaFiscal.CapaNF = new NotaFiscalEntrada
+      NotaFiscal.CapaNF = new NotaFiscalEntrada
       {
         NumeroNota = NotaXml.Numero?.PadLeft(6, '0'),
         Serie = NotaXml.Serie,
@@ -326,9 +324,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
 
     void MontarComplementoNota()
     {
-      var notaFiscal = NotaFiscal;
-
-      notaFiscal.ComplementoNF = new ComplementoNotaFiscalEntrada
+      NotaFiscal.ComplementoNF = new ComplementoNotaFiscalEntrada
       {
         ChaveDeAcessoNFe = NotaXml.ChaveAcesso,
         FlagCriacao = FlagCriacaoNotaFiscal.CriadoPelaEnterpriseViaImportacaoXml,
@@ -340,9 +336,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
 
     void MontarComplementoFaturamento()
     {
-      var notaFiscal = NotaFiscal;
-
-      notaFiscal.ComplementoFaturamento = new ComplementoNotaFiscalFaturamento
+      NotaFiscal.ComplementoFaturamento = new ComplementoNotaFiscalFaturamento
       {
         RazaoSocial = !string.IsNullOrWhiteSpace(NotaXml.Emitente.RazaoSocial) ? NotaXml.Emitente.RazaoSocial.Trim() : NotaXml.Emitente.NomeFantasia?.Trim(),
         Cgc = NotaXml.Emitente.Cnpj?.FormatarCpfOuCnpj(),
@@ -381,9 +375,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
 
     void MontarDadosNotaTributos()
     {
-      var notaFiscal = NotaFiscal;
-
-      notaFiscal.Tributos = new DadosNotaTributos
+      NotaFiscal.Tributos = new DadosNotaTributos
       {
         TipoEnteGovernamental = NotaXml.CompraGovernamental?.TipoEnteGovernamental?.ToByte(),
         TipoOperacaoGovernamental = NotaXml.CompraGovernamental?.TipoOperacaoGovernamental?.ToByte(),
@@ -408,7 +400,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
 
       // Fills whatever tax properties were left unset with their defaults after the explicit
       // totals above.
-      notaFiscal.Tributos.SetPropertiesDefaultValues();
+      NotaFiscal.Tributos.SetPropertiesDefaultValues();
     }
 
     void MontarDocDeOrigem()
@@ -438,9 +430,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
       // stays null.
       if (NotaFiscal.CapaNF.IntegracaoContaPagar.GetValueOrDefault())
       {
-        var notaFiscal = NotaFiscal;
-
-        notaFiscal.ContaAPagar = new ContaAPagar
+        NotaFiscal.ContaAPagar = new ContaAPagar
         {
           Codigo = NotaFiscal.DocDeOrigem.Codigo,
           Serie = NotaFiscal.DocDeOrigem.Serie,
@@ -453,7 +443,7 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
           ValorNaMoeda1 = NotaFiscal.DocDeOrigem.ValorNaMoeda1,
           Vencimento = NotaXml.Faturamento.DataVencimento?.ToDateTime(TimeOnly.MinValue),
           CodigoBarra = NotaXml.Faturamento.CodigoBarras,
-          SituacaoOid = 2347,
+          SituacaoOid = Oid.Situacao.ABERTO,
           SituacaoPrevisao = SituacaoPrevisao.Confirmado
         };
       }
@@ -534,8 +524,6 @@ public partial class ImportarXmlNFeEnergiaEletrica(IAutorizacaoUsuarioServices a
       // Suppliers are matched by formatted CNPJ; exactly one match is required, and zero or
       // several matches both raise a pending issue and return 0.
       var fornecedoresEncontrados = ExecutarSQL.ObterColunaList<int>("OID", "FORNECEDOR_R", "IDENTIFICADOR", NotaXml.Emitente.Cnpj.FormatarCNPJ(true), _dbContext);
-
-      var oidFornecedor = fornecedoresEncontrados.Count == 1 ? fornecedoresEncontrados[0] : 0;
 
       if (fornecedoresEncontrados.Count == 1)
       {

@@ -268,9 +268,9 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                                 .Adicionar("ORDER BY R.REFERENCIA").AdicionarParametro("@CODPRO", codPro);
                             // One extra query per candidate when an EAN is given; EAN stays unset
                             // otherwise, and the EAN filter in the chooser only runs in that case.
-                            var l = st.BuscarDadosDinamicos(_dbContext, false, false);
+                            var referencias = st.BuscarDadosDinamicos(_dbContext, false, false);
 
-                            p.EAN = l.Select(x => (string)(x.REFERENCIA)?.TrimEnd()).ToArray();
+                            p.EAN = referencias.Select(x => (string)(x.REFERENCIA)?.TrimEnd()).ToArray();
                         }
 
                         listaProdutos.Add(p);

@@ -76,17 +76,17 @@ public class ConfigurarWhatsapp
             };
         }
 
-        var unitOfWorkSessoesMuWhatsapp = new ListarSessoes().@_(ConstantesMuWhatsapp.SecreteKey);
-        if (unitOfWorkSessoesMuWhatsapp.Status != StatusOperacao.SUCESSO)
+        var resultadoListarSessoes = new ListarSessoes().@_(ConstantesMuWhatsapp.SecreteKey);
+        if (resultadoListarSessoes.Status != StatusOperacao.SUCESSO)
         {
             return new ResultadoValidacao<object>
             {
                 DadosValidos = false,
-                Mensagem = unitOfWorkSessoesMuWhatsapp.Erro.Mensagem
+                Mensagem = resultadoListarSessoes.Erro.Mensagem
             };
         }
 
-        var sessoesAtivas = unitOfWorkSessoesMuWhatsapp.Resultado;
+        var sessoesAtivas = resultadoListarSessoes.Resultado;
         var tokenSessao = TokenStorageWhatsapp.LoadToken(sessao);
         return new PipelineValidacoes<object>()
             .Adicionar(_ => oidUsuario > 0, _ => "Não foi possível obter o OidUsuario através do Token.")

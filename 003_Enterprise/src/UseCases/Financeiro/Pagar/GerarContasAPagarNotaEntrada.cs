@@ -143,11 +143,11 @@ public partial class GerarContasAPagarNotaEntrada
                     return $"Descontos[{i + 1}].Valor é inválido [{input.Descontos[i].Valor}].";
                 }
 
-                var oidSuperEncargo =
+                var oidSuperDesconto =
                     ExecutarSQL.ObterColuna<int>("RSUPER", "CATEGORIA",
                         "OID", input.Descontos[i].TipoDescontoOid, dbContext);
 
-                if (oidSuperEncargo != Oid.Categoria.DESCONTO)
+                if (oidSuperDesconto != Oid.Categoria.DESCONTO)
                 {
                     return $"Descontos[{i + 1}].TipoDescontoOid é inválido [{input.Descontos[i].TipoDescontoOid}].";
                 }

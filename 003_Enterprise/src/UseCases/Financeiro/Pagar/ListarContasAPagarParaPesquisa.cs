@@ -56,16 +56,14 @@ public class ListarContasAPagarParaPesquisa
 
 		var sql = new SqlTextBuilder();
 		_MontarSelect(input, sql, true);
-		var json = sql.BuscarDadosPaginados<ListarContasAPagarParaPesquisaOutput>(pagina, limite, dbContext, false);
-		return json;
+		return sql.BuscarDadosPaginados<ListarContasAPagarParaPesquisaOutput>(pagina, limite, dbContext, false);
 	}
 
 	public List<ListarContasAPagarParaPesquisaOutput> _BuscarNoBanco(ListarContasAPagarParaPesquisaInput input, EnterpriseDBContext dbContext)
 	{
 		var sql = new SqlTextBuilder();
 		_MontarSelect(input, sql, false);
-		var json = sql.BuscarDados<ListarContasAPagarParaPesquisaOutput>(dbContext, false);
-		return json;
+		return sql.BuscarDados<ListarContasAPagarParaPesquisaOutput>(dbContext, false);
 	}
 
 	/// <summary>
