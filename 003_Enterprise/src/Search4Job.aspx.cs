@@ -5,7 +5,7 @@ using System.Web.UI.WebControls;
 
 namespace Enterprise
 {
-	public class WebForm1 : System.Web.UI.Page
+	public class Search4Job : System.Web.UI.Page
 	{
 		/// <summary>
 		/// Page_Load has no work to do, so this page serves only its markup.

@@ -383,8 +383,8 @@ namespace Enterprise.Datasets.Compras
             if (Fornecedores!.FiltroPreenchido())
             {
                 // Supplier codes are integers, so they are joined without quotes or escaping.
-                var fornecedoresConcanetados = string.Join(",", Fornecedores!.Valor);
-                clausula += $@" AND PRO.CODFOR IN({fornecedoresConcanetados})";
+                var fornecedoresConcatenados = string.Join(",", Fornecedores!.Valor);
+                clausula += $@" AND PRO.CODFOR IN({fornecedoresConcatenados})";
             }
 
             if (Compradores!.FiltroPreenchido())

@@ -177,10 +177,10 @@ public class PedidosComprasDataSet : Dataset<PedidosComprasDataSet>
 
         foreach (var linha in resultado)
         {
-            var consulta2 = $"SELECT NUMPARC, DTPREV, VALPREV FROM PREVFORCAD WHERE NUMPED = {linha["NUMPED"]} order by NUMPARC ";
-            var resultado2 = ExecutarSQL.Dict(consulta2, dbContext);
+            var consultaParcelas = $"SELECT NUMPARC, DTPREV, VALPREV FROM PREVFORCAD WHERE NUMPED = {linha["NUMPED"]} order by NUMPARC ";
+            var parcelas = ExecutarSQL.Dict(consultaParcelas, dbContext);
 
-            foreach (var parcela in resultado2)
+            foreach (var parcela in parcelas)
             {
                 switch (parcela["NUMPARC"])
                 {

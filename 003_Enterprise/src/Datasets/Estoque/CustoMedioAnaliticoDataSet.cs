@@ -107,7 +107,7 @@ public class CustoMedioAnaliticoDataSet: Dataset<CustoMedioAnaliticoDataSet>
 
         var produtos = ObterProdutos(oidFilial, empresaAtividade);
         var entradas = ObterEntradas(dbContext);
-        var saidas = ObetrSaida(dbContext);
+        var saidas = ObterSaidas(dbContext);
 
         var objetoFinalRelatorioLst = new List<ObjetoFinalRelatorio>();
 
@@ -249,7 +249,7 @@ public class CustoMedioAnaliticoDataSet: Dataset<CustoMedioAnaliticoDataSet>
         return ResultadoOperacao<CustoMedioAnaliticoDataSet>.Sucesso(this);
     }
     
-    private List<Dictionary<string, string>> ObetrSaida(EnterpriseDBContext dbContext)
+    private List<Dictionary<string, string>> ObterSaidas(EnterpriseDBContext dbContext)
     {
         // Only updated, non-cancelled notes whose items affect both stock and cost are read, with
         // emission date inside the period. Every branch and product is returned; narrowing to the
@@ -352,8 +352,8 @@ public class CustoMedioAnaliticoDataSet: Dataset<CustoMedioAnaliticoDataSet>
                          AND  {DataInicial.ToSqlWhere("NF.DTCHEG")}
                          AND  {DataFinal.ToSqlWhere("NF.DTCHEG")}
                          ORDER BY FILIAL, ITNF.CODPRO, NF.DTCHEG, NF.NUMNOTA, NF.SERIE,  NF.NUMORD,  ITNF.ITEM ";
-        var saida = ExecutarSQL.Dict(sql, dbContext);
-        return saida;
+        var entradas = ExecutarSQL.Dict(sql, dbContext);
+        return entradas;
     }
 
     private List<Dictionary<string, string>> ObterProdutos(int oidFilial, int empresaAtividade)
@@ -401,9 +401,9 @@ public class CustoMedioAnaliticoDataSet: Dataset<CustoMedioAnaliticoDataSet>
 
         sql += " ORDER BY P.CODPRO";
 
-        var saida = ExecutarSQL.Dict(sql, dbContext);
+        var produtos = ExecutarSQL.Dict(sql, dbContext);
 
-        return saida;
+        return produtos;
     }
 
     private Dictionary<string, string> ObterFilial()

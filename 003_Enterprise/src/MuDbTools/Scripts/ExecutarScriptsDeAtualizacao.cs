@@ -75,75 +75,62 @@ public class ExecutarScriptsDeAtualizacao
 		{
 			comandoResultado = Regex.Replace(comandoResultado, "C:\\\\TrabalhoWeb\\\\enterprise\\\\", "/Enterprise/", RegexOptions.IgnoreCase).Replace('\\', '/');
 		}
-		string[] array = comandoResultado.Split(new char[2] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+		string[] caminhosScripts = comandoResultado.Split(new char[2] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 		HashSet<string> listaScriptJaExecutados = ObterListaScriptJaExecutados(nomeBanco);
-		foreach (string text in array)
+		foreach (string linha in caminhosScripts)
 		{
-			string sQLQuery = text.Trim();
-			if (sQLQuery.Length <= 0)
+			string caminhoScript = linha.Trim();
+			if (caminhoScript.Length <= 0)
 			{
 				continue;
 			}
-			if (File.Exists(sQLQuery))
+			if (File.Exists(caminhoScript))
 			{
-				string nomeArquivo = Path.GetFileName(sQLQuery).ToLowerInvariant();
+				string nomeArquivo = Path.GetFileName(caminhoScript).ToLowerInvariant();
 				if (listaScriptJaExecutados.Contains(nomeArquivo))
 				{
-					log.Info("Script " + sQLQuery + " já foi executado anteriormente. Pulando.");
+					log.Info("Script " + caminhoScript + " já foi executado anteriormente. Pulando.");
 					continue;
 				}
-				log.Info("Executando script " + sQLQuery);
+				log.Info("Executando script " + caminhoScript);
 				try
 				{
-					ExecutarSQL.ParaBancoCTI(nomeBanco, File.ReadAllText(sQLQuery));
+					ExecutarSQL.ParaBancoCTI(nomeBanco, File.ReadAllText(caminhoScript));
 				}
 				catch (Exception ex)
 				{
-					string sEmErro_str = "Erro ao executar script " + sQLQuery + ": " + ObterStackTraceCompleta.Obter(ex);
-					log.Error(sEmErro_str);
+					log.Error("Erro ao executar script " + caminhoScript + ": " + ObterStackTraceCompleta.Obter(ex));
 					string stringConexao = ConfigEnv.LerVariaveisDoConfigEnv(new string[4] { "DB_HOST", "DB_USER", "DB_PASSWORD", "DB_INSTANCE" }).Pipe((Dictionary<string, string> variaveisConfigEnv) => ObterStringConexao.Obter(variaveisConfigEnv["DB_HOST"], variaveisConfigEnv["DB_USER"], "****", "1433", nomeBanco, variaveisConfigEnv["DB_INSTANCE"]));
 					string separadorDestaque = "\n===================================================================================================================================\n";
-					string mensagemErro = $"\n{separadorDestaque}Erro ao executar script SQL de atualizacao '{sQLQuery}' no banco.\nVerifique as configuracoes do banco de dados.\nString de conexao: {stringConexao}{separadorDestaque}";
+					string mensagemErro = $"\n{separadorDestaque}Erro ao executar script SQL de atualizacao '{caminhoScript}' no banco.\nVerifique as configuracoes do banco de dados.\nString de conexao: {stringConexao}{separadorDestaque}";
 					throw new Exception(mensagemErro, ex);
 				}
 			}
 			else
 			{
-				throw new Exception("Script " + text.Trim() + " não foi encontrado.");
+				throw new Exception("Script " + linha.Trim() + " não foi encontrado.");
 			}
 		}
 	}
 
 	private static HashSet<string> ObterListaScriptJaExecutados(string nomeBanco)
 	{
-		HashSet<string> hashSet = new HashSet<string>();
+		HashSet<string> scriptsExecutados = new HashSet<string>();
 		List<Dictionary<string, object>> totalTabela = LerJson(nomeBanco, "SELECT COUNT(1) AS Total FROM sys.tables WHERE name = 'ControleScriptsMudbTools'");
 		if (totalTabela.Count == 0 || Convert.ToInt32(totalTabela[0]["Total"]) == 0)
 		{
-			return hashSet;
+			return scriptsExecutados;
 		}
-		List<Dictionary<string, object>> list = LerJson(nomeBanco, "SELECT NomeScript FROM ControleScriptsMudbTools");
-		foreach (Dictionary<string, object> item in list)
+		List<Dictionary<string, object>> linhas = LerJson(nomeBanco, "SELECT NomeScript FROM ControleScriptsMudbTools");
+		foreach (Dictionary<string, object> item in linhas)
 		{
-			string value;
-			object obj;
-			if (item.TryGetValue("NomeScript", out obj))
+			string nomeScript = item.TryGetValue("NomeScript", out object valor) ? valor?.ToString() : null;
+			if (!string.IsNullOrWhiteSpace(nomeScript))
 			{
-				object key = obj;
-				value = ((key != null) ? key.ToString() : null);
-			}
-			else
-			{
-				value = null;
-			}
-
-			string value2 = value;
-			if (!string.IsNullOrWhiteSpace(value2))
-			{
-				hashSet.Add(Path.GetFileName(value2.Trim()).ToLowerInvariant());
+				scriptsExecutados.Add(Path.GetFileName(nomeScript.Trim()).ToLowerInvariant());
 			}
 		}
-		return hashSet;
+		return scriptsExecutados;
 	}
 
 	private static List<Dictionary<string, object>> LerJson(string nomeBanco, string SQLQuery)
@@ -163,7 +150,6 @@ public class ExecutarScriptsDeAtualizacao
                     AND O.TYPE IN ('P', 'TR') 
                     AND M.USES_QUOTED_IDENTIFIER = 0");
 		sqlDataReader.Read();
-		int @int = sqlDataReader.GetInt32(0);
-		return @int > 0;
+		return sqlDataReader.GetInt32(0) > 0;
 	}
 }

@@ -82,9 +82,7 @@ namespace Enterprise.Web.Controllers
                     return AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!);
                 }
 
-                // The cast assumes a successful listing always returns a paged result of Output
-                // items.
-                return Ok((PagedResult<Enterprise.UseCases.AcessoAplicativoDispositivo.ListarAcessoAplicativoDispositivo.Output>)resultado.Resultado!);
+                return Ok(resultado.Resultado!);
             });
 
             task.Start();

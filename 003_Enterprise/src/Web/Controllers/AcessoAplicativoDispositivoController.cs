@@ -57,7 +57,7 @@ namespace Enterprise.Web.Controllers
 
             return Task.FromResult(resultado.Status != StatusOperacao.SUCESSO
                 ? AcessoAplicativoDispositivoRespostaErro.Mapear(resultado.Erro!)
-                : (IActionResult)Ok(resultado.Resultado));
+                : Ok(resultado.Resultado));
         }
 
         // ========================================================================================

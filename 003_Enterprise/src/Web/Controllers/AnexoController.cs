@@ -18,7 +18,7 @@ namespace Enterprise.Web.Controllers
         // ========================================================================================
         // Atributos
         // ========================================================================================
-        internal const long TamanhoMaximoRequisicaoBytes = 10 * 1024 * 1024 + 64 * 1024;
+        internal const long TamanhoMaximoRequisicaoBytes = AnexarPdfCelular.TamanhoMaximoBytes + 64 * 1024;
         private readonly ITransactionContext transactionContext;
         private readonly EnterpriseDBContext dbContext;
         private readonly AnexarPdfCelular anexarPdfCelular;
@@ -46,7 +46,7 @@ namespace Enterprise.Web.Controllers
             [FromServices] UsuarioLogado? usuario)
         {
             if (HttpContext?.Request.ContentLength > TamanhoMaximoRequisicaoBytes
-                || dados?.Arquivo?.Length > 10 * 1024 * 1024)
+                || dados?.Arquivo?.Length > AnexarPdfCelular.TamanhoMaximoBytes)
             {
                 return StatusCode(StatusCodes.Status413PayloadTooLarge, _Erro(
                     "Arquivo do anexo excede o tamanho máximo de 10 MB."));

@@ -87,7 +87,7 @@ public class EtlAssinaturaMiddleware
     /// </summary>
     private static int _ObterJanelaTimestampEmSegundos()
     {
-        return 300;
+        return EtlAssinaturaConfiguracao.ETL_JANELA_TIMESTAMP_SEGUNDOS;
     }
 
     private static string? _ObterValorHeader(HttpContext context, string nomeHeader)

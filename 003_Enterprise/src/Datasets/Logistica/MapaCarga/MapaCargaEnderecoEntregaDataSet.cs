@@ -213,10 +213,10 @@ namespace Enterprise.Datasets.Logistica.MapaCarga
                 }
 
                 // Transferência por pedido (sempre incluída quando SelecionarTransferencias == "S")
-                string querySelecionarTransferenciaOrcamE2L = SelecionarTransferenciasPorPedido(isLote, codigoProduto);
+                string querySelecionarTransferenciasPorPedido = SelecionarTransferenciasPorPedido(isLote, codigoProduto);
                 // This branch is added whenever transfers are selected. It joins items through
                 // NF.NUMPED and takes the destination branch as the customer.
-                queries.Add(querySelecionarTransferenciaOrcamE2L);
+                queries.Add(querySelecionarTransferenciasPorPedido);
             }
 
             // Junta as queries com UNION ALL (apenas se houver mais de uma query)
@@ -1149,9 +1149,9 @@ namespace Enterprise.Datasets.Logistica.MapaCarga
 
             var obterParamEntrada = new ObterParametroInput() { NomeInterno = nome, OidItem = oidItem };
 
-            var obterTmpCaixa = new ObterParametros().Executar(obterParamEntrada, dbContext, true);
+            var parametroControleLoteTonalidade = new ObterParametros().Executar(obterParamEntrada, dbContext, true);
 
-            return obterTmpCaixa?.Resultado?.Valor == "S";
+            return parametroControleLoteTonalidade?.Resultado?.Valor == "S";
         }
 
         private bool _ParamEmitirUmaNfPorPedidoTransferencia()
