@@ -43,7 +43,7 @@ public partial class App : Application
 		Parser.Default.ParseArguments<ArgumentosLinhaDeComando>(e.Args).WithParsed(delegate(ArgumentosLinhaDeComando o)
 		{
 			// An empty or missing title falls back to "Enterprise".
-			string text = (string.IsNullOrEmpty(o.Titulo) ? "Enterprise" : o.Titulo);
+			string titulo = (string.IsNullOrEmpty(o.Titulo) ? "Enterprise" : o.Titulo);
 			// An unknown type value is reported on the error output before Shutdown below.
 			if (new Dictionary<string, Action>
 			{
@@ -51,21 +51,21 @@ public partial class App : Application
 					"MESSAGE_BOX_OK",
 					delegate
 					{
-						MostrarMessageBoxOk(o.Mensagem, text);
+						MostrarMessageBoxOk(o.Mensagem, titulo);
 					}
 				},
 				{
 					"MESSAGE_BOX_SIM_NAO",
 					delegate
 					{
-						MostrarMessageBoxSimNao(o.Mensagem, text);
+						MostrarMessageBoxSimNao(o.Mensagem, titulo);
 					}
 				},
 				{
 					"MESSAGE_BOX_INPUT",
 					delegate
 					{
-						MostrarMessageBoxInput(o.Mensagem, text);
+						MostrarMessageBoxInput(o.Mensagem, titulo);
 					}
 				}
 			}.TryGetValue(o.TipoMessageBox, out Action acao))

@@ -77,7 +77,7 @@ public class AnexoTests
     [Fact]
     public async Task Recusa_arquivo_acima_de_10_MB_nota_que_nao_e_numero_e_arquivo_vazio()
     {
-        var grande = await Enviar("123", "123.pdf", Pdf("grande").Concat(new byte[10 * 1024 * 1024]).ToArray());
+        var grande = await Enviar("123", "123.pdf", Pdf("grande").Concat(new byte[AnexarPdfCelular.TamanhoMaximoBytes]).ToArray());
         Assert.Equal(HttpStatusCode.RequestEntityTooLarge, grande.StatusCode);
 
         var naoNumerica = await Enviar("abc", "123.pdf", Pdf("x"));

@@ -1,4 +1,5 @@
 using Enterprise.Models;
+using Enterprise.Oids;
 using Enterprise.Tests.Dados;
 using GalraRo.Core;
 using Microsoft.EntityFrameworkCore;
@@ -54,7 +55,7 @@ public partial class ReprocessarTests
             db.Database.ExecuteSql($"INSERT INTO FORNECEDOR_R (OID, NOME, IDENTIFICADOR) VALUES ({oid + 2}, 'Fornecedor', {cnpjEmitente.FormatarCNPJ()})");
         db.Database.ExecuteSql($"INSERT INTO TPO_R (OID, HIERARQUIANUMERO, HIERARQUIAMASCARA, NOME, ACEITALANCAMENTO) VALUES ({oid + 1}, {hierarquia}, {hierarquia}, 'Importação', 1)");
         db.Database.ExecuteSql($"INSERT INTO DESCENDENCIATPO (RSUB, RSUPER, NIVEL) VALUES ({oid + 1}, {oid + 1}, 0)");
-        foreach (var (integracao, valor) in new[] { (16100, "S"), (16101, "S"), (16130, "S"), (19275, "1"), (8987, "N"), (38152, "SE") })
+        foreach (var (integracao, valor) in new[] { (TpOIntegracao.INTEGRARFATURAMENTO, "S"), (TpOIntegracao.INTEGRARLIVROSFISCAIS, "S"), (TpOIntegracao.INTEGRARCONTAPAGAR, "S"), (19275, "1"), (TpOIntegracao.CONTABILIDADEGERAL, "N"), (38152, "SE") })
             db.Database.ExecuteSql($"INSERT INTO TPOINTERFERENCIA (RTPO, RTPOINTEGRACAO, VALOR) VALUES ({oid + 1}, {integracao}, {valor})");
         return new Documento(modelo, "", xml, chave, oid + 1);
     }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Enterprise.Models;
+using Enterprise.Oids;
 using Enterprise.Tests.Dados;
 using Enterprise.Tests.Web;
 using Enterprise.UseCases.ImportacaoXmlNotasFiscais;
@@ -58,7 +59,7 @@ public partial class ReprocessarTests
             db.Database.ExecuteSqlRaw($"INSERT INTO {(debito ? "FORNECEDOR_R" : "CLIENTE_R")} (OID, NOME, IDENTIFICADOR) VALUES ({{0}}, 'Emitente', {{1}})", oid + 2, cnpjEmitente.FormatarCNPJ());
         db.Database.ExecuteSql($"INSERT INTO TPO_R (OID, HIERARQUIANUMERO, HIERARQUIAMASCARA, NOME, ACEITALANCAMENTO) VALUES ({oid + 1}, {hierarquia}, {hierarquia}, 'Importação de nota', 1)");
         db.Database.ExecuteSql($"INSERT INTO DESCENDENCIATPO (RSUB, RSUPER, NIVEL) VALUES ({oid + 1}, {oid + 1}, 0)");
-        foreach (var (integracao, valor) in new[] { (16100, "S"), (37579, debito ? "6" : "5"), (16101, "S"), (19275, "1"), (8987, "N") })
+        foreach (var (integracao, valor) in new[] { (TpOIntegracao.INTEGRARFATURAMENTO, "S"), (37579, debito ? "6" : "5"), (TpOIntegracao.INTEGRARLIVROSFISCAIS, "S"), (19275, "1"), (TpOIntegracao.CONTABILIDADEGERAL, "N") })
             db.Database.ExecuteSql($"INSERT INTO TPOINTERFERENCIA (RTPO, RTPOINTEGRACAO, VALOR) VALUES ({oid + 1}, {integracao}, {valor})");
         db.Database.ExecuteSql($"INSERT INTO UNIDADE_R (OID, SIMBOLO, NOME) VALUES ({oid}, {unidade}, 'Unidade')");
         db.Database.ExecuteSql($"INSERT INTO LISTAGEMPRODUTOCAD_V (CODPRO, DV, DESCR, CODINTERNO, UNID1, ORIGEM, CF) VALUES ({ean1[..5]}, '1', 'Juros', {ean1}, {unidade}, '0', '1'), ({ean2[..5]}, '2', 'Multa', {ean2}, {unidade}, '0', '1')");

@@ -233,10 +233,10 @@ public sealed class NFSeXmlExtractor
         XElement? valoresFed = valoresEl?.Element(Ns + "fed");
         // Descendants with FirstOrDefault takes the first gIBS found anywhere under IBSCBS,
         // whatever its nesting; when several exist, only the first in document order is read.
-        XElement? ibsNaoResidente = ibscbs.Descendants(Ns + "gIBS").FirstOrDefault();
-        XElement? gIbsCredPres = ibsNaoResidente?.Element(Ns + "gIBSCredPres");
-        XElement? gIbsUfTot = ibsNaoResidente?.Element(Ns + "gIBSUFTot");
-        XElement? gIbsMunTot = ibsNaoResidente?.Element(Ns + "gIBSMunTot");
+        XElement? gIbs = ibscbs.Descendants(Ns + "gIBS").FirstOrDefault();
+        XElement? gIbsCredPres = gIbs?.Element(Ns + "gIBSCredPres");
+        XElement? gIbsUfTot = gIbs?.Element(Ns + "gIBSUFTot");
+        XElement? gIbsMunTot = gIbs?.Element(Ns + "gIBSMunTot");
         // Same rule as gIBS: the first gCBS at any depth is used, and its absence leaves every CBS
         // total null rather than failing.
         XElement? gCbs = ibscbs.Descendants(Ns + "gCBS").FirstOrDefault();
@@ -266,7 +266,7 @@ public sealed class NFSeXmlExtractor
             TotalIbs = new TotalIbsNFSe
             {
                 ValorTotalNotaComTributosPorFora = GetDecimalDescendant(ibscbs, "vTotNF"),
-                ValorTotal = GetDecimal(ibsNaoResidente, "vIBSTot"),
+                ValorTotal = GetDecimal(gIbs, "vIBSTot"),
                 AliquotaCreditoPresumido = GetDecimal(gIbsCredPres, "pCredPresIBS"),
                 ValorCreditoPresumido = GetDecimal(gIbsCredPres, "vCredPresIBS"),
                 ValorDiferidoUf = GetDecimal(gIbsUfTot, "vDifUF"),
@@ -630,7 +630,7 @@ public sealed class NFSeXmlExtractor
     private static DocumentoDeducaoNFSe ExtrairDocumentoDeducao(XElement doc)
     {
         XElement? nfsMun = doc.Element(Ns + "NFSeMun");
-        XElement? nfsFederal = doc.Element(Ns + "NFNFS");
+        XElement? nfNfs = doc.Element(Ns + "NFNFS");
 
         return new DocumentoDeducaoNFSe
         {
@@ -639,9 +639,9 @@ public sealed class NFSeXmlExtractor
             CodigoMunicipioNFSeMunicipal = GetString(nfsMun, "cMunNFSeMun"),
             NumeroNFSeMunicipal = GetString(nfsMun, "nNFSeMun"),
             CodigoVerificacaoNFSeMunicipal = GetString(nfsMun, "cVerifNFSeMun"),
-            NumeroNFouNFS = GetString(nfsFederal, "nNFS"),
-            ModeloNFouNFS = GetString(nfsFederal, "modNFS"),
-            SerieNFouNFS = GetString(nfsFederal, "serieNFS"),
+            NumeroNFouNFS = GetString(nfNfs, "nNFS"),
+            ModeloNFouNFS = GetString(nfNfs, "modNFS"),
+            SerieNFouNFS = GetString(nfNfs, "serieNFS"),
             NumeroDocumentoFiscal = GetString(doc, "nDocFisc"),
             NumeroDocumento = GetString(doc, "nDoc"),
             TipoDeducaoReducao = GetString(doc, "tpDedRed"),

@@ -1,10 +1,9 @@
 namespace Enterprise.Oids;
 
 /// <summary>
-/// OIDs of the TpO integrations (TPOINTEGRACAO) that ImportarXmlNFeEnergiaEletrica names; the other
-/// XML importers ask for the same integrations by number. DEDUZICUSTO is asked for where the other
-/// importers ask for 37579 (the note's finNFe for the NF-e ones); ImportarXmlNFeEnergiaEletrica does
-/// not read its value.
+/// OIDs of the TpO integrations (TPOINTEGRACAO) that the XML importers ask for. DEDUZICUSTO is asked
+/// for where the other importers ask for 37579 (the note's finNFe for the NF-e ones);
+/// ImportarXmlNFeEnergiaEletrica does not read its value.
 /// </summary>
 public static class TpOIntegracao
 {

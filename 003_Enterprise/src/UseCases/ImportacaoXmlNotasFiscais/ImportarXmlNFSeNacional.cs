@@ -139,7 +139,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                         TpOOid = OidTpONota,
                         TpOIntegracaoOid = new[]
                         {
-                            16100,
+                            TpOIntegracao.INTEGRARFATURAMENTO,
                             37579,
                             38152
                         }
@@ -147,7 +147,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
 
                 // Integration 16100 must be "S" (case-insensitive); a missing value also rejects
                 // the TpO.
-                if (integracoesTpO.Where(x => x.TpOIntegracaoOid == 16100).Select(x => x.Valor).FirstOrDefault()?.ToUpper() != "S")
+                if (integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARFATURAMENTO).Select(x => x.Valor).FirstOrDefault()?.ToUpper() != "S")
                     return $"TPO {hierarquiaNumeroTpO} não integra com faturamento.";
 
                 // Integration 37579 must be empty; any value rejects the TpO.
@@ -260,10 +260,10 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                             TpOIntegracaoOid = new[]
                             {
                                 19275,
-                                16101,
-                                16130,
-                                8987,
-                                15890,
+                                TpOIntegracao.INTEGRARLIVROSFISCAIS,
+                                TpOIntegracao.INTEGRARCONTAPAGAR,
+                                TpOIntegracao.CONTABILIDADEGERAL,
+                                TpOIntegracao.CFODEFAULT,
                                 38152
                             }
                         }, _dbContext, true).RBang();
@@ -288,7 +288,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     MontarItem(codigoTextoPadrao);
                     MontarDocDeOrigem();
                     MontarComplementoNota();
-                    var gravarLivrosFiscais = integracoes.Where(x => x.TpOIntegracaoOid == 16101)
+                    var gravarLivrosFiscais = integracoes.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARLIVROSFISCAIS)
                         .Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S";
                     MontarLivrosFiscais(gravarLivrosFiscais);
                     MontarDadosNotaNFSe();
@@ -390,13 +390,13 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
 
                 CodigoNaturezaOperacao = integracoesTpO.Where(x => x.TpOIntegracaoOid == 19275)
                     .Select(x => x.Valor).FirstOrDefault()?.ToInt32() ?? 0,
-                CFOP = integracoesTpO.Where(x => x.TpOIntegracaoOid == 15890)
+                CFOP = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.CFODEFAULT)
                     .Select(x => x.Valor).FirstOrDefault() ?? "",
-                IntegracaoContaPagar = integracoesTpO.Where(x => x.TpOIntegracaoOid == 16130)
+                IntegracaoContaPagar = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARCONTAPAGAR)
                     .Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
-                IntegracaoLivroFiscal = integracoesTpO.Where(x => x.TpOIntegracaoOid == 16101)
+                IntegracaoLivroFiscal = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARLIVROSFISCAIS)
                     .Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
-                IntegracaoContabilidadeGeral = integracoesTpO.Where(x => x.TpOIntegracaoOid == 8987)
+                IntegracaoContabilidadeGeral = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.CONTABILIDADEGERAL)
                     .Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
                 IntegracaoEstoque = "0",
                 ValorISS = NotaXml.ValoresCalculados?.ValorIssqn ?? 0,

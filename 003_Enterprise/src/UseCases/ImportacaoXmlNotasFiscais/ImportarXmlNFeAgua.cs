@@ -141,13 +141,13 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 var integracoesTpO = new ObterValorIntegracoesTpO().Executar(new ObterValorIntegracoesTpOInput()
                 {
                     TpOOid = OidTpONota,
-                    TpOIntegracaoOid = new int[] { 16100,
+                    TpOIntegracaoOid = new int[] { TpOIntegracao.INTEGRARFATURAMENTO,
                                                    37579 }
                 }, _dbContext, true).RBang();
 
                 // Only integration 37579 is requested as well but not checked. The TpO is accepted
                 // only when integration 16100 is "S" in any case; a missing value fails too.
-                if ((integracoesTpO.Where(x => x.TpOIntegracaoOid == 16100).Select(x => x.Valor).FirstOrDefault())?.ToUpper() != "S")
+                if ((integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARFATURAMENTO).Select(x => x.Valor).FirstOrDefault())?.ToUpper() != "S")
                     return $"TpO {hierarquiaNumeroTpO} não integra com faturamento.";
             }
             return null;
@@ -223,10 +223,10 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     {
                         TpOOid = OidTpONota,
                         TpOIntegracaoOid = new int[] { 19275,
-                                                       16101,
-                                                       16130,
-                                                       8987,
-                                                       15890 }
+                                                       TpOIntegracao.INTEGRARLIVROSFISCAIS,
+                                                       TpOIntegracao.INTEGRARCONTAPAGAR,
+                                                       TpOIntegracao.CONTABILIDADEGERAL,
+                                                       TpOIntegracao.CFODEFAULT }
                     }, _dbContext, true).RBang();
 
                 // Any open issue stops the import. The XML is stored with the issues so a later
@@ -245,7 +245,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     MontarComplementoNota();
                     MontarComplementoFaturamento();
                     MontarDocDeOrigem();
-                    bool integraLivros = (integracoesTpO.Where(x => x.TpOIntegracaoOid == 16101).Select(x => x.Valor).FirstOrDefault())?.ToUpper() == "S";
+                    bool integraLivros = (integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARLIVROSFISCAIS).Select(x => x.Valor).FirstOrDefault())?.ToUpper() == "S";
                     MontarLivrosFiscais(integraLivros);
                     MontarDadosNotaTributos();
                     MontarContaAPagar();
@@ -307,9 +307,9 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 Estado = NotaXml.Destinatario.Endereco.Uf,
                 ModeloNF = "75",
                 CodigoNaturezaOperacao = (integracoesTpO.Where(x => x.TpOIntegracaoOid == 19275).Select(x => x.Valor).FirstOrDefault())?.ToInt32() ?? 0,
-                IntegracaoContabilidadeGeral = ((integracoesTpO.Where(x => x.TpOIntegracaoOid == 8987).Select(x => x.Valor).FirstOrDefault())?.ToUpper() == "S"),
-                IntegracaoContaPagar = ((integracoesTpO.Where(x => x.TpOIntegracaoOid == 16130).Select(x => x.Valor).FirstOrDefault())?.ToUpper() == "S"),
-                CFOP = (integracoesTpO.Where(x => x.TpOIntegracaoOid == 15890).Select(x => x.Valor).FirstOrDefault() ?? ""),
+                IntegracaoContabilidadeGeral = ((integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.CONTABILIDADEGERAL).Select(x => x.Valor).FirstOrDefault())?.ToUpper() == "S"),
+                IntegracaoContaPagar = ((integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARCONTAPAGAR).Select(x => x.Valor).FirstOrDefault())?.ToUpper() == "S"),
+                CFOP = (integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.CFODEFAULT).Select(x => x.Valor).FirstOrDefault() ?? ""),
                 IntegracaoEstoque = "0",
                 Atualizado = true,
                 CustoMedio = false,

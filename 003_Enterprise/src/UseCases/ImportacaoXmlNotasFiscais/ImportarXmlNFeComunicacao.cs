@@ -134,13 +134,13 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     var integracoesTpONota = new ObterValorIntegracoesTpO().Executar(new ObterValorIntegracoesTpOInput
                     {
                         TpOOid = OidTpONota,
-                        TpOIntegracaoOid = new[] { 16100,
+                        TpOIntegracaoOid = new[] { TpOIntegracao.INTEGRARFATURAMENTO,
                         37579 },
                     }, _dbContext).RBang();
 
                     // The integration value must be "S" (compared case-insensitively); a missing
                     // entry yields null and fails the check just like any other value.
-                    if (integracoesTpONota.Where(x => x.TpOIntegracaoOid == 16100)
+                    if (integracoesTpONota.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARFATURAMENTO)
                                             .Select(x => x.Valor)
                                             .FirstOrDefault()?.ToUpper() != "S")
                         return $"TpO {hierarquiaNumeroTpO} não integra com faturamento.";                                     
@@ -238,10 +238,10 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     {
                         TpOOid = OidTpONota,
                         TpOIntegracaoOid = new[] { 19275,
-                        16101,
-                        16130,
-                        8987,
-                        15890 },
+                        TpOIntegracao.INTEGRARLIVROSFISCAIS,
+                        TpOIntegracao.INTEGRARCONTAPAGAR,
+                        TpOIntegracao.CONTABILIDADEGERAL,
+                        TpOIntegracao.CFODEFAULT },
                     }, _dbContext).RBang();
 
                 #endregion
@@ -268,7 +268,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
 
                     MontarDocDeOrigem();
 
-                    bool integraLivros = integracoesTpO.Where(x => x.TpOIntegracaoOid == 16101)
+                    bool integraLivros = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARLIVROSFISCAIS)
                                                     .Select(x => x.Valor)
                                                     .FirstOrDefault()?.ToUpper() == "S";
 
@@ -352,9 +352,9 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 ValorContabil = NotaXml.Totais.ValorTotalNota.Value,
                 ValorOutrosIcms = NotaXml.Totais.ValorTotalNota.Value, //Como as notas de Comunicação não tem validação de ICMS (Pela duplicidade do MDFe), preenche o mesmo do Valor
                 CodigoNaturezaOperacao = integracoesTpO.Where(x => x.TpOIntegracaoOid == 19275).Select(x => x.Valor).FirstOrDefault()?.ToInt32() ?? 0,
-                IntegracaoContabilidadeGeral = integracoesTpO.Where(x => x.TpOIntegracaoOid == 8987).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
-                IntegracaoContaPagar = integracoesTpO.Where(x => x.TpOIntegracaoOid == 16130).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
-                CFOP = integracoesTpO.Where(x => x.TpOIntegracaoOid == 15890).Select(x => x.Valor).FirstOrDefault() ?? "", //Pega do TPO
+                IntegracaoContabilidadeGeral = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.CONTABILIDADEGERAL).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
+                IntegracaoContaPagar = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARCONTAPAGAR).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
+                CFOP = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.CFODEFAULT).Select(x => x.Valor).FirstOrDefault() ?? "", //Pega do TPO
                 IntegracaoEstoque = "0",
                 Atualizado = true,
                 CustoMedio = false,

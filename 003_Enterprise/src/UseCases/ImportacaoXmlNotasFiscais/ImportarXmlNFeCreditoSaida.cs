@@ -1,6 +1,7 @@
 using Enterprise.DB;
 using Enterprise.DB.TransactionContext;
 using Enterprise.Models;
+using Enterprise.Oids;
 using Enterprise.UseCases.ImportacaoXmlNotasFiscais.Contratos;
 using Enterprise.UseCases.TPO;
 using Enterprise.Utilitarios.ImportadoresXml.Exceptions;
@@ -149,12 +150,12 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 var valoresIntegracoes = new ObterValorIntegracoesTpO().Executar(new ObterValorIntegracoesTpOInput()
                 {
                     TpOOid = OidTpONota,
-                    TpOIntegracaoOid = new int[] { 16100, 37579 }
+                    TpOIntegracaoOid = new int[] { TpOIntegracao.INTEGRARFATURAMENTO, 37579 }
                 }, _dbContext, true).RBang();
 
                 // Integration 16100 must hold "S", compared case-insensitively, and integration
                 // 37579 must hold "5" once trimmed. A missing value fails either check.
-                if (valoresIntegracoes.Where(x => x.TpOIntegracaoOid == 16100)
+                if (valoresIntegracoes.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARFATURAMENTO)
                     .Select(x => x.Valor).FirstOrDefault()?.ToUpper() != "S")
                 {
                     return "TpO " + hierarquiaNumeroTpO + " não integra com faturamento.";
@@ -270,7 +271,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     integracoesTpO = new ObterValorIntegracoesTpO().Executar(new ObterValorIntegracoesTpOInput()
                     {
                         TpOOid = OidTpONota,
-                        TpOIntegracaoOid = new int[] { 19275, 16101, 8987, 15890 }
+                        TpOIntegracaoOid = new int[] { 19275, TpOIntegracao.INTEGRARLIVROSFISCAIS, TpOIntegracao.CONTABILIDADEGERAL, TpOIntegracao.CFODEFAULT }
                     }, _dbContext, true).RBang();
                 }
 
@@ -297,7 +298,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                     MontarComplementoNota();
 
                     var integraLivros = integracoesTpO
-                        .Where(x => x.TpOIntegracaoOid == 16101)
+                        .Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARLIVROSFISCAIS)
                         .Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S";
 
                     MontarLivrosFiscais(integraLivros);
@@ -380,7 +381,7 @@ namespace Enterprise.UseCases.ImportacaoXmlNotasFiscais
                 CodigoCliente = oidCliente,
                 TPO = hierarquiaNumeroTpO,
                 CodigoNaturezaOperacao = integracoesTpO.Where(x => x.TpOIntegracaoOid == 19275).Select(x => x.Valor).FirstOrDefault()?.ToInt32() ?? 0,
-                IntegracaoContabilidadeGeral = integracoesTpO.Where(x => x.TpOIntegracaoOid == 8987).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
+                IntegracaoContabilidadeGeral = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.CONTABILIDADEGERAL).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
                 IntegracaoEstoque = "0",
                 ValorContabil = NotaXml.Totais.ValorTotalNota.Value,
                 ValorIsentoIcms = NotaXml.Totais.ValorTotalNota.Value,

@@ -105,12 +105,12 @@ public partial class ImportarXmlNFeDebitoEntrada
             var integracoesTpO = new ObterValorIntegracoesTpO().Executar(new ObterValorIntegracoesTpOInput
             {
                 TpOOid = OidTpONota,
-                TpOIntegracaoOid = new[] { 16100, 37579 }
+                TpOIntegracaoOid = new[] { TpOIntegracao.INTEGRARFATURAMENTO, 37579 }
             }, _dbContext, true).RBang();
 
             // The integration values are compared as text, case-insensitively for "S" and trimmed
             // for "6". A missing integration fails the check.
-            if (integracoesTpO.Where(x => x.TpOIntegracaoOid == 16100).Select(x => x.Valor).FirstOrDefault()?.ToUpper() != "S")
+            if (integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARFATURAMENTO).Select(x => x.Valor).FirstOrDefault()?.ToUpper() != "S")
                 return $"TpO {hierarquiaNumeroTpO} não integra com faturamento.";
             if (integracoesTpO.Where(x => x.TpOIntegracaoOid == 37579).Select(x => x.Valor).FirstOrDefault()?.Trim() != "6")
                 return "TPO deve estar configurado com a Finalidade emissão NF-e = 6.";
@@ -215,9 +215,9 @@ public partial class ImportarXmlNFeDebitoEntrada
                     TpOIntegracaoOid = new[]
                     {
                         19275,
-                        16101,
-                        8987,
-                        15890
+                        TpOIntegracao.INTEGRARLIVROSFISCAIS,
+                        TpOIntegracao.CONTABILIDADEGERAL,
+                        TpOIntegracao.CFODEFAULT
                     }
                 }, _dbContext, true).RBang();
             }
@@ -241,7 +241,7 @@ public partial class ImportarXmlNFeDebitoEntrada
                 NotaFiscal.CapaNF.CFOP = NotaFiscal.Itens.FirstOrDefault()?.Item.CFOP;
                 MontarComplementoNota();
                 MontarDocDeOrigem();
-                var integraLivros = integracoesTpO.Where(x => x.TpOIntegracaoOid == 16101).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S";
+                var integraLivros = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.INTEGRARLIVROSFISCAIS).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S";
                 MontarLivrosFiscais(integraLivros);
                 MontarReferencias();
                 MontarDadosNotaTributos();
@@ -293,7 +293,7 @@ public partial class ImportarXmlNFeDebitoEntrada
             CodigoNaturezaOperacao = integracoesTpO.Where(x => x.TpOIntegracaoOid == 19275).Select(x => x.Valor).FirstOrDefault()?.ToInt32() ?? 0,
             ValorContabil = NotaXml.Totais.ValorTotalNota.Value,
             ValorIsentoIcms = NotaXml.Totais.ValorTotalNota.Value,
-            IntegracaoContabilidadeGeral = integracoesTpO.Where(x => x.TpOIntegracaoOid == 8987).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
+            IntegracaoContabilidadeGeral = integracoesTpO.Where(x => x.TpOIntegracaoOid == TpOIntegracao.CONTABILIDADEGERAL).Select(x => x.Valor).FirstOrDefault()?.ToUpper() == "S",
             IntegracaoEstoque = "0",
             EspecieDocumento = "NF",
             Atualizado = true,
