@@ -34,6 +34,7 @@ public class GerenciadorSessaoETL
     private string? _chaveSessao;
     private bool _cargaAtiva;
     private DateTime _ultimaAtividadeCarga;
+    private readonly Dictionary<string, DateTime> _hashesUsados = new();
 
     private static readonly TimeSpan TempoExpiracaoCarga = TimeSpan.FromSeconds(EtlAssinaturaConfiguracao.ETL_JANELA_TIMESTAMP_SEGUNDOS);
 
@@ -53,7 +54,7 @@ public class GerenciadorSessaoETL
                 return (false, "Já existe uma sessão ETL ativa. Finalize-a antes de iniciar outra.");
             }
 
-            if (!ValidarHash(hashCliente))
+            if (!ValidarHash(hashCliente) || HashJaUsado(nameof(IniciarSessao), hashCliente))
             {
                 return (false, "Hash de autenticação inválido.");
             }
@@ -123,7 +124,7 @@ public class GerenciadorSessaoETL
     {
         lock (_trava)
         {
-            if (!ValidarHash(hash))
+            if (!ValidarHash(hash) || HashJaUsado(nameof(DescartarSessao), hash))
             {
                 return (false, "Hash de autenticação inválido.");
             }
@@ -185,6 +186,18 @@ public class GerenciadorSessaoETL
 
         var diferenca = DateTime.UtcNow - recebido.ToUniversalTime();
         return Math.Abs(diferenca.TotalMinutes) <= ToleranciaMinutos;
+    }
+
+    //um hash abre uma sessao e descarta uma sessao uma vez so: a copia reenviada nos seus minutos e recusada
+    private bool HashJaUsado(string operacao, string hashCliente)
+    {
+        var agora = DateTime.UtcNow;
+        foreach (var vencido in _hashesUsados.Where(p => agora - p.Value > TimeSpan.FromMinutes(ToleranciaMinutos + 1)).ToList())
+        {
+            _hashesUsados.Remove(vencido.Key);
+        }
+
+        return !_hashesUsados.TryAdd(operacao + ":" + hashCliente.ToLowerInvariant(), agora);
     }
 
     //try current minute first (most common), then the previous minutes
