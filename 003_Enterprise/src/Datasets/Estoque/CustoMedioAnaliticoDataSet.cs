@@ -123,10 +123,10 @@ public class CustoMedioAnaliticoDataSet: Dataset<CustoMedioAnaliticoDataSet>
             var saidasProduto = saidas.Where(p => p["CODPRO"] == codigoProduto && p["FILIAL"] == codigoFilial);
             
             // A product with no movement in the period produces no rows at all, not even the
-            // opening line. Products that did move always get an opening line first, followed by
-            // all of their entries and then all of their exits, so entries and exits are not
-            // interleaved by date.
-            if (entradasProduto.Any() || saidasProduto.Any())
+            // opening line, unless the user asked for items without movement too ("N"). Products
+            // that are listed always get an opening line first, followed by all of their entries
+            // and then all of their exits, so entries and exits are not interleaved by date.
+            if (SoItensMovimentacao.Valor == "N" || entradasProduto.Any() || saidasProduto.Any())
             {
                 objetoFinalRelatorioLst.Add(new ObjetoFinalRelatorio
                     {
