@@ -10,6 +10,9 @@ using System.Linq;
 
 namespace Enterprise.UseCases.Financeiro.Receber
 {
+    /// <summary>
+    /// Input for splitting a receivable total into instalments for one branch.
+    /// </summary>
     public record GerarParcelamentoRecebimentoInput
     {
         /// <summary>
@@ -51,6 +54,7 @@ namespace Enterprise.UseCases.Financeiro.Receber
     }
 
     /// <summary>
+    /// One generated instalment of a split receivable, with its type, number, due date and amount.
     /// One item per instalment. Numero is NumeroInicial padded to six digits, plus a "-suffix" when
     /// there is more than one instalment.
     /// </summary>
