@@ -302,7 +302,7 @@ public class EtlAssinaturaMiddleware
     /// </summary>
     private static readonly ConcurrentDictionary<string, DateTimeOffset> NoncesUtilizados = new();
 
-    private static bool _RegistrarNonceSeInedito(
+    internal static bool _RegistrarNonceSeInedito(
         string keyId,
         string nonce,
         DateTimeOffset expiraEm,

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using Enterprise.Web.Middleware;
 
 namespace Enterprise.Web.Seguranca;
 
@@ -34,7 +35,6 @@ public class GerenciadorSessaoETL
     private string? _chaveSessao;
     private bool _cargaAtiva;
     private DateTime _ultimaAtividadeCarga;
-    private readonly Dictionary<string, DateTime> _hashesUsados = new();
 
     private static readonly TimeSpan TempoExpiracaoCarga = TimeSpan.FromSeconds(EtlAssinaturaConfiguracao.ETL_JANELA_TIMESTAMP_SEGUNDOS);
 
@@ -189,15 +189,10 @@ public class GerenciadorSessaoETL
     }
 
     //um hash abre uma sessao e descarta uma sessao uma vez so: a copia reenviada nos seus minutos e recusada
-    private bool HashJaUsado(string operacao, string hashCliente)
+    private static bool HashJaUsado(string operacao, string hashCliente)
     {
-        var agora = DateTime.UtcNow;
-        foreach (var vencido in _hashesUsados.Where(p => agora - p.Value > TimeSpan.FromMinutes(ToleranciaMinutos + 1)).ToList())
-        {
-            _hashesUsados.Remove(vencido.Key);
-        }
-
-        return !_hashesUsados.TryAdd(operacao + ":" + hashCliente.ToLowerInvariant(), agora);
+        var agora = DateTimeOffset.UtcNow;
+        return !EtlAssinaturaMiddleware._RegistrarNonceSeInedito(operacao, hashCliente.ToLowerInvariant(), agora.AddMinutes(ToleranciaMinutos + 1), agora);
     }
 
     //try current minute first (most common), then the previous minutes
